@@ -1,0 +1,124 @@
+using log4net;
+using Microsoft.Data.SqlClient;
+using System;
+using System.Reflection;
+using System.Xml.Serialization;
+using static Trunking_Recorder.Settings;
+
+namespace Trunking_Recorder.Database.MSSQL.Group
+{
+  /// <summary>
+  /// Upserts one talkgroup row keyed by ID and SystemID, then mirrors the change into the in-memory
+  /// AllTalkgroups list so callers see it without reloading.
+  /// </summary>
+  class Insert
+  {
+    private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+    static SqlConnection Connection;
+    static SqlCommand Command;
+    const bool DBTracing = false;
+    const bool DBTracingTime = false;
+    static Object DBLock = new Object();
+
+    static Insert()
+    {
+      Setup();     
+    }
+
+    public static bool Setup()
+    {
+      Connection = new Connection().Connect();
+      try
+      {
+        // The updlock and serializable hints hold a range lock from the UPDATE to the INSERT, so
+        // two writers cannot both see zero rows and insert the same ID and SystemID twice.
+        string sql = @"
+UPDATE [Groups] WITH (updlock, serializable)
+SET    [Label] = @Label,
+       [Tag] = @Tag
+WHERE  [ID] = @ID
+       AND [SystemID] = @SystemID;
+
+IF @@ROWCOUNT = 0
+  BEGIN
+      INSERT INTO [Groups]
+                  ([ID],
+                   [Label],
+                   [Tag],
+                   [SystemID])
+      VALUES     (@ID,
+                  @Label,
+                  @Tag,
+                  @SystemID);
+  END";
+
+        Command = new SqlCommand(sql, Connection);
+      }
+      catch (Exception err)
+      {
+        throw new Exception(err.Message);
+      }
+
+      return true;
+    }
+
+    public static bool Group(CallTarget GroupInfo, string SystemID, string SystemType)
+    {       
+      // The command and its parameter collection are static and shared, so every caller must hold
+      // DBLock while filling and running it.
+      lock (DBLock)
+      {
+        // A null or empty target id writes nothing and returns false; only a non-empty id reaches
+        // the database.
+        if (GroupInfo.targetid != null)
+          if (GroupInfo.targetid.Length > 0)
+          {
+            try
+            {
+              Command.Parameters.Clear();
+              Command.Parameters.AddWithValue("ID", GroupInfo.targetid ?? (object)DBNull.Value);
+              Command.Parameters.AddWithValue("Label", GroupInfo.targetlabel ?? (object)DBNull.Value);
+              Command.Parameters.AddWithValue("Tag", GroupInfo.targettag ?? (object)DBNull.Value);
+              Command.Parameters.AddWithValue("SystemID", SystemID ?? (object)DBNull.Value);
+              Command.ExecuteNonQuery();
+
+              // The match uses both target id and system id, because the same id can exist under
+              // different systems.
+              int DBTalkgroup = Trunking_Recorder.Database.AllTalkgroups.FindIndex(x => x.targetid.Equals(GroupInfo.targetid) && x.systemid.Equals(SystemID));
+
+              // The list is updated only after the database write succeeds, so a failed write
+              // leaves memory unchanged.
+              if (DBTalkgroup != -1)
+              {
+                Trunking_Recorder.Database.AllTalkgroups[DBTalkgroup].targetlabel = GroupInfo.targetlabel;
+                Trunking_Recorder.Database.AllTalkgroups[DBTalkgroup].targettag = GroupInfo.targettag;
+              }
+              else
+              {
+                DBTalkgroup DBTalkgroup2 = new DBTalkgroup();
+                DBTalkgroup2.targetid = GroupInfo.targetid;
+                DBTalkgroup2.targetlabel = GroupInfo.targetlabel;
+                DBTalkgroup2.targettag = GroupInfo.targettag;
+                DBTalkgroup2.systemid = SystemID;
+                DBTalkgroup2.systemtype = SystemType;
+                Trunking_Recorder.Database.AllTalkgroups.Add(DBTalkgroup2);
+              }
+            }
+            catch (Exception err)
+            {
+              // Rethrowing with only the message keeps the text but drops the original exception
+              // type and stack trace.
+              throw new Exception(err.Message);
+            }
+
+            return true;
+          }
+          else
+            return false;
+        else
+          return false;
+      }
+    }
+
+  }
+}

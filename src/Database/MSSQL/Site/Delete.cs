@@ -1,0 +1,76 @@
+using System;
+using System.Linq;
+using System.Data;
+using System.Reflection;
+using Microsoft.Data.SqlClient;
+using log4net;
+
+namespace Trunking_Recorder.Database.MSSQL.Site
+{
+    /// <summary>
+    /// Removes sites that no call references on the same system and reloads Database.AllSites when
+    /// anything was removed.
+    /// </summary>
+    class Delete
+    {
+        private readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private SqlConnection Connection;
+        private SqlCommand Command;
+        const Boolean DBTracing = false;
+        const Boolean DBTracingTime = false;
+        object DBLock = new object();
+
+        public Delete()
+        {
+            Connection = new MSSQL.Connection().Connect();
+            this.SetupPurge();
+        }
+        public Boolean SetupPurge()
+        {
+            try
+            {
+                // A site is identified by ID and SystemID together; the same site ID on another
+                // system does not keep it.
+                string sql = "DELETE FROM Sites WHERE NOT EXISTS (Select 1 from Calls as C WHERE C.SiteID = Sites.ID AND C.SystemID = Sites.SystemID)";
+
+                Command = new SqlCommand(sql, Connection);
+                return true;
+            }
+            catch (Exception e)
+            {
+                throw new Exception(e.Message);
+            }
+        }
+
+        public int Purge()
+        {
+            // The lock serialises purges through this instance's single command and connection.
+            lock (DBLock)
+            {
+                int deleteResult;
+                // Start a local transaction.
+                SqlTransaction sqlTran = Connection.BeginTransaction();
+                try
+                {
+                    Command.Transaction = sqlTran;
+                    deleteResult = Command.ExecuteNonQuery();
+                    log.Info(String.Format("Purging removed {0} site(s) that no longer have any calls", deleteResult));
+                    sqlTran.Commit();
+                    if (deleteResult > 0)
+                    {
+                        // The reload uses a fresh Select because Select closes its connection
+                        // after each read.
+                        Database.AllSites = new MSSQL.Site.Select().Sites();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    sqlTran.Rollback();
+                    throw new Exception(ex.Message);
+                }
+                return deleteResult;
+            }
+        }
+
+    }
+}

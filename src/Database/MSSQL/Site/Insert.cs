@@ -1,0 +1,122 @@
+using System;
+using System.Reflection;
+using Microsoft.Data.SqlClient;
+using log4net;
+
+namespace Trunking_Recorder.Database.MSSQL.Site
+{
+    /// <summary>
+    /// Static upsert of sites keyed by site ID and system ID, with Database.AllSites as a
+    /// write-through cache.
+    /// </summary>
+    class Insert
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static SqlConnection Connection;
+        private static SqlCommand Command;
+        const Boolean DBTracing = false;
+        const Boolean DBTracingTime = false;
+        static object DBLock = new object();
+
+        static Insert()
+        {
+            Setup();
+        }
+
+        public static Boolean Setup()
+        {
+
+            Connection = new MSSQL.Connection().Connect();
+
+            try
+            {
+                // The updlock/serializable hints keep the existence check and insert atomic, so
+                // two writers cannot both insert the same ID and SystemID pair.
+                string sql = @"
+UPDATE [Sites] WITH (updlock, serializable)
+SET    [Label] = @Label
+WHERE  [ID] = @ID
+       AND [SystemID] = @SystemID;
+
+IF @@ROWCOUNT = 0
+  BEGIN
+      INSERT INTO [Sites]
+                  ([ID],
+                   [Label],
+                   [SystemID])
+      VALUES     (@ID,
+                  @Label,
+                  @SystemID);
+  END";
+                Command = new SqlCommand(sql, Connection);
+                return true;
+            }
+            catch (Exception e)
+            {
+                throw new Exception(e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Returns false when siteid is null or empty; returns true without a database write when
+        /// the cached label already matches.
+        /// </summary>
+        public static Boolean Site(RecordingDatabase CallInfo)
+        {
+            int siteRowID;
+
+            lock (DBLock)
+            {
+                if (CallInfo.TalkGroupInfo.siteid != null)
+                {
+                    if (CallInfo.TalkGroupInfo.siteid.Length > 0)
+                    {
+
+                        // Equals is called on each cached systemid, so a cached site with a null
+                        // systemid would throw.
+                        siteRowID = Database.AllSites.FindIndex((Settings.DBSite x) => x.systemid.Equals(CallInfo.TalkGroupInfo.systemid) && x.siteid == CallInfo.TalkGroupInfo.siteid);
+                        if (siteRowID != -1)
+                        {
+                            if (Database.AllSites[siteRowID].sitelabel == CallInfo.TalkGroupInfo.sitelabel)
+                            {
+                                return true;
+                            }
+                            else
+                            {
+                                // The cache is updated before the database write, so a failed
+                                // write leaves the cache ahead of the table.
+                                Database.AllSites[siteRowID].sitelabel = CallInfo.TalkGroupInfo.sitelabel;
+                            }
+                        }
+                        else
+                        {
+                            Settings.DBSite newSite = new Settings.DBSite();
+                            newSite.systemid = CallInfo.TalkGroupInfo.systemid;
+                            newSite.sitelabel = CallInfo.TalkGroupInfo.sitelabel;
+                            newSite.siteid = CallInfo.TalkGroupInfo.siteid;
+                            Database.AllSites.Add(newSite);
+                        }
+
+                        try
+                        {
+                            Command.Parameters.Clear();
+                            Command.Parameters.AddWithValue("ID", CallInfo.TalkGroupInfo.siteid);
+                            Command.Parameters.AddWithValue("Label", CallInfo.TalkGroupInfo.sitelabel is null ? (object)DBNull.Value : CallInfo.TalkGroupInfo.sitelabel);
+                            Command.Parameters.AddWithValue("SystemID", CallInfo.TalkGroupInfo.systemid is null ? (object)DBNull.Value : CallInfo.TalkGroupInfo.systemid);
+
+                            Command.ExecuteNonQuery();
+
+                        }
+                        catch (Exception e)
+                        {
+                            throw new Exception(e.Message);
+                        }
+                        return true;
+                    }
+                    return false;
+                }
+                return false;
+            }
+        }
+    }
+}
