@@ -17,27 +17,9 @@ using Trunking_Recorder.Properties;
 
 namespace Trunking_Recorder
 {
-	public class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector
+	public partial class MainWindow : System.Windows.Window
 	{
 		private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-
-		internal System.Windows.Controls.DockPanel grid_Main;
-
-		internal System.Windows.Controls.Menu menu1;
-
-		internal System.Windows.Controls.ListView listView1;
-
-		internal System.Windows.Controls.Primitives.StatusBar statusBar1;
-
-		internal System.Windows.Controls.TextBlock txtBox_Status;
-
-		internal System.Windows.Controls.Button buttonStartRecording;
-
-		internal System.Windows.Controls.Button buttonStopRecording;
-
-		internal System.Windows.Controls.Button buttonOpenCallLog;
-
-		private bool _contentLoaded;
 
 		private AppWindow _AppWindowUpdate = new AppWindow();
 
@@ -298,7 +280,7 @@ namespace Trunking_Recorder
 					}
 				}
 
-				if (_Configure.HTTPSecureServerEnabled)
+				if (Settings.HTTPSecureServerEnabled)
 				{
 					if (!WebServer.StartSecure())
 					{
@@ -1257,87 +1239,6 @@ namespace Trunking_Recorder
 					StopRecordingORImporting();
 					StartRecordingORImporting();
 				}
-			}
-		}
-
-		[System.Diagnostics.DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent()
-		{
-			if (_contentLoaded)
-			{
-				return;
-			}
-			_contentLoaded = true;
-			System.Uri resourceLocater = new System.Uri("/Trunking Recorder;component/mainwindow.xaml", System.UriKind.Relative);
-
-
-			System.Windows.Application.LoadComponent(this, resourceLocater);
-
-		}
-
-		[System.Diagnostics.DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		[System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-		
-		void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-				case 1:
-					((MainWindow)(target)).Closing += new System.ComponentModel.CancelEventHandler(Window_Closing);
-					break;
-				case 2:
-					this.grid_Main = ((System.Windows.Controls.DockPanel)(target));
-					break;
-				case 3:
-					this.menu1 = ((System.Windows.Controls.Menu)(target));
-					break;
-				case 4:
-					((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(Configure_Click);
-					break;
-				case 5:
-					((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(Call_Notifications_Click);
-					break;
-				case 6:
-					((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(RestartRecording_Click);
-					break;
-				case 7:
-					((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(ClearStreamingQueue_Click);
-					break;
-				case 8:
-					((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(ShrinkDatabase_Click);
-					break;
-				case 9:
-					((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(Exit_Click);
-					break;
-				case 10:
-					((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(MenuAbout_Click);
-					break;
-				case 11:
-					this.listView1 = ((System.Windows.Controls.ListView)(target));
-					break;
-				case 12:
-					this.statusBar1 = ((System.Windows.Controls.Primitives.StatusBar)(target));
-					break;
-				case 13:
-					this.txtBox_Status = ((System.Windows.Controls.TextBlock)(target));
-					break;
-				case 14:
-					this.buttonStartRecording = ((System.Windows.Controls.Button)(target));
-					this.buttonStartRecording.Click += new System.Windows.RoutedEventHandler(StartRecording_Click);
-					break;
-				case 15:
-					this.buttonStopRecording = ((System.Windows.Controls.Button)(target));
-					this.buttonStopRecording.Click += new System.Windows.RoutedEventHandler(StopRecording_Click);
-					break;
-				case 16:
-					this.buttonOpenCallLog = ((System.Windows.Controls.Button)(target));
-					this.buttonOpenCallLog.Click += new System.Windows.RoutedEventHandler(OpenCallLog_Click);
-					break;
-				default:
-					this._contentLoaded = true;
-					break;
 			}
 		}
 	}

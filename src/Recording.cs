@@ -17,8 +17,6 @@ using System.Security.Policy;
 using NAudio.Dsp;
 using static Trunking_Recorder.CallStreams;
 using System.Collections.Concurrent;
-using static Trunking_Recorder.shortCallWatchdog;
-using static Trunking_Recorder.RecCalls;
 
 // This portion of the application is the core of the receiver and recording functions. The code
 // recieves call events from the Unitrunker software, receives audio from the audio device, records
@@ -58,7 +56,6 @@ namespace Trunking_Recorder
 
 
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        public static SortedDictionary<string, talkgroup> ReceiversMetaData = new SortedDictionary<string, talkgroup>();
         private static char[] InvalidFileChar = System.IO.Path.GetInvalidFileNameChars();
 
         // Definitions for the audio capture devices part of the software - Each stream is for a different DeviceNumber
@@ -69,7 +66,6 @@ namespace Trunking_Recorder
         Dictionary<string, CueWaveFileWriter> TalkgroupWaveWriters = new Dictionary<string, CueWaveFileWriter>();
         Dictionary<string, MP3Writer> TalkgroupMP3Writers = new Dictionary<string, MP3Writer>();
         Dictionary<string, RecordingDatabase> TalkgroupDatabase = new Dictionary<string, RecordingDatabase>();
-        RecCalls _Calls = new RecCalls();
         Watchdog NoCallWatchdog = new Watchdog();
 
         // Variables and definitions from the settings form

@@ -792,7 +792,7 @@ namespace Trunking_Recorder
                 UserAgent = $"Trunking Recorder/{TRVersion}"
             };
 
-            RestClient client = new RestClient(ClientOptions, null, s => s.UseNewtonsoftJson(), false);
+            RestClient client = new RestClient(ClientOptions).UseNewtonsoftJson();
 
             RestRequest request = new RestRequest();
             request.Timeout = TimeoutMS;

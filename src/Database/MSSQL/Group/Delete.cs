@@ -9,7 +9,7 @@ namespace Trunking_Recorder.Database.MSSQL.Group
 {
     /// <summary>
     /// Removes talk groups with no entry in CallsPatches for the same ID and system, and reloads
-    /// Database.AllTalkgroups when anything was removed.
+    /// Manager.AllTalkgroups when anything was removed.
     /// </summary>
     class Delete
     {
@@ -59,7 +59,7 @@ namespace Trunking_Recorder.Database.MSSQL.Group
                     if (deleteResult > 0)
                     {
                         // The reload only happens after commit and only when rows were deleted.
-                        Database.AllTalkgroups = new Group.Select().Talkgroups();
+                        Manager.AllTalkgroups = new Group.Select().Talkgroups();
                     }
                 }
                 catch (Exception ex)

@@ -84,14 +84,14 @@ IF @@ROWCOUNT = 0
 
               // The match uses both target id and system id, because the same id can exist under
               // different systems.
-              int DBTalkgroup = Trunking_Recorder.Database.AllTalkgroups.FindIndex(x => x.targetid.Equals(GroupInfo.targetid) && x.systemid.Equals(SystemID));
+              int DBTalkgroup = Manager.AllTalkgroups.FindIndex(x => x.targetid.Equals(GroupInfo.targetid) && x.systemid.Equals(SystemID));
 
               // The list is updated only after the database write succeeds, so a failed write
               // leaves memory unchanged.
               if (DBTalkgroup != -1)
               {
-                Trunking_Recorder.Database.AllTalkgroups[DBTalkgroup].targetlabel = GroupInfo.targetlabel;
-                Trunking_Recorder.Database.AllTalkgroups[DBTalkgroup].targettag = GroupInfo.targettag;
+                Manager.AllTalkgroups[DBTalkgroup].targetlabel = GroupInfo.targetlabel;
+                Manager.AllTalkgroups[DBTalkgroup].targettag = GroupInfo.targettag;
               }
               else
               {
@@ -101,7 +101,7 @@ IF @@ROWCOUNT = 0
                 DBTalkgroup2.targettag = GroupInfo.targettag;
                 DBTalkgroup2.systemid = SystemID;
                 DBTalkgroup2.systemtype = SystemType;
-                Trunking_Recorder.Database.AllTalkgroups.Add(DBTalkgroup2);
+                Manager.AllTalkgroups.Add(DBTalkgroup2);
               }
             }
             catch (Exception err)

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Data.SqlClient;
-using Trunking_Recorder.Notifications;
-using Trunking_Recorder.Settings;
+using static Trunking_Recorder.Notifications;
+using static Trunking_Recorder.Settings;
 using log4net;
 using System.Reflection;
 

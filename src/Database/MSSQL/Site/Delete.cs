@@ -8,7 +8,7 @@ using log4net;
 namespace Trunking_Recorder.Database.MSSQL.Site
 {
     /// <summary>
-    /// Removes sites that no call references on the same system and reloads Database.AllSites when
+    /// Removes sites that no call references on the same system and reloads Manager.AllSites when
     /// anything was removed.
     /// </summary>
     class Delete
@@ -60,7 +60,7 @@ namespace Trunking_Recorder.Database.MSSQL.Site
                     {
                         // The reload uses a fresh Select because Select closes its connection
                         // after each read.
-                        Database.AllSites = new MSSQL.Site.Select().Sites();
+                        Manager.AllSites = new MSSQL.Site.Select().Sites();
                     }
                 }
                 catch (Exception ex)

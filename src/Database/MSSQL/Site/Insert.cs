@@ -6,7 +6,7 @@ using log4net;
 namespace Trunking_Recorder.Database.MSSQL.Site
 {
     /// <summary>
-    /// Static upsert of sites keyed by site ID and system ID, with Database.AllSites as a
+    /// Static upsert of sites keyed by site ID and system ID, with Manager.AllSites as a
     /// write-through cache.
     /// </summary>
     class Insert
@@ -74,10 +74,10 @@ IF @@ROWCOUNT = 0
 
                         // Equals is called on each cached systemid, so a cached site with a null
                         // systemid would throw.
-                        siteRowID = Database.AllSites.FindIndex((Settings.DBSite x) => x.systemid.Equals(CallInfo.TalkGroupInfo.systemid) && x.siteid == CallInfo.TalkGroupInfo.siteid);
+                        siteRowID = Manager.AllSites.FindIndex((Settings.DBSite x) => x.systemid.Equals(CallInfo.TalkGroupInfo.systemid) && x.siteid == CallInfo.TalkGroupInfo.siteid);
                         if (siteRowID != -1)
                         {
-                            if (Database.AllSites[siteRowID].sitelabel == CallInfo.TalkGroupInfo.sitelabel)
+                            if (Manager.AllSites[siteRowID].sitelabel == CallInfo.TalkGroupInfo.sitelabel)
                             {
                                 return true;
                             }
@@ -85,7 +85,7 @@ IF @@ROWCOUNT = 0
                             {
                                 // The cache is updated before the database write, so a failed
                                 // write leaves the cache ahead of the table.
-                                Database.AllSites[siteRowID].sitelabel = CallInfo.TalkGroupInfo.sitelabel;
+                                Manager.AllSites[siteRowID].sitelabel = CallInfo.TalkGroupInfo.sitelabel;
                             }
                         }
                         else
@@ -94,7 +94,7 @@ IF @@ROWCOUNT = 0
                             newSite.systemid = CallInfo.TalkGroupInfo.systemid;
                             newSite.sitelabel = CallInfo.TalkGroupInfo.sitelabel;
                             newSite.siteid = CallInfo.TalkGroupInfo.siteid;
-                            Database.AllSites.Add(newSite);
+                            Manager.AllSites.Add(newSite);
                         }
 
                         try

@@ -3,7 +3,7 @@ using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Trunking_Recorder.Settings;
+using static Trunking_Recorder.Settings;
 
 namespace Trunking_Recorder.Database.MSSQL.Stream
 {

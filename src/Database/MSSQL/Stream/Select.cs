@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Data.SqlClient;
-using Trunking_Recorder.Settings;
+using static Trunking_Recorder.Settings;
 using log4net;
 using System.Reflection;
 
@@ -194,7 +194,7 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
                 }
 
                 //Merge in any missing talkgroups from Database table Groups
-                List<DBTalkgroup> Talkgroups = Database.AllTalkgroups;
+                List<DBTalkgroup> Talkgroups = Manager.AllTalkgroups;
                 for (int i = 0; i < Talkgroups.Count; i++)
                 {
                     if (talkgroups != null)

@@ -1,56 +1,61 @@
+using log4net;
+using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
-using Microsoft.Data.SqlClient;
-using Trunking_Recorder.Settings;
 using System.Linq;
-using log4net;
-using System.Reflection;
+using static Trunking_Recorder.Settings;
 
 namespace Trunking_Recorder.Database.MSSQL.Stream
 {
     /// <summary>
-    /// Saves stream outputs and their talkgroup rows, writing only what changed.
+    /// Writes stream settings and their talkgroup members. Settings and members go through two
+    /// separate connections, each with its own transaction.
     /// </summary>
     class Update
     {
-        readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        object DBLock = new object();
+        private SqlConnection Connection;
+        private SqlConnection ConnectionMembers;
+        private SqlCommand Command;
+        private SqlCommand CommandMembers;
+        private SqlCommand CommandMembersDelete;
 
-        SqlConnection Connection;
-        SqlConnection ConnectionMembers;
-        SqlCommand Command;
-        SqlCommand CommandMembers;
-        SqlCommand CommandMembersDelete;
+        readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+        private object DBLock = new object();
 
         private const bool DBTracing = false;
         private const bool DBTracingTime = false;
 
         public Update()
         {
-            Connection = new MSSQL.Connection().Connect();
-            ConnectionMembers = new MSSQL.Connection().Connect();
+            Connection = new Connection().Connect();
+            ConnectionMembers = new Connection().Connect();
             SetupSelect();
         }
 
         /// <summary>
-        /// The hints and the insert fallback work as in the notification upsert; a new stream gets
-        /// its ID from the OUTPUT clause.
+        /// Builds the three commands once, against the connections opened in the constructor.
+        /// Parameters are added for each row before it runs.
         /// </summary>
-        public bool SetupSelect()
+        public Boolean SetupSelect()
         {
             try
             {
+                // Update-then-insert upsert. The updlock/serializable hints hold the key range, so
+                // two callers cannot both see zero rows and both insert. A null @ID matches no
+                // row, so a new stream always takes the INSERT branch. The OUTPUT clause returns
+                // the new identity only on that branch, so ExecuteScalar gives null after an
+                // update.
                 string sql = @"
 UPDATE [StreamingSettings] WITH (updlock, serializable)
-SET    [Enabled] = @Enabled, 
-       [Description] = @Description, 
-       [OutputDeviceName] = @OutputDeviceName, 
-       [MetaDataFile] = @MetaDataFile, 
-       [MetaDataFormatCall] = @MetaDataFormatCall,
-	   [MetaDataFormatIdle] = @MetaDataFormatIdle,
+SET    [Enabled] = @Enabled,
+       [Description] = @Description,
+       [OutputDeviceName] = @OutputDeviceName,
        [TalkgroupMode] = @TalkgroupMode,
-	   [CallDelayMin] = @CallDelayMin,
-	   [LockoutMin] = @LockoutMin
+       [CallDelayMin] = @CallDelayMin,
+       [MetaDataFile] = @MetaDataFile,
+       [MetaDataFormatCall] = @MetaDataFormatCall,
+       [MetaDataFormatIdle] = @MetaDataFormatIdle,
+       [LockoutMin] = @LockoutMin
 WHERE  [ID] = @ID;
 
 IF @@ROWCOUNT = 0
@@ -59,25 +64,24 @@ IF @@ROWCOUNT = 0
                   ([Enabled],
                    [Description],
                    [OutputDeviceName],
+                   [TalkgroupMode],
+                   [CallDelayMin],
                    [MetaDataFile],
                    [MetaDataFormatCall],
-				   [MetaDataFormatIdle],
-			       [TalkgroupMode],
-				   [CallDelayMin],
-				   [LockoutMin]
-                  )
+                   [MetaDataFormatIdle],
+                   [LockoutMin])
       output      inserted.ID
       VALUES      (@Enabled,
                    @Description,
                    @OutputDeviceName,
+                   @TalkgroupMode,
+                   @CallDelayMin,
                    @MetaDataFile,
                    @MetaDataFormatCall,
-				   @MetaDataFormatIdle,
-			       @TalkgroupMode,
-				   @CallDelayMin,
-				   @LockoutMin
-				   );
-  END";
+                   @MetaDataFormatIdle,
+                   @LockoutMin);
+  END 
+";
 
                 Command = new SqlCommand(sql, Connection);
 
@@ -108,8 +112,12 @@ IF @@ROWCOUNT = 0
 
                 CommandMembers = new SqlCommand(sqlm, ConnectionMembers);
 
-                string sqlmd = "DELETE FROM [StreamingGroups] WHERE StreamID = @ID and GroupID = @GroupID and SystemID = @SystemID";
-                CommandMembersDelete = new SqlCommand(sqlmd, ConnectionMembers);
+                // Both ID and StreamID must match, so a member id belonging to another stream
+                // deletes nothing.
+                string sqlmembersdelete = "DELETE FROM [StreamingGroups] WHERE StreamID = @StreamID and ID = @ID";
+
+                CommandMembersDelete = new SqlCommand(sqlmembersdelete, ConnectionMembers);
+
                 return true;
             }
             catch (Exception ex)
@@ -118,135 +126,167 @@ IF @@ROWCOUNT = 0
             }
         }
 
-        public bool Streams(List<CallStreamSetting> CallStreams)
+        /// <summary>
+        /// Returns false and logs on any database error, rolling back the settings transaction.
+        /// Both connections are closed on every path.
+        /// </summary>
+        public Boolean Streams(List<CallStreamSetting> UpdatedCallStreams)
         {
             lock (DBLock)
             {
-                SqlTransaction trans = Connection.BeginTransaction();
+                var DBTransaction = Connection.BeginTransaction();
 
                 try
                 {
-                    // Stored streams are read first so unchanged rows are skipped.
-                    List<CallStreamSetting> CallStreamsDBList = new Select().Streams();
 
-                    Command.Transaction = trans;
+                    // Snapshot taken before any writes, so the change check below compares against
+                    // the stored values, not this batch's own edits.
+                    var CurrentCallStreams = new Select().Streams();
 
-                    foreach (CallStreamSetting CallStream in CallStreams)
+                    Command.Transaction = DBTransaction;
+
+                    foreach (CallStreamSetting CallStream in UpdatedCallStreams)
                     {
+
                         Command.Parameters.Clear();
-                        Command.Parameters.AddWithValue("ID", CallStream.ID);
-                        Command.Parameters.AddWithValue("Enabled", CallStream.Enabled);
-                        Command.Parameters.AddWithValue("Description", CallStream.Description);
-                        Command.Parameters.AddWithValue("OutputDeviceName", CallStream.OutputDeviceName);
-                        Command.Parameters.AddWithValue("MetaDataFile", CallStream.MetaDataFile ?? (object)DBNull.Value);
-                        Command.Parameters.AddWithValue("MetaDataFormatCall", CallStream.MetaDataFormatCall);
-                        Command.Parameters.AddWithValue("MetaDataFormatIdle", CallStream.MetaDataFormatIdle);
-                        
-                        Command.Parameters.AddWithValue("TalkgroupMode", CallStream.TalkgroupMode);
-                        Command.Parameters.AddWithValue("CallDelayMin", CallStream.CallDelayMin);
-                        Command.Parameters.AddWithValue("LockoutMin", CallStream.LockoutMin);
 
-                        CallStreamSetting CallStreamDB = CallStreamsDBList.FirstOrDefault(x => x.ID == CallStream.ID);
-
-                        if (CallStreamDB != null)
+                        // Ids of zero or less are sent as null so the upsert inserts.
+                        if (CallStream.ID > 0)
                         {
-                            // This comparison must list every column the upsert writes, or changes
-                            // to a missing column are never saved.
-                            if (CallStreamDB.Enabled != CallStream.Enabled || 
-                                CallStreamDB.Description != CallStream.Description ||
-                                CallStreamDB.OutputDeviceName != CallStream.OutputDeviceName ||
-                                CallStreamDB.TalkgroupMode != CallStream.TalkgroupMode ||
-                                CallStreamDB.CallDelayMin != CallStream.CallDelayMin ||
-                                CallStreamDB.MetaDataFile != CallStream.MetaDataFile ||
-                                CallStreamDB.MetaDataFormatCall != CallStream.MetaDataFormatCall ||
-                                CallStreamDB.MetaDataFormatIdle != CallStream.MetaDataFormatIdle ||
-                                CallStreamDB.LockoutMin != CallStream.LockoutMin)
-                            {
-                                Command.ExecuteScalar();
-                            }
+                            Command.Parameters.AddWithValue("ID", CallStream.ID);
                         }
                         else
                         {
-                            object nID = Command.ExecuteScalar();
-                            if (nID != null)
+                            Command.Parameters.AddWithValue("ID", System.DBNull.Value);
+                        }
+
+                        Command.Parameters.AddWithValue("Enabled", CallStream.Enabled);
+                        Command.Parameters.AddWithValue("OutputDeviceName", (object)CallStream.OutputDeviceName ?? System.DBNull.Value);
+                        Command.Parameters.AddWithValue("Description", (object)CallStream.Description ?? System.DBNull.Value);
+                        Command.Parameters.AddWithValue("TalkgroupMode", CallStream.TalkgroupMode);
+                        Command.Parameters.AddWithValue("CallDelayMin", CallStream.CallDelayMin);
+                        Command.Parameters.AddWithValue("MetaDataFile", (object)CallStream.MetaDataFile ?? System.DBNull.Value);
+                        Command.Parameters.AddWithValue("MetaDataFormatCall", (object)CallStream.MetaDataFormatCall ?? System.DBNull.Value);
+                        Command.Parameters.AddWithValue("MetaDataFormatIdle", (object)CallStream.MetaDataFormatIdle ?? System.DBNull.Value);
+                        Command.Parameters.AddWithValue("LockoutMin", CallStream.LockoutMin);
+
+                        // New streams with ID 0 find no match here and go down the insert path.
+                        var CurrentStream = CurrentCallStreams.FirstOrDefault(x => x.ID == CallStream.ID);
+                        Object inserstreamid;
+
+                        // changed?
+                        if (CurrentStream != null && !(
+                            CurrentStream.Enabled == CallStream.Enabled
+                            && CurrentStream.OutputDeviceName == CallStream.OutputDeviceName
+                            && CurrentStream.Description == CallStream.Description
+                            && CurrentStream.TalkgroupMode == CallStream.TalkgroupMode
+                            && CurrentStream.CallDelayMin == CallStream.CallDelayMin
+                            && CurrentStream.MetaDataFile == CallStream.MetaDataFile
+                            && CurrentStream.MetaDataFormatCall == CallStream.MetaDataFormatCall
+                            && CurrentStream.MetaDataFormatIdle == CallStream.MetaDataFormatIdle
+                            && CurrentStream.LockoutMin == CallStream.LockoutMin))
+                        {
+                            // Called only when a stored stream differs. Unchanged streams skip the
+                            // database entirely.
+                            inserstreamid = Command.ExecuteScalar();
+                        }
+                        else if (CurrentStream == null)
+                        {
+                            inserstreamid = Command.ExecuteScalar();
+
+                            // Takes the new identity so that the member rows below are written
+                            // under the real stream ID, not 0.
+                            if (inserstreamid != null && CallStream.ID == 0)
                             {
-                                if (CallStream.ID == 0)
-                                {
-                                    CallStream.ID = (int)nID;
-                                }
+                                CallStream.ID = (int)inserstreamid;
                             }
                         }
 
-                        // This list includes talkgroups added by the merge in StreamMembers, so a
-                        // talkgroup with no stored row still matches and is never inserted here.
-                        List<DBTalkgroup> StreamingMembers = new Select().StreamMembers(CallStream.ID);
+                        // Read after the insert so that the lookup uses the assigned ID.
+                        var CurrentStreamMembers = new Select().StreamMembers(CallStream.ID);
 
-                        // A null group list leaves the stored groups as they are.
-                        if (CallStream.StreamingGroups != null) 
+                        if (CallStream.StreamingGroups != null)
                         {
-                            // Group writes commit per stream, separately from the settings
-                            // transaction.
-                            SqlTransaction transm = ConnectionMembers.BeginTransaction();
+                            // Opened per stream on the members connection and committed before the
+                            // next stream. If a later stream fails, this stream's member changes
+                            // stay committed even though the settings transaction rolls back.
+                            var DBTransactionMembers = ConnectionMembers.BeginTransaction();
 
-                            CommandMembers.Transaction = transm;
-                            CommandMembersDelete.Transaction = transm;
-                            foreach (DBTalkgroup StreamingMember in CallStream.StreamingGroups)
+                            CommandMembers.Transaction = DBTransactionMembers;
+                            CommandMembersDelete.Transaction = DBTransactionMembers;
+
+                            foreach (var member in CallStream.StreamingGroups)
                             {
-                                DBTalkgroup StreamingMemberDB = StreamingMembers.FirstOrDefault(x => x.targetid == StreamingMember.targetid && x.systemid == StreamingMember.systemid);
-                                if (StreamingMemberDB != null)
+                                // Members are matched by talkgroup and system only. Members
+                                // without a stored match fail the next check and are never
+                                // written.
+                                var CurrentgGroup = CurrentStreamMembers.FirstOrDefault(x => x.targetid == member.targetid && x.systemid == member.systemid);
+
+                                if (CurrentgGroup != null && !(
+                                    CurrentgGroup.enabled == member.enabled
+                                    && CurrentgGroup.targetid == member.targetid
+                                    && CurrentgGroup.targetlabel == member.targetlabel
+                                    && CurrentgGroup.systemid == member.systemid
+                                    && CurrentgGroup.queueskip == member.queueskip
+                                    && CurrentgGroup.streamid == member.streamid
+                                    ))
                                 {
-                                    // A matched group that is now disabled is deleted instead of
-                                    // being kept with Enabled false.
-                                    if (StreamingMember.enabled != true)
+                                    // A disabled member is removed rather than stored as disabled.
+                                    // The delete uses the id carried on the incoming member.
+                                    if (member.enabled == false)
                                     {
                                         CommandMembersDelete.Parameters.Clear();
-                                        CommandMembersDelete.Parameters.AddWithValue("ID", CallStream.ID);
-                                        CommandMembersDelete.Parameters.AddWithValue("GroupID", StreamingMember.targetid);
-                                        CommandMembersDelete.Parameters.AddWithValue("SystemID", StreamingMember.systemid);
+                                        CommandMembersDelete.Parameters.AddWithValue("ID", member.id);
+                                        CommandMembersDelete.Parameters.AddWithValue("StreamID", CallStream.ID);
+
                                         CommandMembersDelete.ExecuteNonQuery();
+
+                                        continue;
                                     }
-                                }
-                                else
-                                {
-                                    if (StreamingMember.enabled == true)
-                                    {
-                                        CommandMembers.Parameters.Clear();
-                                        CommandMembers.Parameters.AddWithValue("StreamID", CallStream.ID);
-                                        CommandMembers.Parameters.AddWithValue("GroupID", StreamingMember.targetid);
-                                        CommandMembers.Parameters.AddWithValue("SystemID", StreamingMember.systemid);
-                                        CommandMembers.Parameters.AddWithValue("Enabled", StreamingMember.enabled);
-                                        CommandMembers.Parameters.AddWithValue("QueueSkip", StreamingMember.queueskip);
-                                        CommandMembers.ExecuteNonQuery();
-                                    }
+
+                                    CommandMembers.Parameters.Clear();
+                                    CommandMembers.Parameters.AddWithValue("GroupID", (object)member.targetid ?? System.DBNull.Value);
+                                    CommandMembers.Parameters.AddWithValue("SystemID", (object)member.systemid ?? System.DBNull.Value);
+                                    CommandMembers.Parameters.AddWithValue("QueueSkip", member.queueskip);
+                                    CommandMembers.Parameters.AddWithValue("Enabled", member.enabled);
+                                    // Uses the stream's ID, not member.streamid, so members always
+                                    // follow their parent stream.
+                                    CommandMembers.Parameters.AddWithValue("StreamID", CallStream.ID);
+
+                                    CommandMembers.ExecuteNonQuery();
                                 }
                             }
-                            transm.Commit();
+
+                            DBTransactionMembers.Commit();
                         }
                     }
-
-                    trans.Commit();
+                    DBTransaction.Commit();
                 }
                 catch (Exception ex)
                 {
-                    // Unlike the notification save, these connections stay open after failure.
-                    log.Error(string.Format("Database error in Update CallStreams. '{0}'", ex.Message));
+                    log.Error(string.Format("Database error in Update CallStreamGroups. '{0}'", ex.Message));
 
                     try
                     {
-                        trans.Rollback();
+                        DBTransaction.Rollback();
                     }
-                    catch (Exception rollbackEx)
+                    catch (Exception ex2)
                     {
-                        log.Error(string.Format("Database rollback error in Update CallStreams. '{0}'", rollbackEx.Message));
+                        log.Error(string.Format("Database rollback error in Update CallStreamGroups. '{0}'", ex2.Message));
                     }
-                    finally
-                    {
-                        trans.Dispose();
-                    }
+
+                    DBTransaction.Dispose();
+
+                    Connection.Close();
+                    ConnectionMembers.Close();
+
                     return false;
                 }
-                
-                trans.Dispose();
+
+                DBTransaction.Dispose();
+                Connection.Close();
+                ConnectionMembers.Close();
+
                 return true;
             }
         }

@@ -8,7 +8,7 @@ using log4net;
 namespace Trunking_Recorder.Database.MSSQL.TrunkSystem
 {
     /// <summary>
-    /// Removes systems that no call references and reloads Database.AllSystems when anything was
+    /// Removes systems that no call references and reloads Manager.AllSystems when anything was
     /// removed.
     /// </summary>
     class Delete
@@ -60,7 +60,7 @@ namespace Trunking_Recorder.Database.MSSQL.TrunkSystem
                     // each read.
                     if (deleteResult>0) 
                     {
-                        Database.AllSystems = new MSSQL.TrunkSystem.Select().Systems();
+                        Manager.AllSystems = new MSSQL.TrunkSystem.Select().Systems();
                     }
                 }
                 catch (Exception ex)

@@ -6,7 +6,7 @@ using log4net;
 namespace Trunking_Recorder.Database.MSSQL.TrunkSystem
 {
     /// <summary>
-    /// Static upsert of trunk systems with a write-through cache in Database.AllSystems; the
+    /// Static upsert of trunk systems with a write-through cache in Manager.AllSystems; the
     /// database is only hit when the cached entry is new or differs.
     /// </summary>
     class Insert
@@ -70,10 +70,10 @@ IF @@ROWCOUNT = 0
                     {
                         // Equals is called on each cached systemid, so a cached entry with a null
                         // systemid would throw here.
-                        sysRowID = Database.AllSystems.FindIndex((Settings.DBSystem x) => x.systemid.Equals(CallInfo.TalkGroupInfo.systemid));
+                        sysRowID = Manager.AllSystems.FindIndex((Settings.DBSystem x) => x.systemid.Equals(CallInfo.TalkGroupInfo.systemid));
                         if (sysRowID != -1)
                         {
-                            if ((Database.AllSystems[sysRowID].systemlabel == CallInfo.TalkGroupInfo.systemlabel) && (Database.AllSystems[sysRowID].systemtype == CallInfo.TalkGroupInfo.systemtype))
+                            if ((Manager.AllSystems[sysRowID].systemlabel == CallInfo.TalkGroupInfo.systemlabel) && (Manager.AllSystems[sysRowID].systemtype == CallInfo.TalkGroupInfo.systemtype))
                             {
                                 return true;
                             }
@@ -85,8 +85,8 @@ IF @@ROWCOUNT = 0
                             {
                                 // The cache is updated before the database write; if the write
                                 // throws, the cache already holds the new values.
-                                Database.AllSystems[sysRowID].systemlabel = CallInfo.TalkGroupInfo.systemlabel;
-                                Database.AllSystems[sysRowID].systemtype = CallInfo.TalkGroupInfo.systemtype;
+                                Manager.AllSystems[sysRowID].systemlabel = CallInfo.TalkGroupInfo.systemlabel;
+                                Manager.AllSystems[sysRowID].systemtype = CallInfo.TalkGroupInfo.systemtype;
                             }
                         }
                         else
@@ -95,7 +95,7 @@ IF @@ROWCOUNT = 0
                             newSys.systemid = CallInfo.TalkGroupInfo.systemid;
                             newSys.systemlabel = CallInfo.TalkGroupInfo.systemlabel;
                             newSys.systemtype = CallInfo.TalkGroupInfo.systemtype;
-                            Database.AllSystems.Add(newSys);
+                            Manager.AllSystems.Add(newSys);
                         }
 
   

@@ -59,7 +59,7 @@ namespace Trunking_Recorder.Database.MSSQL.User
                     {
                         // The list is only reloaded when rows were actually deleted, so a purge
                         // that removes nothing keeps the current cache.
-                        Database.AllRadioUsers = new User.Select().Users();
+                        Manager.AllRadioUsers = new User.Select().Users();
                     }
                 }
                 catch (Exception ex)

@@ -64,7 +64,7 @@ IF @@ROWCOUNT = 0
 
         /// <summary>
         /// Returns false without touching the database when sourceid is null or empty; otherwise
-        /// writes the user and mirrors it into Database.AllRadioUsers.
+        /// writes the user and mirrors it into Manager.AllRadioUsers.
         /// </summary>
         public static Boolean User(Settings.DBUser RadioUser)
         {
@@ -90,16 +90,16 @@ IF @@ROWCOUNT = 0
 
                             // The cache is keyed by sourceid and systemid together, matching the
                             // WHERE clause of the upsert.
-                            UserRowID = Database.AllRadioUsers.FindIndex((Settings.DBUser x) => x.sourceid == RadioUser.sourceid && x.systemid == RadioUser.systemid);
+                            UserRowID = Manager.AllRadioUsers.FindIndex((Settings.DBUser x) => x.sourceid == RadioUser.sourceid && x.systemid == RadioUser.systemid);
                             if (UserRowID != -1) {
-                                Database.AllRadioUsers[UserRowID].sourcelabel = RadioUser.sourcelabel;
-                                Database.AllRadioUsers[UserRowID].sourcetag = RadioUser.sourcetag;
+                                Manager.AllRadioUsers[UserRowID].sourcelabel = RadioUser.sourcelabel;
+                                Manager.AllRadioUsers[UserRowID].sourcetag = RadioUser.sourcetag;
                             }
                             else
                             {
                                 // The caller's object itself is stored in the cache, so later
                                 // changes the caller makes to it show up there too.
-                                Database.AllRadioUsers.Add(RadioUser);
+                                Manager.AllRadioUsers.Add(RadioUser);
                             }
 
                         }

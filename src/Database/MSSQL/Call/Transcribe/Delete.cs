@@ -2,7 +2,7 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Trunking_Recorder.Settings;
+using static Trunking_Recorder.Settings;
 
 namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
 {

@@ -3,7 +3,7 @@ using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Trunking_Recorder.Settings;
+using static Trunking_Recorder.Settings;
 
 namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
 {
@@ -203,7 +203,7 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
                 }
 
                 // check to see if talkgroup exists
-                List<DBTalkgroup> Talkgroups = Database.AllTalkgroups;
+                List<DBTalkgroup> Talkgroups = Manager.AllTalkgroups;
 
                 // Every known talkgroup not already a member is appended as a disabled entry with
                 // queue skip 0 and the setting ID in streamid, so the full list can be shown and
@@ -219,7 +219,7 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
                         if (result == null)
                         {
                             // These assignments change the shared objects from
-                            // Database.AllTalkgroups, not copies, so the values written by the
+                            // Manager.AllTalkgroups, not copies, so the values written by the
                             // last setting processed remain on those objects.
                             Talkgroups[i].enabled = false;
                             Talkgroups[i].queueskip = 0;

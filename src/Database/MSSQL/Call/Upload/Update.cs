@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
-using Trunking_Recorder.Settings;
+using static Trunking_Recorder.Settings;
 
 namespace Trunking_Recorder.Database.MSSQL.Call.Upload
 {

@@ -1,0 +1,44 @@
+using System;
+using System.ComponentModel;
+using System.Threading;
+
+namespace Trunking_Recorder
+{
+	public class CallUpload
+	{
+		private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
+		public int CallUploadID { get; private set; }
+
+		public BackgroundWorker CallUploadBW { get; set; } = new BackgroundWorker();
+
+		public bool Starting { get; set; }
+
+		public CancellationTokenSource tokenSource = new CancellationTokenSource();
+
+		public CallUpload(int CallUploadID)
+		{
+			this.CallUploadID = CallUploadID;
+		}
+
+		public void Start(object sender, DoWorkEventArgs e)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void Clear()
+		{
+			throw new NotImplementedException();
+		}
+
+		public void AddCall(RecordingDatabase Call)
+		{
+			throw new NotImplementedException();
+		}
+
+		public RecordingDatabase[] Calls()
+		{
+			throw new NotImplementedException();
+		}
+	}
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Windows;
+
+namespace Trunking_Recorder
+{
+	/// <summary>
+	/// Edits the custom audio file name format.
+	/// </summary>
+	public partial class Configure_CustomAudioFilename : Window
+	{
+		public Configure_CustomAudioFilename()
+		{
+			InitializeComponent();
+		}
+
+		public string CustomAudioFilenameFormat { get { throw new NotImplementedException(); } }
+	}
+}
