@@ -26,7 +26,9 @@ namespace Trunking_Recorder
         private string SDRTrunkRecordingFolder = Settings.SDRTrunkRecordingFolder;
         private string ProScanRecordingFolder = Settings.ProScanRecordingFolder;
         private string DSDPlusRecordingFolder = Settings.DSDPlusRecordingFolder;
-        private Queue<RecordingDatabase> DBCallQueue = new Queue<RecordingDatabase>();
+        // The retry queue is the one shared with live recording, so a call that failed to save
+        // survives the new CallImport made on every restart.
+        private Queue<RecordingDatabase> DBCallQueue = Database.Manager.DBCallQueue;
 
         public BackgroundWorker CallImportSDRTrunkBW = new BackgroundWorker();
         public BackgroundWorker CallImportProScanBW = new BackgroundWorker();
@@ -42,24 +44,54 @@ namespace Trunking_Recorder
         private const int ProScan = 2;
         private const int DSDPlus = 3;
 
+        // The watcher handlers run on thread-pool threads, where an uncaught exception (a folder
+        // or share gone while it is scanned) would end the program, so it is logged here.
         private void CallDataSDRTrunkChanged(object sender, FileSystemEventArgs CallFile)
         {
-            ImportCalls(null, null, CallFile, 1);
+            try
+            {
+                ImportCalls(null, null, CallFile, 1);
+            }
+            catch (Exception ex)
+            {
+                log.ErrorFormat("Error importing call '{0}' Error: '{1}'", CallFile.FullPath, ex.Message);
+            }
         }
 
         private void CallDataProScanChanged(object sender, FileSystemEventArgs CallFile)
         {
-            ImportCalls(null, null, CallFile, 2);
+            try
+            {
+                ImportCalls(null, null, CallFile, 2);
+            }
+            catch (Exception ex)
+            {
+                log.ErrorFormat("Error importing call '{0}' Error: '{1}'", CallFile.FullPath, ex.Message);
+            }
         }
 
         private void CallDataDSDPlusChanged(object sender, FileSystemEventArgs CallFile)
         {
-            ImportCalls(null, null, CallFile, 3);
+            try
+            {
+                ImportCalls(null, null, CallFile, 3);
+            }
+            catch (Exception ex)
+            {
+                log.ErrorFormat("Error importing call '{0}' Error: '{1}'", CallFile.FullPath, ex.Message);
+            }
         }
 
         private void CallDataDSDPlusRenamed(object sender, RenamedEventArgs CallFile)
         {
-            ImportCalls(null, null, CallFile, 3);
+            try
+            {
+                ImportCalls(null, null, CallFile, 3);
+            }
+            catch (Exception ex)
+            {
+                log.ErrorFormat("Error importing call '{0}' Error: '{1}'", CallFile.FullPath, ex.Message);
+            }
         }
 
         public void Start()
@@ -242,7 +274,7 @@ namespace Trunking_Recorder
                                 {
                                     // Add event handlers.
                                     CallImportDSDPlusWatcher.Created += new FileSystemEventHandler(CallDataDSDPlusChanged);
-                                    CallImportDSDPlusWatcher.Renamed += new RenamedEventHandler(CallDataDSDPlusChanged);
+                                    CallImportDSDPlusWatcher.Renamed += new RenamedEventHandler(CallDataDSDPlusRenamed);
                                     // Watch for changes in file names, attributes and LastWrite times.
                                     CallImportDSDPlusWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.Attributes | NotifyFilters.LastWrite;
 
@@ -451,7 +483,7 @@ namespace Trunking_Recorder
                                     }
                                     catch (Exception ex)
                                     {
-                                        log.ErrorFormat("Error deleting call audio file '{0}': '{1}'", CallInfo.Filename, ex.Message);
+                                        log.ErrorFormat("Error deleting call audio file '{0}': '{1}'", FullPath, ex.Message);
                                     }
                                 }
 
@@ -529,7 +561,7 @@ namespace Trunking_Recorder
                                                 }
                                                 catch (Exception ex)
                                                 {
-                                                    log.ErrorFormat("Error deleting call audio file '{0}': '{1}'", CallInfo.Filename, ex.Message);
+                                                    log.ErrorFormat("Error deleting call audio file '{0}': '{1}'", FullPath, ex.Message);
                                                 }
                                             }
                                             // The loop does not break after a match, so later
@@ -605,18 +637,25 @@ namespace Trunking_Recorder
                                 }
                                 catch (Exception ex2)
                                 {
-                                    // If this second move fails, the call is only logged. It still
-                                    // goes on to the database insert with the timestamped name,
-                                    // while the audio stays in the recorder folder.
+                                    // If this second move fails, the call is skipped and its file
+                                    // is left for a later scan, as with a third failure below.
                                     log.ErrorFormat("Error moving call file to '{0}' Error: '{1}'", SaveFilePath, ex2.Message);
+                                    continue;
                                 }
                             }
                             else
                             {
                                 // Otherwise, the special name itself is assumed to be the problem,
-                                // and the default naming is used. A third failure skips the call
-                                // and leaves the file to be retried by a later scan.
-                                FinalspecialfileName = String.Format("{0}{1}", CallAudioOutput.CreateFile(CallInfo, true, 2), fi.Extension.ToLower());
+                                // and the default naming is used. No default name or a third
+                                // failure skips the call and leaves the file to be retried by a
+                                // later scan.
+                                fileName = CallAudioOutput.CreateFile(CallInfo, true, 2);
+                                if (fileName == null)
+                                {
+                                    log.ErrorFormat("Error creating default call filename for '{0}'", FullPath);
+                                    continue;
+                                }
+                                FinalspecialfileName = String.Format("{0}{1}", fileName, fi.Extension.ToLower());
                                 SaveFilePath = Path.Combine(Settings.AudioOutputFolder, FinalspecialfileName);
                                 log.ErrorFormat("Error moving file using Custom Audio filename, now moving call from '{0}' to '{1}'", FullPath, SaveFilePath);
                                 try
@@ -806,7 +845,7 @@ namespace Trunking_Recorder
                             {
                                 // If the delete fails, the code falls through and parses the
                                 // zero-length call normally.
-                                log.ErrorFormat("Error deleting call audio file '{0}': '{1}'", CallInfo.Filename, ex.Message);
+                                log.ErrorFormat("Error deleting call audio file '{0}': '{1}'", CallFilePath, ex.Message);
                             }
                         }
                         else
@@ -978,10 +1017,12 @@ namespace Trunking_Recorder
 
                     Regex regDTMF = new Regex("DTMF . \\(\\d+ms\\),*");
                     RawCallSource = regDTMF.Replace(RawCallSource, string.Empty);
+                    // The stripped segments leave spaces and a comma before the ID
+                    RawCallSource = RawCallSource.Trim(' ', ',');
 
 
                     //Only Source has been entered since it's a one to one call
-                    Regex reg = new Regex(@"((?:\d|\.)*) *(.*)");
+                    Regex reg = new Regex(@"((?:\d|\.)*)[ ,]*(.*)");
                     Match match = reg.Match(RawCallSource);
                     CallInfo.TalkGroupInfo.sourceid = match.Groups[1].Value;
                     log.DebugFormat("Source ID: '{0}'", CallInfo.TalkGroupInfo.sourceid);
@@ -1021,9 +1062,8 @@ namespace Trunking_Recorder
                                     catch (Exception ex)
                                     {
                                         log.ErrorFormat("Call Start Time invalid Raw time: '{0}' Error: '{1}'", entry.Substring(5), ex.Message);
-                                        // A bad date stops reading any later fields but does not
-                                        // reject the call. StartTime then keeps its default value.
-                                        break;
+                                        // A bad date rejects the call, as in the other parsers.
+                                        return null;
                                     }
                                 }
                                 else if (entry.StartsWith("System:"))
@@ -1271,8 +1311,7 @@ namespace Trunking_Recorder
                             catch (Exception ex)
                             {
                                 log.ErrorFormat("Call Start Time invalid Raw time: '{0}' Error: '{1}'", SourceData[0], ex.Message);
-                                // A bad start time rejects the whole call here, unlike in the
-                                // SDRTrunk parser.
+                                // A bad start time rejects the whole call.
                                 return null;
                             }
                         }
@@ -1563,9 +1602,9 @@ namespace Trunking_Recorder
                     //Extract out the Target Tag and Label
                     string targetlabel = "";
                     string targettag = "";
-                    // The IDs are inserted into the pattern without escaping. The expected form is
-                    // "<target>[label]_<source>".
-                    Regex reg0 = new Regex(string.Format(@"{0}\[(.*)\]_{1}", CallInfo.TalkGroupInfo.targetid, CallInfo.TalkGroupInfo.sourceid));
+                    // The IDs are escaped and may not follow a digit, so that an ID does not match
+                    // inside a longer one. The expected form is "<target>[label]_<source>".
+                    Regex reg0 = new Regex(string.Format(@"(?<!\d){0}\[(.*)\]_{1}", Regex.Escape(CallInfo.TalkGroupInfo.targetid ?? ""), Regex.Escape(CallInfo.TalkGroupInfo.sourceid ?? "")));
                     Match match0 = reg0.Match(RawFileName);
                     if (match0.Success)
                     {
@@ -1590,7 +1629,7 @@ namespace Trunking_Recorder
                     //Extract out the Source Tag and Label
                     string sourcelabel = "";
                     string sourcetag = "";
-                    Regex reg1 = new Regex(string.Format(@"{0}\[(.*)\]", CallInfo.TalkGroupInfo.sourceid));
+                    Regex reg1 = new Regex(string.Format(@"(?<!\d){0}\[(.*)\]", Regex.Escape(CallInfo.TalkGroupInfo.sourceid ?? "")));
                     Match match1 = reg1.Match(RawFileName);
                     if (match1.Success)
                     {
@@ -1736,6 +1775,7 @@ namespace Trunking_Recorder
                     CallImportDSDPlusWatcher.EnableRaisingEvents = false;
                     CallImportDSDPlusWatcher.Changed -= new FileSystemEventHandler(CallDataDSDPlusChanged);
                     CallImportDSDPlusWatcher.Created -= new FileSystemEventHandler(CallDataDSDPlusChanged);
+                    CallImportDSDPlusWatcher.Renamed -= new RenamedEventHandler(CallDataDSDPlusRenamed);
                 }
             }
             NoCallSDRTrunkWatchdog.Stop();
