@@ -1,6 +1,6 @@
 // Stand-in for ATL.Track of the audio tagging library the project names (z440.atl.core), which is not served here.
 // Written from the project's callers only (src/CallImport.cs): the read-only members it uses, reading the tags and
-// audio properties through TagLibSharp.
+// audio properties through TagLibSharp, and the length of MP3 audio by counting its frames with NAudio.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,7 +32,8 @@ namespace ATL
 				{
 					throw;
 				}
-				file = TagLib.File.Create(path.Substring(LongPathPrefix.Length));
+				path = path.Substring(LongPathPrefix.Length);
+				file = TagLib.File.Create(path);
 			}
 
 			using (file)
@@ -61,6 +62,30 @@ namespace ATL
 					{
 						AdditionalFields["DSDP"] = string.Join("\0", dsdp.Text);
 					}
+				}
+			}
+
+			// TagLibSharp reckons an MP3 file's length from the bitrate of its first frame, which is
+			// wrong when that frame is the LAME "Info" frame (a file 2.5 s long gives 1.5 s), so the
+			// length of the frames is added up instead, leaving out such a Xing/Info frame
+			if (file is TagLib.Mpeg.AudioFile)
+			{
+				using (FileStream stream = System.IO.File.OpenRead(path))
+				{
+					NAudio.Wave.Id3v2Tag.ReadTag(stream);
+					double seconds = 0;
+					NAudio.Wave.Mp3Frame frame = NAudio.Wave.Mp3Frame.LoadFromStream(stream);
+					string firstFrame = frame != null ? System.Text.Encoding.ASCII.GetString(frame.RawData) : "";
+					if (firstFrame.Contains("Xing") || firstFrame.Contains("Info"))
+					{
+						frame = NAudio.Wave.Mp3Frame.LoadFromStream(stream, false);
+					}
+					while (frame != null)
+					{
+						seconds += (double)frame.SampleCount / frame.SampleRate;
+						frame = NAudio.Wave.Mp3Frame.LoadFromStream(stream, false);
+					}
+					DurationMs = seconds * 1000;
 				}
 			}
 		}
