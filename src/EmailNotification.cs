@@ -35,6 +35,7 @@ namespace Trunking_Recorder
     {
         private string EmailTemplateFolderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EmailTemplates");
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+        private static IRazorEngineService RazorService;
 
         /// <summary>
         /// Returns false without sending when the recipient, body, subject or configured sender is
@@ -154,8 +155,9 @@ namespace Trunking_Recorder
 
             string EmailTemplateFile = Path.Combine(EmailTemplateFolderPath, "TestEmail.cshtml");
 
-            // Creating a new engine replaces the global Engine.Razor, which drops every template
-            // cached so far. The other templates are then compiled again on their next use.
+            // One engine is made for all three templates and kept: a new engine per template
+            // dropped the others, so each switch compiled a new assembly that stays loaded, and an
+            // e-mail on another thread lost its template between AddTemplate and Run.
             if (Engine.Razor.IsTemplateCached("EmailTestTemplate", typeof(Email)) == false)
             {
                 var config = new TemplateServiceConfiguration
@@ -164,7 +166,7 @@ namespace Trunking_Recorder
                     ReferenceResolver = new MyIReferenceResolver(),
                     
                 };
-                Engine.Razor = RazorEngineService.Create(config);
+                Engine.Razor = RazorService ?? (RazorService = RazorEngineService.Create(config));
                 // The template file is read only when the template is not cached, so edits to it
                 // take effect after the engine is recreated or the process restarts.
                 Engine.Razor.AddTemplate("EmailTestTemplate", File.ReadAllText(EmailTemplateFile));
@@ -211,7 +213,7 @@ namespace Trunking_Recorder
                     ReferenceResolver = new MyIReferenceResolver(),
 
                 };
-                Engine.Razor = RazorEngineService.Create(config);
+                Engine.Razor = RazorService ?? (RazorService = RazorEngineService.Create(config));
                 Engine.Razor.AddTemplate("EmailCallNotifyTemplate", File.ReadAllText(EmailTemplateFile));
                 Engine.Razor.Compile("EmailCallNotifyTemplate", typeof(Email));
             }
@@ -315,7 +317,7 @@ namespace Trunking_Recorder
                     ReferenceResolver = new MyIReferenceResolver(),
 
                 };
-                Engine.Razor = RazorEngineService.Create(config);
+                Engine.Razor = RazorService ?? (RazorService = RazorEngineService.Create(config));
                 Engine.Razor.AddTemplate("NoCallTemplate", File.ReadAllText(EmailTemplateFile));
                 Engine.Razor.Compile("NoCallTemplate", typeof(Email));
             }
