@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.CodeAnalysis;
 using RazorEngine.Compilation;
@@ -96,9 +95,6 @@ namespace RazorEngine.Templating
 	/// </summary>
 	internal class RazorLightService : IRazorEngineService
 	{
-		// A template that names its own model type keeps it
-		private static readonly Regex ModelDirective = new Regex(@"^\s*@model\s", RegexOptions.Multiline);
-
 		private readonly RazorLightEngine engine;
 		private readonly ConcurrentDictionary<string, string> sources = new ConcurrentDictionary<string, string>();
 		private readonly ConcurrentDictionary<string, Type> compiled = new ConcurrentDictionary<string, Type>();
@@ -141,11 +137,8 @@ namespace RazorEngine.Templating
 			{
 				throw new InvalidOperationException(string.Format("No template was added with the key '{0}'.", key));
 			}
-			if (modelType != null && !ModelDirective.IsMatch(source))
-			{
-				// Appended, so the template's line numbers in compile errors stay as written
-				source = source + Environment.NewLine + "@model " + modelType.FullName.Replace('+', '.') + Environment.NewLine;
-			}
+			// Appended, so the template's line numbers in compile errors stay as written
+			source = source + Environment.NewLine + "@model " + modelType.FullName.Replace('+', '.') + Environment.NewLine;
 			engine.Options.DynamicTemplates[key] = source;
 			// Run on the pool so a caller on a thread with a synchronization context (the UI) cannot deadlock
 			Task.Run(() => engine.CompileTemplateAsync(key)).GetAwaiter().GetResult();
