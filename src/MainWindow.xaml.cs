@@ -217,7 +217,6 @@ namespace Trunking_Recorder
 						{
 							System.Windows.MessageBox.Show(string.Format("Unable to find Unitrunker V1 MetaData path '{0}'", _Configure.MetaDataPath), "MetaDatafolder");
 							log.Error(string.Format("Invalid MetaData path '{0}'", _Configure.MetaDataPath));
-							return;
 						}
 					}
 					else if (UnitrunkerVersion.StartsWith("2"))
@@ -520,7 +519,11 @@ namespace Trunking_Recorder
 
 				log.Info(string.Format("Recording format SampleRate '{0}', BitRate '{1}', ChannelCount '{2}'", _Recording.AudioSampleRate, _Recording.AudioBitRate, _Recording.AudioChannels));
 
-				_Recording.Start();
+				// The Unitrunker watchdog runs only when a voice receiver records
+				if (_AppWindowUpdate.IsVoiceReceiverEnabled)
+				{
+					_Recording.Start();
+				}
 
 				if (!Settings.VoiceRecordingDevicesAuto)
 				{

@@ -343,17 +343,19 @@ namespace Trunking_Recorder
                     if (TalkgroupDatabase.ContainsKey(PastTalkgroup[RecordingDeviceNumber].calltargetid)) {
 
                         // The call is logged before its TalkgroupDatabase entry is removed,
-                        // because LogCallDatabase reads and updates that entry.
+                        // because LogCallDatabase reads and updates that entry. In Continuous mode
+                        // the file is still open, so the call's length is measured here.
+                        CalcCallDuration(TalkgroupDatabase[PastTalkgroup[RecordingDeviceNumber].calltargetid]);
                         LogCallDatabase(TalkgroupDatabase[PastTalkgroup[RecordingDeviceNumber].calltargetid]);
                         // We won't delete the past talkgroup data, we'll need the filename for the next new call to properly close that file
                         if (RecordingFormat != ContinuousFormat) {
                             TalkgroupDatabase.Remove(PastTalkgroup[RecordingDeviceNumber].calltargetid);
                         }
                         else {
-                            // Only targetid is cleared, not calltargetid. ReceiverNewCall checks
-                            // targetid to decide whether a previous call still needs logging, and
-                            // the file stays keyed by calltargetid.
-                            PastTalkgroup[RecordingDeviceNumber].targetid = null;
+                            // targetid (and calltargetid with it) is cleared through a new target
+                            // list, so ReceiverNewCall does not log this call again. The old list
+                            // is shared with the call just logged and is left as it is.
+                            PastTalkgroup[RecordingDeviceNumber].CallTargets = new List<CallTarget>();
                         }
                     }
                 }
@@ -370,7 +372,7 @@ namespace Trunking_Recorder
                         // Only BytesRecorded bytes of the buffer hold audio. WaveIn reuses its
                         // buffers, so anything past that count can be old data.
                         TalkgroupMP3Writers[talkgroupinfo.calltargetid].MP3FileWriter.Write(e.Buffer, 0, e.BytesRecorded);
-                        TalkgroupMP3Writers[talkgroupinfo.calltargetid].Position += e.Buffer.Length;
+                        TalkgroupMP3Writers[talkgroupinfo.calltargetid].Position += e.BytesRecorded;
                     } catch (Exception ex) {
                         log.Error(string.Format("Error saving audio to MP3: {0}", ex.Message));
                         // The message box blocks this capture callback until the user closes it.
@@ -490,6 +492,10 @@ namespace Trunking_Recorder
             }
 
             if (TalkgroupDatabase.ContainsKey(talkgroupinfo.calltargetid)) {
+                // A new record for each call in the same file: the previous call's record was handed
+                // on to the notification, transcription and database queues and must not change.
+                RecordingDatabase prev = TalkgroupDatabase[talkgroupinfo.calltargetid];
+                TalkgroupDatabase[talkgroupinfo.calltargetid] = new RecordingDatabase { Filename = prev.Filename, SeqNo = prev.SeqNo, CallDuration = 0 };
                 TalkgroupDatabase[talkgroupinfo.calltargetid].StartTime = TimeSynch.UtcNow;
                 TalkgroupDatabase[talkgroupinfo.calltargetid].StartPosition = StartPos;
                 // A copy is stored so that later changes to the live metadata entry do not change
@@ -519,7 +525,7 @@ namespace Trunking_Recorder
                         // example, 16000 bytes of 16-bit mono is 16000 / 2 / 1 = 8000 frames,
                         // which is one second at 8000 Hz. Callers divide by AudioSampleRate to get
                         // seconds.
-                        Position = (int)TalkgroupMP3Writers[calltargetid].Position / (AudioBitRate / 8) / AudioChannels;
+                        Position = (int)(TalkgroupMP3Writers[calltargetid].Position / (AudioBitRate / 8) / AudioChannels);
                     } else {
                         // This will not happen, but log it just in case something went wrong
                         throw new ApplicationException(string.Format("MP3 Audio File Writer doesn't exist"));
@@ -527,7 +533,7 @@ namespace Trunking_Recorder
 
                 } else { // Wave
                     if (TalkgroupWaveWriters.ContainsKey(calltargetid)) {
-                        Position = (int)TalkgroupWaveWriters[calltargetid].Position / (AudioBitRate / 8) / AudioChannels;
+                        Position = (int)(TalkgroupWaveWriters[calltargetid].Position / (AudioBitRate / 8) / AudioChannels);
                     } else {
                         // This will not happen, but log it just in case something went wrong
                         throw new ApplicationException(string.Format("WAVE Audio File Writer doesn't exist"));
@@ -745,7 +751,8 @@ namespace Trunking_Recorder
 
             // The name comes from CallAudioOutput.CreateFile and has no extension. The extension
             // is added separately for each format below.
-            AbsolutePath = CallAudioOutput.CreateFile(TalkGroupInfo, false, RecordingFormat);
+            // When the custom name can't be made, the default name is used (as CallImport does)
+            AbsolutePath = CallAudioOutput.CreateFile(TalkGroupInfo, false, RecordingFormat) ?? CallAudioOutput.CreateFile(TalkGroupInfo, true, RecordingFormat);
             // if the file exists already, append a timestamp
             if (AudioFileFormat == MP3Format) {
 
@@ -895,7 +902,9 @@ namespace Trunking_Recorder
             RecordingStreams.Clear();
 
             // Clear any auto device recordings
-            AutoVoiceRecordingDevices.Clear();
+            lock (talkgroupinfoLock) {
+                AutoVoiceRecordingDevices.Clear();
+            }
 
             // Stop watchdog
             NoCallWatchdog.Stop();
@@ -951,8 +960,12 @@ namespace Trunking_Recorder
                     AppWindow.CurrentTalkgroup = new ObservableSortedDictionary<string, talkgroup>(new ReceiverComparer(), MetaData.ReceiversMetaData);
                 }
 
-                if (AutoVoiceRecordingDevices.ContainsKey(WaveIn.GetCapabilities(DeviceNumber).ProductName)) {
-                    AutoVoiceRecordingDevices.Remove(WaveIn.GetCapabilities(DeviceNumber).ProductName);
+                // The keys are full sound card names and ProductName is a shortened one: match as AutoDevice does
+                string ProductName = WaveIn.GetCapabilities(DeviceNumber).ProductName;
+                lock (talkgroupinfoLock) {
+                    foreach (string k in AutoVoiceRecordingDevices.Keys.Where(k => k.StartsWith(ProductName) || k.Replace("Input", "Output").StartsWith(ProductName)).ToList()) {
+                        AutoVoiceRecordingDevices.Remove(k);
+                    }
                 }
 
                 // The device number stays in RecordingStreams with an empty stream. Unlike the
@@ -1011,9 +1024,11 @@ namespace Trunking_Recorder
 
                     }
 
-                    if (File.Exists(Path.Combine(Settings.AudioOutputFolder, CallInfo.Filename))) {
+                    // Only a file that holds this call alone and is closed is deleted: the other
+                    // calls of a Continuous or Conversation file are kept.
+                    if (CallInfo.StartPosition == 0 && !AudioFilesInUse().Contains(Path.Combine(AudioOutputFolder, CallInfo.Filename)) && File.Exists(Path.Combine(AudioOutputFolder, CallInfo.Filename))) {
                         try {
-                            File.Delete(Path.Combine(Settings.AudioOutputFolder, CallInfo.Filename));
+                            File.Delete(Path.Combine(AudioOutputFolder, CallInfo.Filename));
 
 
                             // Delete the /call_audio transcription WAV file (if this was a WAV)
@@ -1022,8 +1037,8 @@ namespace Trunking_Recorder
                                 // changing the extension finds it.
                                 string wavFilename = Path.ChangeExtension(CallInfo.Filename, "wav");
                                 try {
-                                    if (File.Exists(Path.Combine(Settings.AudioOutputFolder, wavFilename))) {
-                                        File.Delete(Path.Combine(Settings.AudioOutputFolder, wavFilename));
+                                    if (File.Exists(Path.Combine(AudioOutputFolder, wavFilename))) {
+                                        File.Delete(Path.Combine(AudioOutputFolder, wavFilename));
                                     }
                                 }
                                 catch (Exception ex) {
@@ -1055,18 +1070,16 @@ namespace Trunking_Recorder
                     // same .srt file.
                     using (StreamWriter m_streamWriter = new StreamWriter(Path.Combine(AudioOutputFolder, CallInfo.Filename + ".srt"), true)) {
                         TimeSpan stopPosition = CallInfo.StartPositionSec.Add(TimeSpan.FromSeconds(CallInfo.CallDuration));
-                        // Milliseconds / 100 gives tenths of a second, printed as three digits.
-                        // For example, 450 ms is written as ",004".
+                        // Milliseconds are printed as three digits, e.g. 450 ms as ",450".
                         m_streamWriter.WriteLine("{0}\r\n{1}:{2}:{3},{4} --> {5}:{6}:{7},{8}\r\n{9}\r\n{10}\r\n",
                         ++CallInfo.SeqNo,
-                        CallInfo.StartPositionSec.Hours.ToString("00"), CallInfo.StartPositionSec.Minutes.ToString("00"), CallInfo.StartPositionSec.Seconds.ToString("00"), (CallInfo.StartPositionSec.Milliseconds / 100).ToString("000"),
-                        stopPosition.Hours.ToString("00"), stopPosition.Minutes.ToString("00"), stopPosition.Seconds.ToString("00"), (stopPosition.Milliseconds / 100).ToString("000"),
+                        CallInfo.StartPositionSec.Hours.ToString("00"), CallInfo.StartPositionSec.Minutes.ToString("00"), CallInfo.StartPositionSec.Seconds.ToString("00"), CallInfo.StartPositionSec.Milliseconds.ToString("000"),
+                        stopPosition.Hours.ToString("00"), stopPosition.Minutes.ToString("00"), stopPosition.Seconds.ToString("00"), stopPosition.Milliseconds.ToString("000"),
                         CallInfo.StartTime.ToLocalTime().ToString("h:mm:sstt"),
                         "Source:" + CallInfo.TalkGroupInfo.sourceid + "-" + CallInfo.TalkGroupInfo.sourcelabel);
                     }
                 } catch (Exception ex) {
                     log.Error(string.Format("Error writing Subtitles: {0}", ex.Message));
-                    return false;
                 }
             }
 
