@@ -13,6 +13,11 @@ namespace Trunking_Recorder
 			InitializeComponent();
 		}
 
-		public string CustomAudioFilenameFormat { get { throw new NotImplementedException(); } }
+		public string CustomAudioFilenameFormat { get { return Settings.CustomAudioFilenameFormat; } }
+
+		private void Close_Click(object sender, RoutedEventArgs e)
+		{
+			Close();
+		}
 	}
 }
