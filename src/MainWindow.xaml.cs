@@ -655,7 +655,8 @@ namespace Trunking_Recorder
 				log.Info(string.Format("Trunking Recorder is shutting down"));
 
 				log.Debug(string.Format("Saving settings"));
-				Properties.Settings.Default.Save();
+				//Settings.Save copies the transcription phrases into the settings before writing them
+				Settings.Save();
 
 				if (UnitrunkerMetaData != null)
 				{

@@ -580,6 +580,9 @@ namespace Trunking_Recorder
             // TypeInitializationException.
             ConfigureSettings();
 
+            // Save() writes the phrase list back, so it is loaded before anything can save
+            GetTranscribePhrases();
+
             GetAudioFormat();
 
             GetDisplayFormat();
@@ -2224,7 +2227,8 @@ namespace Trunking_Recorder
                     _b.Filter(_CallTranscribeMembersSearchValue);
                     return true; // always return true meaning we're never filtering anything, only displaying different colors
                 };
-                NotifyStaticPropertyChanged("CallTranscribesSettings");
+                // The name of the property bound by the Configure window, so it follows the new list
+                NotifyStaticPropertyChanged("CallTranscribeSettings");
             }
             catch (Exception ex)
             {
@@ -2343,7 +2347,10 @@ namespace Trunking_Recorder
                     _b.Filter(_CallPurgeMembersSearchValue);
                     return true; // always return true meaning we're never filtering anything, only displaying different colors
                 };
-                NotifyStaticPropertyChanged("CallPurgesSettings");
+                // The names of the properties bound by the Configure window, so they follow the new list
+                NotifyStaticPropertyChanged("CallPurgeSettings");
+                NotifyStaticPropertyChanged("CallPurgeTalkgroupSettings");
+                NotifyStaticPropertyChanged("CallPurgeSystemSettings");
             }
             catch (Exception ex)
             {
@@ -3187,7 +3194,8 @@ namespace Trunking_Recorder
             }
             set
             {
-                if ((value == 0) && (HTTPServerEnabled == true))
+                // The secure port is checked against the secure server's flag, not the plain one's
+                if ((value == 0) && (HTTPSecureServerEnabled == true))
                 {
                     throw new System.ApplicationException("Webserver secure port must be specified");
                 }
@@ -4249,6 +4257,9 @@ namespace Trunking_Recorder
 
                                 foreach (var setting in dict)
                                 {
+                                    // An old setting the new settings class lacks would throw and stop the migration of the rest
+                                    if (Trunking_Recorder.Properties.Settings.Default.Properties[setting.Key] == null) { continue; }
+
                                     // if the setting actually exists in the new configuration, create it
                                     if (Trunking_Recorder.Properties.Settings.Default[setting.Key].GetType() == typeof(int))
                                     {
