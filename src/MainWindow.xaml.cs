@@ -607,9 +607,6 @@ namespace Trunking_Recorder
 			StopCallNotificationMonitoring();
 			StopCallTranscribeMonitoring();
 
-			MidnightReset.DayChanged -= AutomaticTasks;
-			MidnightReset.StopTimer();
-
 			_AppWindowUpdate.IsRecording = false;
 		}
 
@@ -680,6 +677,8 @@ namespace Trunking_Recorder
 				log.Debug(string.Format("Stopping Time Synch tasks"));
 				TimeSynch.TimerElapsed -= TimeSyncTasks;
 				TimeSynch.StopTimer();
+				CertificateRenewal.TimerElapsed -= CertificateRenewalTasks;
+				CertificateRenewal.StopTimer();
 
 				log.Debug(string.Format("Stopping webserver"));
 				WebServer.Stop();

@@ -42,9 +42,10 @@ namespace Trunking_Recorder
             timer.Stop();
         }
 
-        //Start the timer
+        //Start the timer, from a fresh interval since a stopped timer keeps its old one
         public static void StartTimer()
         {
+            timer.Interval = GetSleepTime();
             timer.Start();
         }
 

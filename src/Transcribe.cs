@@ -129,7 +129,7 @@ namespace Trunking_Recorder
             CallTranscribeSettings = new List<Settings.CallTranscribeSetting>();
         }
 
-        private static async void CallMonitor(DoWorkEventArgs e, BackgroundWorker worker)
+        private static void CallMonitor(DoWorkEventArgs e, BackgroundWorker worker)
         {
             while (true)
             {
@@ -182,7 +182,7 @@ namespace Trunking_Recorder
                             {
                                 try
                                 {
-                                    NewCall.CallText = await ProcessCall(NewCall);
+                                    NewCall.CallText = ProcessCall(NewCall).GetAwaiter().GetResult();
                                 }
                                 catch (Exception ex)
                                 {
@@ -203,7 +203,7 @@ namespace Trunking_Recorder
                             if (File.Exists(CallAudioFilenameWAV))
                             {
                                 // Wait to request the lock
-                                await CallLock.WaitAsync();
+                                CallLock.Wait();
                                 try
                                 {
                                     if (File.Exists(CallAudioFilenameWAV))
@@ -707,9 +707,10 @@ namespace Trunking_Recorder
                                 {
                                     if (CallInfo.CallText.Length > 0)
                                     {
-                                        // When Azure has already produced text, the two results
-                                        // are joined as "azure text | whisper text".
-                                        CallInfo.CallText = String.Format("{0}{2}{1}", CallInfo.CallText, transcription.Text, " | ");
+                                        // When Azure has already produced text and Whisper returned
+                                        // text, the two results are joined as "azure text | whisper text".
+                                        if (transcription.Text.Length > 0)
+                                            CallInfo.CallText = String.Format("{0}{2}{1}", CallInfo.CallText, transcription.Text, " | ");
                                     }
                                     else
                                     {
@@ -807,7 +808,7 @@ namespace Trunking_Recorder
             log.DebugFormat("OpenAI Call Speech-to-text Model. '{0}'", Settings.TranscribeOpenAIModel);
 
             //Temperature for OpenAI, set to 0 for deterministic response. High set to 1.
-            if (Settings.TranscribeOpenAITemperature >= 0 && Settings.TranscribeOpenAITemperature <= 0) //0
+            if (Settings.TranscribeOpenAITemperature >= 0 && Settings.TranscribeOpenAITemperature <= 1) //0 to 1
             {
                 request.AddParameter("temperature", Settings.TranscribeOpenAITemperature.ToString(), true);
                 log.DebugFormat("OpenAI Call Speech-to-text Temperature. '{0}'", Settings.TranscribeOpenAITemperature.ToString());
@@ -829,7 +830,7 @@ namespace Trunking_Recorder
             }
 
             // Add VAD filter as a standard parameter
-            if (Settings.TranscribeOpenAIPrompt)
+            if (Settings.TranscribeOpenAIVADFilter)
             {
                 request.AddParameter("vad_filter", "true", true);
                 log.DebugFormat("OpenAI Call Speech-to-text VAD Filter. '{0}'", "true");
@@ -904,7 +905,7 @@ namespace Trunking_Recorder
 
         /// <summary>
         /// This only builds a speech config from the key and region and does not contact the
-        /// service. A missing native runtime is reported as failure.
+        /// service. A missing native runtime or any other error is reported as failure.
         /// </summary>
         public static bool TestAzure()
         {
@@ -920,6 +921,7 @@ namespace Trunking_Recorder
             catch (Exception ex)
             {
                 log.ErrorFormat("Call Speech-to-text transcribe test failed Error:{0}", ex.Message);
+                return false;
             }
             return true;
         }

@@ -60,5 +60,10 @@ namespace Trunking_Recorder
 		{
 			public string AudioFilename { get; set; }
 		}
+
+		public static void SetAcmeChallenge(string token, string keyAuthz)
+		{
+			throw new NotImplementedException();
+		}
 	}
 }
