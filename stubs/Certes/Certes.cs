@@ -22,10 +22,7 @@ namespace Certes
 		public AcmeContext(Uri directoryUri, IKey accountKey)
 		{
 			this.directoryUri = directoryUri;
-			AccountKey = accountKey;
 		}
-
-		public IKey AccountKey { get; }
 
 		/// <summary>The account of the account key, fetched from the authority.</summary>
 		public Task<IAccountContext> Account()
