@@ -138,17 +138,16 @@ namespace Trunking_Recorder.Database.MSSQL
             }
             catch (Exception e)
             {
-                log.Error(String.Format("Database error in SelectTalkgroups. '{0}'", e.Message));
+                log.Error(String.Format("Database error in DatabaseExists. '{0}'", e.Message));
                 try
                 {
                     DBCheckTransaction.Rollback();
                 }
                 catch (Exception rollback)
                 {
-                    log.Error(String.Format("Database rollback error in SelectTalkgroups. '{0}'", rollback.Message));
+                    log.Error(String.Format("Database rollback error in DatabaseExists. '{0}'", rollback.Message));
                 }
                 DBCheckTransaction.Dispose();
-                Connection.Close();
                 
                 return DBTableCreated;
             }

@@ -72,8 +72,8 @@ IF @@ROWCOUNT = 0
                     if (CallInfo.TalkGroupInfo.siteid.Length > 0)
                     {
 
-                        // Equals is called on each cached systemid, so a cached site with a null
-                        // systemid would throw.
+                        // Equals is called on each cached systemid; Manager.InsertCall turns a null
+                        // systemid into "", so no cached site has a null one.
                         siteRowID = Manager.AllSites.FindIndex((Settings.DBSite x) => x.systemid.Equals(CallInfo.TalkGroupInfo.systemid) && x.siteid == CallInfo.TalkGroupInfo.siteid);
                         if (siteRowID != -1)
                         {
@@ -81,20 +81,6 @@ IF @@ROWCOUNT = 0
                             {
                                 return true;
                             }
-                            else
-                            {
-                                // The cache is updated before the database write, so a failed
-                                // write leaves the cache ahead of the table.
-                                Manager.AllSites[siteRowID].sitelabel = CallInfo.TalkGroupInfo.sitelabel;
-                            }
-                        }
-                        else
-                        {
-                            Settings.DBSite newSite = new Settings.DBSite();
-                            newSite.systemid = CallInfo.TalkGroupInfo.systemid;
-                            newSite.sitelabel = CallInfo.TalkGroupInfo.sitelabel;
-                            newSite.siteid = CallInfo.TalkGroupInfo.siteid;
-                            Manager.AllSites.Add(newSite);
                         }
 
                         try
@@ -105,6 +91,17 @@ IF @@ROWCOUNT = 0
                             Command.Parameters.AddWithValue("SystemID", CallInfo.TalkGroupInfo.systemid is null ? (object)DBNull.Value : CallInfo.TalkGroupInfo.systemid);
 
                             Command.ExecuteNonQuery();
+
+                            // The cache is updated only after the write succeeded, so a failed write
+                            // is tried again with the next call.
+                            if (siteRowID != -1)
+                            {
+                                Manager.AllSites[siteRowID].sitelabel = CallInfo.TalkGroupInfo.sitelabel;
+                            }
+                            else
+                            {
+                                Manager.AllSites.Add(new Settings.DBSite { systemid = CallInfo.TalkGroupInfo.systemid, sitelabel = CallInfo.TalkGroupInfo.sitelabel, siteid = CallInfo.TalkGroupInfo.siteid });
+                            }
 
                         }
                         catch (Exception e)

@@ -202,12 +202,8 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
                         var talkgroup = talkgroups.Find(f => f.targetid == Talkgroups[i].targetid && f.systemid == Talkgroups[i].systemid);
                         if (talkgroup == null)
                         {
-                            //Add missing talkgroup
-                            Talkgroups[i].enabled = false;
-                            Talkgroups[i].queueskip = 0;
-                            Talkgroups[i].streamid = CallStreamID;
-
-                            talkgroups.Add(Talkgroups[i]);
+                            //Add missing talkgroup, as a copy so that no caller changes the shared cache objects
+                            talkgroups.Add(new DBTalkgroup { targetid = Talkgroups[i].targetid, targetlabel = Talkgroups[i].targetlabel, targettag = Talkgroups[i].targettag, systemid = Talkgroups[i].systemid, systemtype = Talkgroups[i].systemtype, enabled = false, queueskip = 0, streamid = CallStreamID });
                         }
                     }
                 }

@@ -81,24 +81,8 @@ IF @@ROWCOUNT = 0
                             {
                                 return true;
                             }
-                            else
-                            {
-                                // The cache is updated before the database write; if the write
-                                // throws, the cache already holds the new values.
-                                Manager.AllSystems[sysRowID].systemlabel = CallInfo.TalkGroupInfo.systemlabel;
-                                Manager.AllSystems[sysRowID].systemtype = CallInfo.TalkGroupInfo.systemtype;
-                            }
-                        }
-                        else
-                        {
-                            Settings.DBSystem newSys = new Settings.DBSystem();
-                            newSys.systemid = CallInfo.TalkGroupInfo.systemid;
-                            newSys.systemlabel = CallInfo.TalkGroupInfo.systemlabel;
-                            newSys.systemtype = CallInfo.TalkGroupInfo.systemtype;
-                            Manager.AllSystems.Add(newSys);
                         }
 
-  
                         try
                         {
                             Command.Parameters.Clear();
@@ -107,6 +91,18 @@ IF @@ROWCOUNT = 0
                             Command.Parameters.AddWithValue("Type", CallInfo.TalkGroupInfo.systemtype is null ? (object)DBNull.Value : CallInfo.TalkGroupInfo.systemtype);
 
                             Command.ExecuteNonQuery();
+
+                            // The cache is updated only after the write succeeded, so a failed write
+                            // is tried again with the next call.
+                            if (sysRowID != -1)
+                            {
+                                Manager.AllSystems[sysRowID].systemlabel = CallInfo.TalkGroupInfo.systemlabel;
+                                Manager.AllSystems[sysRowID].systemtype = CallInfo.TalkGroupInfo.systemtype;
+                            }
+                            else
+                            {
+                                Manager.AllSystems.Add(new Settings.DBSystem { systemid = CallInfo.TalkGroupInfo.systemid, systemlabel = CallInfo.TalkGroupInfo.systemlabel, systemtype = CallInfo.TalkGroupInfo.systemtype });
+                            }
 
                         }
                         catch (Exception e)

@@ -30,8 +30,8 @@ namespace Trunking_Recorder.Database.MSSQL.User
             try
             {
                 // A user is kept if it is the source of a call on its own system, or the target of
-                // a non-group call where the call's system matches the fixed ID in this query.
-                string sql = "DELETE FROM Users WHERE NOT EXISTS (SELECT 1 FROM Calls as C WHERE (C.SourceID = Users.ID AND C.SystemID = Users.SystemID) OR (C.TargetID = Users.ID and C.GroupCall = 0 AND SystemID = '92493796'))";
+                // a non-group call on its own system.
+                string sql = "DELETE FROM Users WHERE NOT EXISTS (SELECT 1 FROM Calls as C WHERE (C.SourceID = Users.ID AND C.SystemID = Users.SystemID) OR (C.TargetID = Users.ID and C.GroupCall = 0 AND C.SystemID = Users.SystemID))";
 
                 Command = new SqlCommand(sql, Connection);
                 return true;

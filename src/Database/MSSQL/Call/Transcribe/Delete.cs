@@ -37,11 +37,11 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
             {
                 // ID is the primary key of the row to delete
 
-                string SQLDeleteCmd = @"DELETE FROM [CallTranscribes] WHERE ID = @ID;";
+                string SQLDeleteCmd = @"DELETE FROM [CallTranscribe] WHERE ID = @ID;";
                 this.Command = new Microsoft.Data.SqlClient.SqlCommand(SQLDeleteCmd, this.Connection);
 
                 // Removes every member row whose CallTranscribeID is the deleted setting's ID.
-                string SQLUpdateCmdMember = "DELETE FROM [CallTranscribesMembers] WHERE CallTranscribeID = @ID";
+                string SQLUpdateCmdMember = "DELETE FROM [CallTranscribeMembers] WHERE CallTranscribeID = @ID";
 
                 CommandMembers = new Microsoft.Data.SqlClient.SqlCommand(SQLUpdateCmdMember, this.Connection);
 

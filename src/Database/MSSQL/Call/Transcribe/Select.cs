@@ -218,13 +218,8 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
 
                         if (result == null)
                         {
-                            // These assignments change the shared objects from
-                            // Manager.AllTalkgroups, not copies, so the values written by the
-                            // last setting processed remain on those objects.
-                            Talkgroups[i].enabled = false;
-                            Talkgroups[i].queueskip = 0;
-                            Talkgroups[i].streamid = CallTranscribeID;
-                            ReturnResults.Add(Talkgroups[i]);
+                            // A copy, so that no caller changes the shared Manager.AllTalkgroups objects
+                            ReturnResults.Add(new DBTalkgroup { targetid = Talkgroups[i].targetid, targetlabel = Talkgroups[i].targetlabel, targettag = Talkgroups[i].targettag, systemid = Talkgroups[i].systemid, systemtype = Talkgroups[i].systemtype, enabled = false, queueskip = 0, streamid = CallTranscribeID });
                         }
                     }
                 }

@@ -1,19 +1,27 @@
-using System;
+using log4net;
 using System.Collections.Generic;
+using System.Reflection;
 using static Trunking_Recorder.Settings;
 
 namespace Trunking_Recorder.Database.MSSQL.Call.Upload
 {
-	public class Select
-	{
-		public List<CallUploadSetting> Uploads()
-		{
-			throw new NotImplementedException();
-		}
+    /// <summary>
+    /// Reads call uploads and their talkgroups (SQL in Database.Rules). On error logs and returns an empty list.
+    /// </summary>
+    class Select
+    {
+        private readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        const bool DBTracing = false;
+        const bool DBTracingTime = false;
 
-		public List<DBTalkgroup> UploadMembers(int CallUploadID, string SystemID)
-		{
-			throw new NotImplementedException();
-		}
-	}
+        public List<CallUploadSetting> Uploads()
+        {
+            return Sql.Select(() => new Connection().Connect(), log, "Select CallUploads", C => Rules.Uploads(C), new List<CallUploadSetting>());
+        }
+
+        public List<DBTalkgroup> UploadMembers(int CallUploadID, string SystemID)
+        {
+            return Sql.Select(() => new Connection().Connect(), log, "Select CallUploadGroups", C => Rules.UploadMembers(C, CallUploadID, SystemID), new List<DBTalkgroup>());
+        }
+    }
 }

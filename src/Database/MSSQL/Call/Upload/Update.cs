@@ -89,20 +89,14 @@ IF @@ROWCOUNT = 0
   END";
                 this.Command = new Microsoft.Data.SqlClient.SqlCommand(SQLInsertCmd, this.Connection);
 
-                // Every column is in both SET and WHERE, so a match rewrites identical values and
-                // only shows whether the exact row exists. If any value differs, nothing matches
-                // and a new row is inserted, and the old row stays.
+                // Matching on talkgroup, system and upload (the unique index) updates an existing
+                // row's enabled flag and queue skip.
                 string SQLUpdateCmdMember = @"
 UPDATE [CallUploadGroups] WITH (updlock, serializable)
 SET    [Enabled] = @Enabled,
-       [GroupID] = @GroupID,
-       [SystemID] = @SystemID,
-       [QueueSkip] = @QueueSkip,
-       [CallUploadID] = @CallUploadID
-WHERE  [Enabled] = @Enabled
-       AND [GroupID] = @GroupID
+       [QueueSkip] = @QueueSkip
+WHERE  [GroupID] = @GroupID
        AND [SystemID] = @SystemID
-       AND [QueueSkip] = @QueueSkip
        AND [CallUploadID] = @CallUploadID;
 
 IF @@ROWCOUNT = 0

@@ -1,0 +1,20 @@
+using log4net;
+using System.Reflection;
+
+namespace Trunking_Recorder.Database.MSSQL.Call
+{
+    /// <summary>
+    /// Stores a call's transcription text. Throws on failure.
+    /// </summary>
+    class Update
+    {
+        private readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        const bool DBTracing = false;
+        const bool DBTracingTime = false;
+
+        public bool Text(RecordingDatabase CallInfo)
+        {
+            return Sql.Write(new Connection().Connect(), log, "Update CallText", T => { Calls.UpdateText(T.Connection, T, CallInfo); return true; });
+        }
+    }
+}
