@@ -104,7 +104,7 @@ namespace Trunking_Recorder
         /// from matching "audio". The comparison ignores case, and any path error counts as
         /// outside.
         /// </summary>
-        private static bool IsInsideFolder(string path, string folder)
+        internal static bool IsInsideFolder(string path, string folder)
         {
             try
             {

@@ -731,7 +731,8 @@ namespace Trunking_Recorder
 				DatabaseOptimization();
 			}
 
-			if (Properties.Settings.Default.HTTPServerEnabled)
+			// Exports are also made through the HTTPS server alone.
+			if (Settings.HTTPServerEnabled || Settings.HTTPSecureServerEnabled)
 			{
 				RecordingPurge.DeleteExportAudio(_Configure.AudioOutputFolder, 1);
 			}
@@ -1193,7 +1194,12 @@ namespace Trunking_Recorder
 				if (HostName != null)
 				{
 
-					if (Settings.HTTPServerPort != 80)
+					// With HTTPS alone no HTTP server listens, so the HTTPS port is opened instead.
+					if (!Settings.HTTPServerEnabled)
+					{
+						URL = Settings.HTTPSecureServerPort != 443 ? string.Format("https://{0}:{1}", HostName, Settings.HTTPSecureServerPort) : string.Format("https://{0}", HostName);
+					}
+					else if (Settings.HTTPServerPort != 80)
 					{
 						URL = string.Format("http://{0}:{1}", HostName, Settings.HTTPServerPort);
 					}
