@@ -388,8 +388,9 @@ namespace Trunking_Recorder
 
 		private static string HeaderValue(string Headers, string Key)
 		{
-			System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(Headers, "[; ]" + Key + "=\"([^\"]*)\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-			return m.Success ? m.Groups[1].Value : null;
+			// Quoted or not: .NET's MultipartFormDataContent (under RestSharp) may leave the quotes out.
+			System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(Headers, "[; ]" + Key + "=(?:\"([^\"]*)\"|([^;\r\n]*))", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+			return m.Success ? (m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value.Trim()) : null;
 		}
 
 		private static int IndexOf(byte[] Data, byte[] Find, int Start)

@@ -78,7 +78,7 @@ namespace TrunkingRecorder.Tests
 			byte[] Audio = { 0xFF, 0xFB, 0x0D, 0x0A, 0x2D, 0x2D, 0x00 };
 			MemoryStream Body = new MemoryStream();
 			Action<string> Text = s => { byte[] b = Encoding.UTF8.GetBytes(s); Body.Write(b, 0, b.Length); };
-			Text("--XyZ\r\nContent-Disposition: form-data; name=\"key\"\r\n\r\nsecret-key\r\n");
+			Text("--XyZ\r\nContent-Disposition: form-data; name=key\r\n\r\nsecret-key\r\n");
 			Text("--XyZ\r\nContent-Disposition: form-data; name=\"call\"\r\nContent-Type: application/json\r\n\r\n" + JsonConvert.SerializeObject(Sent) + "\r\n");
 			Text("--XyZ\r\nContent-Disposition: form-data; name=\"audio\"; filename=\"call 1.mp3\"\r\nContent-Type: audio/mpeg\r\n\r\n");
 			Body.Write(Audio, 0, Audio.Length);
