@@ -293,6 +293,17 @@ namespace Trunking_Recorder.Database
 			{
 				TG.systemid = "";
 			}
+			// An empty label keeps the stored one (ProScan's labels are disregarded, an upload may ignore label updates):
+			// the upserts below would otherwise write it over the stored label
+			foreach (CallTarget Target in TG.CallTargets)
+			{
+				DBTalkgroup StoredGroup = AllTalkgroups.Find(x => x.targetid == Target.targetid && x.systemid == TG.systemid);
+				if (string.IsNullOrEmpty(Target.targetlabel) && StoredGroup != null) { Target.targetlabel = StoredGroup.targetlabel; Target.targettag = Target.targettag ?? StoredGroup.targettag; }
+			}
+			DBUser StoredUser = AllRadioUsers.Find(x => x.sourceid == TG.sourceid && x.systemid == TG.systemid);
+			if (string.IsNullOrEmpty(TG.sourcelabel) && StoredUser != null) { TG.sourcelabel = StoredUser.sourcelabel; TG.sourcetag = TG.sourcetag ?? StoredUser.sourcetag; }
+			DBSite StoredSite = AllSites.Find(x => x.siteid == TG.siteid && x.systemid == TG.systemid);
+			if (string.IsNullOrEmpty(TG.sitelabel) && StoredSite != null) { TG.sitelabel = StoredSite.sitelabel; }
 			DBUser RadioUser = new DBUser { sourceid = TG.sourceid, sourcelabel = TG.sourcelabel, sourcetag = TG.sourcetag, systemid = TG.systemid };
 			long CallID;
 			if (UseSQLite)
