@@ -180,6 +180,9 @@ namespace Trunking_Recorder
 			Settings.SaveCallUploadingSettings();
 			Settings.SaveCallTranscribeSettings();
 			Settings.SaveCallPurgeSettings();
+			// The purge and certificate timers follow their settings at once, as Startup sets them
+			if (Settings.RecordingPurgeEnabled) { RecordingPurge.ResetTimer(); RecordingPurge.StartTimer(); } else { RecordingPurge.StopTimer(); }
+			if (Settings.HTTPSecureCertAuto) { CertificateRenewal.ResetTimer(); CertificateRenewal.StartTimer(); } else { CertificateRenewal.StopTimer(); }
 			if (!Favorites.UpdateFavortieGroups(FavGroups.ToList()))
 			{
 				MessageBox.Show(this, "Unable to save the favorite groups.", "Favorites", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -168,7 +168,7 @@ namespace Trunking_Recorder
                 };
                 Engine.Razor = RazorService ?? (RazorService = RazorEngineService.Create(config));
                 // The template file is read only when the template is not cached, so edits to it
-                // take effect after the engine is recreated or the process restarts.
+                // take effect after the process restarts.
                 Engine.Razor.AddTemplate("EmailTestTemplate", File.ReadAllText(EmailTemplateFile));
                 Engine.Razor.Compile("EmailTestTemplate", typeof(Email));
             }
@@ -179,8 +179,8 @@ namespace Trunking_Recorder
 
             try
             {
-                await this.SendEmail(message, subject, Settings.SMTPAdminEmailAddress, "", null, true);
-                return true;
+                // SendEmail's result tells whether the e-mail went out
+                return await this.SendEmail(message, subject, Settings.SMTPAdminEmailAddress, "", null, true);
             }
             catch (Exception EX)
             {
@@ -226,14 +226,12 @@ namespace Trunking_Recorder
                 // the audio output folder.
                 if (EmailData.Notify.AttachCall == true)
                 {
-                    await this.SendEmail(message, subject, EmailData.Notify.ToAddress, EmailData.Notify.ToAddressName, EmailData.Call.Filename, true);
+                    return await this.SendEmail(message, subject, EmailData.Notify.ToAddress, EmailData.Notify.ToAddressName, EmailData.Call.Filename, true);
                 } 
                 else
                 {
-                    await this.SendEmail(message, subject, EmailData.Notify.ToAddress, EmailData.Notify.ToAddressName, null, true);
+                    return await this.SendEmail(message, subject, EmailData.Notify.ToAddress, EmailData.Notify.ToAddressName, null, true);
                 }
-                
-                return true;
             }
             catch (Exception EX)
             {

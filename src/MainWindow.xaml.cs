@@ -1063,6 +1063,8 @@ namespace Trunking_Recorder
 				{
 					log.Debug(string.Format("Stopping call Transcribe thread"));
 					CallTranscribeBW.CancelAsync();
+					// Also ends a transcription request in flight
+					Transcribe.tokenSource?.Cancel();
 				}
 			}
 		}

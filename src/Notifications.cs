@@ -93,33 +93,36 @@ namespace Trunking_Recorder
 					continue;
 				}
 
-				// The stored row is read again, so edits made in the window since the start are honoured
-				// and writing LastSentTime back does not undo them
-				if (StoredRules == null)
-				{
-					StoredRules = Manager.SelectCallNotifications();
-				}
-				CallNotification Stored = StoredRules.Find(f => f.ID == Rule.ID);
-				int Now = (int)(TimeSynch.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
-				if (Stored == null || !Stored.Enabled || !IsDue(Stored, Call, Now))
-				{
-					log.DebugFormat("NOT sending call notification to '{0}' for '{1}-{2}', disabled, call too short or in hold time", Rule.ToAddress, Call.TalkGroupInfo.targetid, Call.TalkGroupInfo.targetlabel);
-					continue;
-				}
-
-				var EmailData = new EmailNotification.Email
-				{
-					Notify = Stored,
-					Call = Call,
-					MatchedTalkgroupIDs = string.Join(", ", Matched.Select(m => m.targetid)),
-					MatchedTalkgroupLabels = string.Join(", ", Matched.Select(m => string.IsNullOrEmpty(m.targetlabel) ? m.targetid : m.targetlabel)),
-					// SendCallNotifyEmail fills PublicURL only after this, so the link is built from the setting
-					MatchedTalkgroupLinks = CallLink(Settings.WebServerPublicURL, Call.Filename)
-				};
-
 				try
 				{
-					new EmailNotification().SendCallNotifyEmail(EmailData).GetAwaiter().GetResult();
+					// The stored row is read again, so edits made in the window since the start are honoured
+					// and writing LastSentTime back does not undo them
+					if (StoredRules == null)
+					{
+						StoredRules = Manager.SelectCallNotifications();
+					}
+					CallNotification Stored = StoredRules.Find(f => f.ID == Rule.ID);
+					int Now = (int)(TimeSynch.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
+					if (Stored == null || !Stored.Enabled || !IsDue(Stored, Call, Now))
+					{
+						log.DebugFormat("NOT sending call notification to '{0}' for '{1}-{2}', disabled, call too short or in hold time", Rule.ToAddress, Call.TalkGroupInfo.targetid, Call.TalkGroupInfo.targetlabel);
+						continue;
+					}
+
+					var EmailData = new EmailNotification.Email
+					{
+						Notify = Stored,
+						Call = Call,
+						MatchedTalkgroupIDs = string.Join(", ", Matched.Select(m => m.targetid)),
+						MatchedTalkgroupLabels = string.Join(", ", Matched.Select(m => string.IsNullOrEmpty(m.targetlabel) ? m.targetid : m.targetlabel)),
+						// SendCallNotifyEmail fills PublicURL only after this, so the link is built from the setting
+						MatchedTalkgroupLinks = CallLink(Settings.WebServerPublicURL, Call.Filename)
+					};
+
+					if (!new EmailNotification().SendCallNotifyEmail(EmailData).GetAwaiter().GetResult())
+					{
+						continue;
+					}
 					log.DebugFormat("Sent call notification to '{0}' for '{1}'", Stored.ToAddress, EmailData.MatchedTalkgroupLabels);
 
 					// Written back alone; a null GroupMembers leaves the stored talkgroups alone
@@ -128,7 +131,7 @@ namespace Trunking_Recorder
 				}
 				catch (Exception ex)
 				{
-					log.ErrorFormat("Call notification to '{0}' FAILED: '{1}'", Stored.ToAddress, ex.Message);
+					log.ErrorFormat("Call notification to '{0}' FAILED: '{1}'", Rule.ToAddress, ex.Message);
 				}
 			}
 		}

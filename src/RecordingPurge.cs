@@ -81,7 +81,7 @@ namespace Trunking_Recorder
 		}
 
 		/// <summary>
-		/// Deletes the calls older than the days to keep of each enabled talkgroup (Type 1) or system (Type 2) purge
+		/// Deletes the calls older than the days to keep of each enabled talkgroup (Type 0 or 1) or system (Type 2) purge
 		/// member, then the audio files (and their subtitles) no remaining call uses, then, when set, the labels no call
 		/// uses. Errors are thrown to the caller.
 		/// </summary>
@@ -89,12 +89,12 @@ namespace Trunking_Recorder
 		{
 			log.InfoFormat("Starting recording purge");
 			int Calls = 0;
-			foreach (Settings.CallPurgeSetting PurgeSetting in Settings.CallPurgeSettings.Where(p => p.Enabled && (p.Type == 1 || p.Type == 2)))
+			foreach (Settings.CallPurgeSetting PurgeSetting in Settings.CallPurgeSettings.Where(p => p.Enabled))
 			{
 				// 0 days to keep (the value of a member never set) keeps its calls
 				foreach (Settings.DBTalkgroup Member in PurgeSetting.GroupMembers.Where(m => m.enabled && m.daystokeep > 0))
 				{
-					Calls += Manager.StagePurgeCalls(Member.systemid, PurgeSetting.Type == 1 ? Member.targetid : null, Member.daystokeep);
+					Calls += Manager.StagePurgeCalls(Member.systemid, PurgeSetting.Type == 2 ? null : Member.targetid, Member.daystokeep);
 				}
 			}
 
