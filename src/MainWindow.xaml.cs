@@ -345,6 +345,11 @@ namespace Trunking_Recorder
 				{
 					this.Dispatcher.Invoke(new Action(() =>
 					{
+						// Recording may have been stopped since the metadata listener raised this
+						if (!_AppWindowUpdate.IsRecording)
+						{
+							return;
+						}
 						if (e.receiverStream != null && e.recordingdevice.VoiceReceiverModel != null)
 						{
 							int DeviceNumber = _Recording.AutoDevice(e.receiverStream);

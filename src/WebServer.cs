@@ -751,6 +751,8 @@ namespace Trunking_Recorder
 			Response.Close();
 		}
 
+		private static readonly object CallUploadLock = new object();
+
 		/// <summary>
 		/// A call sent by another program's call upload (upload type 2): multipart fields key,
 		/// call (the RecordingDatabase JSON) and audio. Replies 200 with the call ID (0 when the
@@ -802,88 +804,93 @@ namespace Trunking_Recorder
 				return;
 			}
 
-			if (IsDuplicate(CallInfo))
+			// One upload at a time, as CallImport holds its lock: two copies of one call must not both pass the
+			// duplicate check, and two calls of one name must not write one file
+			lock (CallUploadLock)
 			{
-				Reply(Response, 409, "text/plain", "Duplicate call");
-				return;
-			}
-
-			// Null labels leave the labels this program already has (an empty text would
-			// overwrite them).
-			if (Settings.APICallUploadIgnoreLabelUpdates)
-			{
-				foreach (CallTarget Target in CallInfo.TalkGroupInfo.CallTargets)
+				if (IsDuplicate(CallInfo))
 				{
-					Target.targetlabel = null;
+					Reply(Response, 409, "text/plain", "Duplicate call");
+					return;
 				}
-				CallInfo.TalkGroupInfo.sourcelabel = null;
-				CallInfo.TalkGroupInfo.systemlabel = null;
-				CallInfo.TalkGroupInfo.sitelabel = null;
-			}
 
-			// Named as an import names a call: custom naming first, then the default.
-			string Extension = System.IO.Path.GetExtension(Fields["audio"].Key).ToLower();
-			string fileName = CallAudioOutput.CreateFile(CallInfo, false, 2) ?? CallAudioOutput.CreateFile(CallInfo, true, 2);
-			if (fileName == null)
-			{
-				Reply(Response, 500, "text/plain", "Unable to name the call audio");
-				return;
-			}
-			string FinalFileName = fileName + Extension;
-			string SaveFilePath = System.IO.Path.Combine(Settings.AudioOutputFolder, FinalFileName);
-			if (File.Exists(SaveFilePath))
-			{
-				FinalFileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(FinalFileName), string.Format("{0}_{1}{2}", System.IO.Path.GetFileNameWithoutExtension(FinalFileName), TimeSynch.Now.ToString("yyyyMMddHHmmssfff"), Extension));
-				SaveFilePath = System.IO.Path.Combine(Settings.AudioOutputFolder, FinalFileName);
-			}
-			Directory.CreateDirectory(System.IO.Path.GetDirectoryName(SaveFilePath));
-			File.WriteAllBytes(SaveFilePath, Fields["audio"].Value);
-			log.DebugFormat("Uploaded call saved to '{0}'", SaveFilePath);
-			CallInfo.Filename = FinalFileName;
-
-			// Handed on as CallImport hands on an imported call.
-			lock (Database.Manager.DBCallQueue)
-			{
-				while (Database.Manager.DBCallQueue.Count > 0)
+				// Null labels leave the labels this program already has (an empty text would
+				// overwrite them).
+				if (Settings.APICallUploadIgnoreLabelUpdates)
 				{
-					RecordingDatabase QueueCall = Database.Manager.DBCallQueue.Peek();
-					log.Debug(string.Format("Saving previous call to DB '{0}'", QueueCall.TalkGroupInfo.sourceid));
-					try
+					foreach (CallTarget Target in CallInfo.TalkGroupInfo.CallTargets)
 					{
-						QueueCall.CallID = Database.Manager.InsertCall(QueueCall);
-						Notifications.AddCall(QueueCall);
-						Transcribe.AddCall(QueueCall);
-						Database.Manager.DBCallQueue.Dequeue();
+						Target.targetlabel = null;
 					}
-					catch (Exception ex)
-					{
-						log.Error(string.Format("Error saving queue call to Database, will retry later: {0}", ex.Message.Replace(Environment.NewLine, "-")));
-						break;
-					}
+					CallInfo.TalkGroupInfo.sourcelabel = null;
+					CallInfo.TalkGroupInfo.systemlabel = null;
+					CallInfo.TalkGroupInfo.sitelabel = null;
 				}
-			}
 
-			log.DebugFormat("Saving uploaded call to DB '{0}'", CallInfo.TalkGroupInfo.sourceid);
-			try
-			{
-				CallInfo.CallID = Database.Manager.InsertCall(CallInfo);
-				Notifications.AddCall(CallInfo);
-				Transcribe.AddCall(CallInfo);
-				BroadcastCall(CallInfo);
-			}
-			catch (Exception ex)
-			{
-				log.Error(string.Format("Error saving call to Database, will retry later: {0}", ex.Message.Replace(Environment.NewLine, "-")));
+				// Named as an import names a call: custom naming first, then the default.
+				string Extension = System.IO.Path.GetExtension(Fields["audio"].Key).ToLower();
+				string fileName = CallAudioOutput.CreateFile(CallInfo, false, 2) ?? CallAudioOutput.CreateFile(CallInfo, true, 2);
+				if (fileName == null)
+				{
+					Reply(Response, 500, "text/plain", "Unable to name the call audio");
+					return;
+				}
+				string FinalFileName = fileName + Extension;
+				string SaveFilePath = System.IO.Path.Combine(Settings.AudioOutputFolder, FinalFileName);
+				if (File.Exists(SaveFilePath))
+				{
+					FinalFileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(FinalFileName), string.Format("{0}_{1}{2}", System.IO.Path.GetFileNameWithoutExtension(FinalFileName), TimeSynch.Now.ToString("yyyyMMddHHmmssfff"), Extension));
+					SaveFilePath = System.IO.Path.Combine(Settings.AudioOutputFolder, FinalFileName);
+				}
+				Directory.CreateDirectory(System.IO.Path.GetDirectoryName(SaveFilePath));
+				File.WriteAllBytes(SaveFilePath, Fields["audio"].Value);
+				log.DebugFormat("Uploaded call saved to '{0}'", SaveFilePath);
+				CallInfo.Filename = FinalFileName;
+
+				// Handed on as CallImport hands on an imported call.
 				lock (Database.Manager.DBCallQueue)
 				{
-					Database.Manager.DBCallQueue.Enqueue(CallInfo);
+					while (Database.Manager.DBCallQueue.Count > 0)
+					{
+						RecordingDatabase QueueCall = Database.Manager.DBCallQueue.Peek();
+						log.Debug(string.Format("Saving previous call to DB '{0}'", QueueCall.TalkGroupInfo.sourceid));
+						try
+						{
+							QueueCall.CallID = Database.Manager.InsertCall(QueueCall);
+							Notifications.AddCall(QueueCall);
+							Transcribe.AddCall(QueueCall);
+							Database.Manager.DBCallQueue.Dequeue();
+						}
+						catch (Exception ex)
+						{
+							log.Error(string.Format("Error saving queue call to Database, will retry later: {0}", ex.Message.Replace(Environment.NewLine, "-")));
+							break;
+						}
+					}
 				}
+
+				log.DebugFormat("Saving uploaded call to DB '{0}'", CallInfo.TalkGroupInfo.sourceid);
+				try
+				{
+					CallInfo.CallID = Database.Manager.InsertCall(CallInfo);
+					Notifications.AddCall(CallInfo);
+					Transcribe.AddCall(CallInfo);
+					BroadcastCall(CallInfo);
+				}
+				catch (Exception ex)
+				{
+					log.Error(string.Format("Error saving call to Database, will retry later: {0}", ex.Message.Replace(Environment.NewLine, "-")));
+					lock (Database.Manager.DBCallQueue)
+					{
+						Database.Manager.DBCallQueue.Enqueue(CallInfo);
+					}
+				}
+
+				CallStreams.AddCall(CallInfo);
+				CallStreams.AddUploadCall(CallInfo);
+
+				Reply(Response, 200, "text/plain", CallInfo.CallID.ToString());
 			}
-
-			CallStreams.AddCall(CallInfo);
-			CallStreams.AddUploadCall(CallInfo);
-
-			Reply(Response, 200, "text/plain", CallInfo.CallID.ToString());
 		}
 
 		/// <summary>

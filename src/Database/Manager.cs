@@ -304,6 +304,8 @@ namespace Trunking_Recorder.Database
 			if (string.IsNullOrEmpty(TG.sourcelabel) && StoredUser != null) { TG.sourcelabel = StoredUser.sourcelabel; TG.sourcetag = TG.sourcetag ?? StoredUser.sourcetag; }
 			DBSite StoredSite = AllSites.Find(x => x.siteid == TG.siteid && x.systemid == TG.systemid);
 			if (string.IsNullOrEmpty(TG.sitelabel) && StoredSite != null) { TG.sitelabel = StoredSite.sitelabel; }
+			DBSystem StoredSystem = AllSystems.Find(x => x.systemid == TG.systemid);
+			if (string.IsNullOrEmpty(TG.systemlabel) && StoredSystem != null) { TG.systemlabel = StoredSystem.systemlabel; TG.systemtype = TG.systemtype ?? StoredSystem.systemtype; }
 			DBUser RadioUser = new DBUser { sourceid = TG.sourceid, sourcelabel = TG.sourcelabel, sourcetag = TG.sourcetag, systemid = TG.systemid };
 			long CallID;
 			if (UseSQLite)
