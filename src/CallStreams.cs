@@ -50,7 +50,7 @@ namespace Trunking_Recorder
 
 
 		/// <summary>
-		/// Each call goes to every stream's queue, whether or not its worker is running.
+		/// Each call is handed to every stream; Streaming.AddCall keeps it only when that stream is enabled and its filters take it.
 		/// </summary>
 		public static void AddCall( RecordingDatabase NewCall )
         {

@@ -264,7 +264,14 @@ namespace Trunking_Recorder
 				Settings.CallStreamsSettings.Remove(Stream);
 				if (Stream.ID != 0)
 				{
-					CallStreams.DeleteCallStreams(new List<Settings.CallStreamSetting> { Stream });
+					try
+					{
+						CallStreams.DeleteCallStreams(new List<Settings.CallStreamSetting> { Stream });
+					}
+					catch (Exception ex)
+					{
+						log.ErrorFormat("Error deleting call stream '{0}'. Error: {1}", Stream.Description, ex.Message);
+					}
 					if (CallStreams.AppWindow != null && CallStreams.AppWindow.IsRecordingImporting)
 					{
 						CallStreams.Start();
@@ -285,7 +292,14 @@ namespace Trunking_Recorder
 				Settings.CallUploadsSettings.Remove(Upload);
 				if (Upload.ID != 0)
 				{
-					CallStreams.DeleteCallUploads(new List<Settings.CallUploadSetting> { Upload });
+					try
+					{
+						CallStreams.DeleteCallUploads(new List<Settings.CallUploadSetting> { Upload });
+					}
+					catch (Exception ex)
+					{
+						log.ErrorFormat("Error deleting call upload '{0}'. Error: {1}", Upload.Description, ex.Message);
+					}
 					if (CallStreams.AppWindow != null && CallStreams.AppWindow.IsRecordingImporting)
 					{
 						CallStreams.Start();

@@ -55,7 +55,15 @@ namespace Trunking_Recorder
 			{
 				if (CallNotification.ID != 0)
 				{
-					Manager.DeleteCallNotifications(new List<Notifications.CallNotification> { CallNotification });
+					try
+					{
+						Manager.DeleteCallNotifications(new List<Notifications.CallNotification> { CallNotification });
+					}
+					catch (Exception ex)
+					{
+						log.ErrorFormat("Error deleting call notification '{0}'. Error: {1}", CallNotification.ToAddress, ex.Message);
+						return;
+					}
 				}
 				CallNotifications.Remove(CallNotification);
 			}

@@ -173,7 +173,7 @@ namespace Trunking_Recorder
 					{
 						if (UnitrunkerDirectory != null)
 						{
-							if (string.Compare(Path.GetFullPath(_Configure.MetaDataPath).TrimEnd('\\'), Path.GetFullPath(UnitrunkerDirectory).TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) != 0)
+							if (string.Compare(_Configure.MetaDataPath == "" ? "" : Path.GetFullPath(_Configure.MetaDataPath).TrimEnd('\\'), Path.GetFullPath(UnitrunkerDirectory).TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) != 0)
 							{
 								log.Error(string.Format("Unitrunker data folder is not correct. Trunking Recorder is currently set to use '{0}' Unitrunker is currently using '{1}'", _Configure.MetaDataPath, UnitrunkerDirectory));
 								MessageBoxResult result = System.Windows.MessageBox.Show(string.Format("Unitrunker data folder is not correct.\n\nTrunking Recorder is currently set to use '{0}'\n\nUnitrunker is currently using '{1}' \n\n Would you like to update Trunking Recorder to use the current Unitrunker folder?", _Configure.MetaDataPath, UnitrunkerDirectory), "Incorrect Unitrunker data folder", MessageBoxButton.YesNo, MessageBoxImage.Error, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);

@@ -146,7 +146,7 @@ namespace Trunking_Recorder
 
 	/// <summary>
 	/// The calls waiting in one stream or upload. Calls of QueueSkip talkgroups go ahead of the others;
-	/// a call is due CallDelayMin after its start and is dropped when LockoutMin more have passed.
+	/// a call is due CallDelayMin after its start and is dropped when LockoutMin more have passed (0: never).
 	/// </summary>
 	internal class CallQueue
 	{
@@ -200,7 +200,7 @@ namespace Trunking_Recorder
 						{
 							SkipCount--;
 						}
-						if (Now <= Due.AddMinutes(LockoutMin))
+						if (LockoutMin <= 0 || Now <= Due.AddMinutes(LockoutMin))
 						{
 							return Call;
 						}

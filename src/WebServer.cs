@@ -501,7 +501,7 @@ namespace Trunking_Recorder
 				bool NeedAdmin = Path == "/api/export" && Settings.HTTPServerAdminEnabled;
 				if ((NeedAdmin && Role < 2) || (Settings.HTTPServerPasswordEnabled && Role < 1))
 				{
-					Response.AddHeader("WWW-Authenticate", "Basic realm=\"Call Log\"");
+					Response.Headers = new ChallengeHeaders();
 					Reply(Response, 401, "text/plain", "Login required");
 					return;
 				}
@@ -752,6 +752,15 @@ namespace Trunking_Recorder
 		}
 
 		private static readonly object CallUploadLock = new object();
+
+		// websocket-sharp refuses WWW-Authenticate through AddHeader (a restricted response header)
+		private class ChallengeHeaders : WebSocketSharp.Net.WebHeaderCollection
+		{
+			public ChallengeHeaders()
+			{
+				AddWithoutValidate("WWW-Authenticate", "Basic realm=\"Call Log\"");
+			}
+		}
 
 		/// <summary>
 		/// A call sent by another program's call upload (upload type 2): multipart fields key,

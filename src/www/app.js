@@ -151,7 +151,7 @@ function exportPicked() {
 			out.textContent = "";
 			if (result.success == 0) { out.textContent = "Export failed"; return; }
 			var a = cell("a", result.success == 2 ? "Export (some calls missing)" : "Export");
-			a.href = result.exportpath;
+			a.href = result.exportpath.split("/").map(encodeURIComponent).join("/");
 			out.appendChild(a);
 		})
 		.catch(function () { $("exportresult").textContent = "Export failed"; });
