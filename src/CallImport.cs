@@ -742,9 +742,10 @@ namespace Trunking_Recorder
 
                             lock (DBCallQueue)
                             {
-                                // A call that failed to save is kept only in memory. It is retried
-                                // on the next import that gets this far, and it is lost if the
-                                // program exits first.
+                                // A call that failed to save is kept only in memory, in the queue
+                                // shared with live recording. It is retried by the next import or
+                                // recorded call that gets this far, and it is lost if the program
+                                // exits first.
                                 DBCallQueue.Enqueue(CallInfo);
                             }
                         }

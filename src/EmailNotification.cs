@@ -155,9 +155,8 @@ namespace Trunking_Recorder
 
             string EmailTemplateFile = Path.Combine(EmailTemplateFolderPath, "TestEmail.cshtml");
 
-            // One engine is made for all three templates and kept: a new engine per template
-            // dropped the others, so each switch compiled a new assembly that stays loaded, and an
-            // e-mail on another thread lost its template between AddTemplate and Run.
+            // One engine is made for all three templates and kept, so every compiled template
+            // stays cached and no other thread's template is dropped between AddTemplate and Run.
             if (Engine.Razor.IsTemplateCached("EmailTestTemplate", typeof(Email)) == false)
             {
                 var config = new TemplateServiceConfiguration

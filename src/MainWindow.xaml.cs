@@ -217,6 +217,7 @@ namespace Trunking_Recorder
 						{
 							System.Windows.MessageBox.Show(string.Format("Unable to find Unitrunker V1 MetaData path '{0}'", _Configure.MetaDataPath), "MetaDatafolder");
 							log.Error(string.Format("Invalid MetaData path '{0}'", _Configure.MetaDataPath));
+							return;
 						}
 					}
 					else if (UnitrunkerVersion.StartsWith("2"))

@@ -982,9 +982,9 @@ namespace Trunking_Recorder
 
             //Check if call length
             string audioFileExtension;
-            // The stored name has no extension until this point. The check stops it being added
-            // twice when the same record is logged again, for example once per segment in
-            // Continuous mode.
+            // The stored name has no extension until the file's first call is logged. A later
+            // call in the same file takes over that name, extension included, so the check stops
+            // it being added twice.
             if (AudioFormat == MP3Format) {  // MP3
                 audioFileExtension = ".mp3";
                 if (!CallInfo.Filename.EndsWith(audioFileExtension)) {
