@@ -167,9 +167,10 @@ namespace Trunking_Recorder
 		// The favourite groups come from the database, which is connected by the time the window is shown
 		private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
+			// Copies with every known talkgroup, so members can be ticked without touching the cache the web page reads
 			foreach (Favorites.Group FavGroup in Favorites.FavoriteGroups())
 			{
-				FavGroups.Add(FavGroup);
+				FavGroups.Add(new Favorites.Group { ID = FavGroup.ID, Label = FavGroup.Label, GroupMembers = Configure_CallNotifications.AllMembers(FavGroup.GroupMembers) });
 			}
 		}
 
@@ -323,7 +324,7 @@ namespace Trunking_Recorder
 
 		private void AddFavoriteGroup_Click(object sender, RoutedEventArgs e)
 		{
-			FavGroups.Add(new Favorites.Group { Label = "" });
+			FavGroups.Add(new Favorites.Group { Label = "", GroupMembers = Configure_CallNotifications.AllMembers(new List<Settings.DBTalkgroup>()) });
 		}
 
 		private void DeleteFavoriteGroup_Click(object sender, RoutedEventArgs e)

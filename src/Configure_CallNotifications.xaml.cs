@@ -30,8 +30,9 @@ namespace Trunking_Recorder
 			DataContext = this;
 		}
 
-		// Every known talkgroup, enabled where the rule has it; the save inserts the enabled ones and deletes the stored ones now disabled
-		private static List<DBTalkgroup> AllMembers(List<DBTalkgroup> Members)
+		// Every known talkgroup, enabled where the rule (or favorite group) has it; the save inserts the enabled ones and deletes
+		// the stored ones now disabled
+		internal static List<DBTalkgroup> AllMembers(List<DBTalkgroup> Members)
 		{
 			return Manager.ListAllTalkgroups().Select(tg => new DBTalkgroup
 			{

@@ -810,7 +810,7 @@ namespace Trunking_Recorder
             //Temperature for OpenAI, set to 0 for deterministic response. High set to 1.
             if (Settings.TranscribeOpenAITemperature >= 0 && Settings.TranscribeOpenAITemperature <= 1) //0 to 1
             {
-                request.AddParameter("temperature", Settings.TranscribeOpenAITemperature.ToString(), true);
+                request.AddParameter("temperature", Settings.TranscribeOpenAITemperature.ToString(System.Globalization.CultureInfo.InvariantCulture), true);
                 log.DebugFormat("OpenAI Call Speech-to-text Temperature. '{0}'", Settings.TranscribeOpenAITemperature.ToString());
             }
             else
