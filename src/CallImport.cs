@@ -498,6 +498,8 @@ namespace Trunking_Recorder
                         if (Settings.APIDuplicateCheckEnabled)
                         {
                             bool DuplicateFound = false;
+                            // The recent calls were saved with a missing system ID as ""
+                            CallInfo.TalkGroupInfo.systemid = CallInfo.TalkGroupInfo.systemid ?? "";
                             // Only the calls returned by ListRecentCalls are compared, so a
                             // duplicate older than that window is imported again.
                             List<RecordingDatabase> RecentCalls = new List<RecordingDatabase>(Database.Manager.ListRecentCalls());

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
@@ -288,6 +289,10 @@ namespace Trunking_Recorder
                     Start();
                 }
             }
+            // One flag for all streams and one for all uploads, on while any of their workers runs. Set here, on
+            // the UI thread, where a finished worker is no longer busy.
+            AppWindow.IsStreaming = Streams.Values.Any(s => s.StreamBW.IsBusy);
+            AppWindow.IsCallUploading = CallUploads.Values.Any(u => u.CallUploadBW.IsBusy);
 
         }
     }

@@ -85,8 +85,6 @@ namespace Trunking_Recorder
 			e.Cancel = true;
 
 			log.Info($"Stopping call upload ({CallUploadID})");
-			// One flag for all uploads: it stays on while another upload's worker runs
-			CallStreams.AppWindow.IsCallUploading = CallStreams.CallUploads.Values.Any(u => u != this && u.CallUploadBW.IsBusy);
 			ShowStatus();
 		}
 
@@ -121,13 +119,15 @@ namespace Trunking_Recorder
 			string CallAudioFilename = Path.Combine(Settings.AudioOutputFolder, NewCall.Filename);
 			talkgroup TalkGroupInfo = NewCall.TalkGroupInfo;
 			RestResponse response;
+			// The frequency text is MHz in the culture it was written with (a call import's may have a dot)
+			bool HasFrequency = double.TryParse(TalkGroupInfo.frequency, NumberStyles.Float, CultureInfo.CurrentCulture, out double MHz) || double.TryParse(TalkGroupInfo.frequency, NumberStyles.Float, CultureInfo.InvariantCulture, out MHz);
 			try
 			{
 				if (Setting.Type == 1)
 				{
 					response = Post(Settings.BroadcastifyCallURL, null, "apiKey", Setting.AuthKey, "systemId", Setting.AuthID,
 						"callDuration", NewCall.CallDuration.ToString(CultureInfo.InvariantCulture), "ts", NewCall.StartTimeEpoch.ToString(CultureInfo.InvariantCulture),
-						"tg", TalkGroupInfo.targetid, "src", TalkGroupInfo.sourceid, "freq", TalkGroupInfo.frequency, "filename", Path.GetFileName(NewCall.Filename), "enc", "mp3");
+						"tg", TalkGroupInfo.targetid, "src", TalkGroupInfo.sourceid, "freq", HasFrequency ? MHz.ToString(CultureInfo.InvariantCulture) : TalkGroupInfo.frequency, "filename", Path.GetFileName(NewCall.Filename), "enc", "mp3");
 					// The reply is "0 <url>" to PUT the audio to, or "<code> <error>"
 					string[] Reply = (response.Content ?? "").Trim().Split(new char[] { ' ' }, 2);
 					if (response.StatusCode != HttpStatusCode.OK || Reply[0] != "0" || Reply.Length < 2)
@@ -147,7 +147,7 @@ namespace Trunking_Recorder
 				{
 					response = Post(Setting.ServerURL, CallAudioFilename, "key", Setting.AuthKey, "system", Setting.AuthID, "systemLabel", TalkGroupInfo.systemlabel,
 						"site", TalkGroupInfo.siteid, "talkgroup", TalkGroupInfo.targetid, "talkgroupLabel", TalkGroupInfo.targetlabel, "talkgroupTag", TalkGroupInfo.targettag, "source", TalkGroupInfo.sourceid,
-						"frequency", double.TryParse(TalkGroupInfo.frequency, NumberStyles.Float, CultureInfo.InvariantCulture, out double MHz) ? Math.Round(MHz * 1000000).ToString(CultureInfo.InvariantCulture) : "",
+						"frequency", HasFrequency ? Math.Round(MHz * 1000000).ToString(CultureInfo.InvariantCulture) : "",
 						"dateTime", NewCall.StartTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
 						"audioName", Path.GetFileName(NewCall.Filename), "audioType", Path.GetExtension(NewCall.Filename).ToLower() == ".mp3" ? "audio/mpeg" : "audio/wav",
 						"patches", "[" + string.Join(",", TalkGroupInfo.CallTargets.Skip(1).Select(t => t.targetid)) + "]");

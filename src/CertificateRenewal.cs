@@ -93,8 +93,21 @@ namespace Trunking_Recorder
 			}
 
 			log.InfoFormat("Renewing certificate for '{0}'", Domain);
-			AcmeContext Acme = new AcmeContext(WellKnownServers.LetsEncryptV2, KeyFactory.FromPem(Settings.HTTPSecureCertAcctKey));
-			await Acme.Account();
+			AcmeContext Acme;
+			if (string.IsNullOrEmpty(Settings.HTTPSecureCertAcctKey))
+			{
+				// No account yet: the new context makes its key, the account is created with the terms agreed and no
+				// contact address, and its key is kept for the next renewals
+				Acme = new AcmeContext(WellKnownServers.LetsEncryptV2);
+				await Acme.NewAccount(new string[0], true);
+				Settings.HTTPSecureCertAcctKey = Acme.AccountKey.ToPem();
+				Settings.Save();
+			}
+			else
+			{
+				Acme = new AcmeContext(WellKnownServers.LetsEncryptV2, KeyFactory.FromPem(Settings.HTTPSecureCertAcctKey));
+				await Acme.Account();
+			}
 			IOrderContext Order = await Acme.NewOrder(new[] { Domain });
 			IChallengeContext HttpChallenge = await (await Order.Authorizations()).First().Http();
 

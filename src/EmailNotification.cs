@@ -36,6 +36,7 @@ namespace Trunking_Recorder
         private string EmailTemplateFolderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EmailTemplates");
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private static IRazorEngineService RazorService;
+        private static readonly object RazorLock = new object();
 
         /// <summary>
         /// Returns false without sending when the recipient, body, subject or configured sender is
@@ -156,25 +157,30 @@ namespace Trunking_Recorder
             string EmailTemplateFile = Path.Combine(EmailTemplateFolderPath, "TestEmail.cshtml");
 
             // One engine is made for all three templates and kept, so every compiled template
-            // stays cached and no other thread's template is dropped between AddTemplate and Run.
-            if (Engine.Razor.IsTemplateCached("EmailTestTemplate", typeof(Email)) == false)
+            // stays cached. The notifier and the no-call alert can send at once: the lock lets one
+            // e-mail at a time make the engine and add, compile and run its template.
+            string message;
+            lock (RazorLock)
             {
-                var config = new TemplateServiceConfiguration
+                if (Engine.Razor.IsTemplateCached("EmailTestTemplate", typeof(Email)) == false)
                 {
-                    Debug = false,
-                    ReferenceResolver = new MyIReferenceResolver(),
-                    
-                };
-                Engine.Razor = RazorService ?? (RazorService = RazorEngineService.Create(config));
-                // The template file is read only when the template is not cached, so edits to it
-                // take effect after the process restarts.
-                Engine.Razor.AddTemplate("EmailTestTemplate", File.ReadAllText(EmailTemplateFile));
-                Engine.Razor.Compile("EmailTestTemplate", typeof(Email));
-            }
+                    var config = new TemplateServiceConfiguration
+                    {
+                        Debug = false,
+                        ReferenceResolver = new MyIReferenceResolver(),
 
-            // The template is cached against typeof(Email), so the model passed here must be
-            // exactly that type.
-            var message = Engine.Razor.Run("EmailTestTemplate", typeof(Email), EmailData);
+                    };
+                    Engine.Razor = RazorService ?? (RazorService = RazorEngineService.Create(config));
+                    // The template file is read only when the template is not cached, so edits to it
+                    // take effect after the process restarts.
+                    Engine.Razor.AddTemplate("EmailTestTemplate", File.ReadAllText(EmailTemplateFile));
+                    Engine.Razor.Compile("EmailTestTemplate", typeof(Email));
+                }
+
+                // The template is cached against typeof(Email), so the model passed here must be
+                // exactly that type.
+                message = Engine.Razor.Run("EmailTestTemplate", typeof(Email), EmailData);
+            }
 
             try
             {
@@ -204,20 +210,24 @@ namespace Trunking_Recorder
 
             string EmailTemplateFile = Path.Combine(EmailTemplateFolderPath, "CallNotification.cshtml");
 
-            if (Engine.Razor.IsTemplateCached("EmailCallNotifyTemplate", typeof(Email)) == false)
+            string message;
+            lock (RazorLock)
             {
-                var config = new TemplateServiceConfiguration
+                if (Engine.Razor.IsTemplateCached("EmailCallNotifyTemplate", typeof(Email)) == false)
                 {
-                    Debug = false,
-                    ReferenceResolver = new MyIReferenceResolver(),
+                    var config = new TemplateServiceConfiguration
+                    {
+                        Debug = false,
+                        ReferenceResolver = new MyIReferenceResolver(),
 
-                };
-                Engine.Razor = RazorService ?? (RazorService = RazorEngineService.Create(config));
-                Engine.Razor.AddTemplate("EmailCallNotifyTemplate", File.ReadAllText(EmailTemplateFile));
-                Engine.Razor.Compile("EmailCallNotifyTemplate", typeof(Email));
+                    };
+                    Engine.Razor = RazorService ?? (RazorService = RazorEngineService.Create(config));
+                    Engine.Razor.AddTemplate("EmailCallNotifyTemplate", File.ReadAllText(EmailTemplateFile));
+                    Engine.Razor.Compile("EmailCallNotifyTemplate", typeof(Email));
+                }
+
+                message = Engine.Razor.Run("EmailCallNotifyTemplate", typeof(Email), EmailData);
             }
-
-            var message = Engine.Razor.Run("EmailCallNotifyTemplate", typeof(Email), EmailData);
 
             try
             {
@@ -306,20 +316,24 @@ namespace Trunking_Recorder
 
             string EmailTemplateFile = Path.Combine(EmailTemplateFolderPath, "NoCalls.cshtml");
 
-            if (Engine.Razor.IsTemplateCached("NoCallTemplate", typeof(Email)) == false)
+            string message;
+            lock (RazorLock)
             {
-                var config = new TemplateServiceConfiguration
+                if (Engine.Razor.IsTemplateCached("NoCallTemplate", typeof(Email)) == false)
                 {
-                    Debug = false,
-                    ReferenceResolver = new MyIReferenceResolver(),
+                    var config = new TemplateServiceConfiguration
+                    {
+                        Debug = false,
+                        ReferenceResolver = new MyIReferenceResolver(),
 
-                };
-                Engine.Razor = RazorService ?? (RazorService = RazorEngineService.Create(config));
-                Engine.Razor.AddTemplate("NoCallTemplate", File.ReadAllText(EmailTemplateFile));
-                Engine.Razor.Compile("NoCallTemplate", typeof(Email));
+                    };
+                    Engine.Razor = RazorService ?? (RazorService = RazorEngineService.Create(config));
+                    Engine.Razor.AddTemplate("NoCallTemplate", File.ReadAllText(EmailTemplateFile));
+                    Engine.Razor.Compile("NoCallTemplate", typeof(Email));
+                }
+
+                message = Engine.Razor.Run("NoCallTemplate", typeof(Email), EmailData);
             }
-
-            var message = Engine.Razor.Run("NoCallTemplate", typeof(Email), EmailData);
             try
             {
                 await this.SendEmail(message, subject, Settings.SMTPAdminEmailAddress, "", null, true);

@@ -257,6 +257,11 @@ namespace Trunking_Recorder
 					info.targetlabel = string.Join(" ", tgWords, 1, tgWords.Length - 3);
 				}
 			}
+			// Recording looks a "Listen" entry up by its target, so one without a talkgroup is no entry
+			if (action == "Listen" && info.targetid == null)
+			{
+				return null;
+			}
 			return info;
 		}
 	}

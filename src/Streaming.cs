@@ -69,8 +69,6 @@ namespace Trunking_Recorder
 
 			log.Info($"Stopping call stream ({StreamID})");
 			WriteMetaData(Setting.MetaDataFile, Setting.MetaDataFormatIdle);
-			// One flag for all streams: it stays on while another stream's worker runs
-			CallStreams.AppWindow.IsStreaming = CallStreams.Streams.Values.Any(s => s != this && s.StreamBW.IsBusy);
 			ShowStatus();
 		}
 

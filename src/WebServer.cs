@@ -817,23 +817,18 @@ namespace Trunking_Recorder
 			// duplicate check, and two calls of one name must not write one file
 			lock (CallUploadLock)
 			{
+				// The recent calls were saved with a missing system ID as ""
+				CallInfo.TalkGroupInfo.systemid = CallInfo.TalkGroupInfo.systemid ?? "";
 				if (IsDuplicate(CallInfo))
 				{
 					Reply(Response, 409, "text/plain", "Duplicate call");
 					return;
 				}
 
-				// Null labels leave the labels this program already has (an empty text would
-				// overwrite them).
+				// Labels this program already has stay; an ID it does not have yet keeps the uploaded label
 				if (Settings.APICallUploadIgnoreLabelUpdates)
 				{
-					foreach (CallTarget Target in CallInfo.TalkGroupInfo.CallTargets)
-					{
-						Target.targetlabel = null;
-					}
-					CallInfo.TalkGroupInfo.sourcelabel = null;
-					CallInfo.TalkGroupInfo.systemlabel = null;
-					CallInfo.TalkGroupInfo.sitelabel = null;
+					Database.Manager.KeepStoredLabels(CallInfo.TalkGroupInfo, true);
 				}
 
 				// Named as an import names a call: custom naming first, then the default.

@@ -293,19 +293,9 @@ namespace Trunking_Recorder.Database
 			{
 				TG.systemid = "";
 			}
-			// An empty label keeps the stored one (ProScan's labels are disregarded, an upload may ignore label updates):
-			// the upserts below would otherwise write it over the stored label
-			foreach (CallTarget Target in TG.CallTargets)
-			{
-				DBTalkgroup StoredGroup = AllTalkgroups.Find(x => x.targetid == Target.targetid && x.systemid == TG.systemid);
-				if (string.IsNullOrEmpty(Target.targetlabel) && StoredGroup != null) { Target.targetlabel = StoredGroup.targetlabel; Target.targettag = Target.targettag ?? StoredGroup.targettag; }
-			}
-			DBUser StoredUser = AllRadioUsers.Find(x => x.sourceid == TG.sourceid && x.systemid == TG.systemid);
-			if (string.IsNullOrEmpty(TG.sourcelabel) && StoredUser != null) { TG.sourcelabel = StoredUser.sourcelabel; TG.sourcetag = TG.sourcetag ?? StoredUser.sourcetag; }
-			DBSite StoredSite = AllSites.Find(x => x.siteid == TG.siteid && x.systemid == TG.systemid);
-			if (string.IsNullOrEmpty(TG.sitelabel) && StoredSite != null) { TG.sitelabel = StoredSite.sitelabel; }
-			DBSystem StoredSystem = AllSystems.Find(x => x.systemid == TG.systemid);
-			if (string.IsNullOrEmpty(TG.systemlabel) && StoredSystem != null) { TG.systemlabel = StoredSystem.systemlabel; TG.systemtype = TG.systemtype ?? StoredSystem.systemtype; }
+			// An empty label keeps the stored one (ProScan's labels are disregarded): the upserts below would
+			// otherwise write it over the stored label
+			KeepStoredLabels(TG, false);
 			DBUser RadioUser = new DBUser { sourceid = TG.sourceid, sourcelabel = TG.sourcelabel, sourcetag = TG.sourcetag, systemid = TG.systemid };
 			long CallID;
 			if (UseSQLite)
@@ -337,6 +327,40 @@ namespace Trunking_Recorder.Database
 				RecentCalls.Add(new KeyValuePair<DateTime, RecordingDatabase>(DateTime.UtcNow, CallInfo));
 			}
 			return CallID;
+		}
+
+		/// <summary>
+		/// Gives the labels of stored IDs the stored label: every such label with AllLabels (a call upload that ignores
+		/// label updates), else only an empty one. The label of an ID not stored yet stays as it is.
+		/// </summary>
+		public static void KeepStoredLabels(talkgroup TG, bool AllLabels)
+		{
+			foreach (CallTarget Target in TG.CallTargets)
+			{
+				DBTalkgroup StoredGroup = AllTalkgroups.Find(x => x.targetid == Target.targetid && x.systemid == TG.systemid);
+				if ((AllLabels || string.IsNullOrEmpty(Target.targetlabel)) && StoredGroup != null)
+				{
+					Target.targetlabel = StoredGroup.targetlabel;
+					Target.targettag = Target.targettag ?? StoredGroup.targettag;
+				}
+			}
+			DBUser StoredUser = AllRadioUsers.Find(x => x.sourceid == TG.sourceid && x.systemid == TG.systemid);
+			if ((AllLabels || string.IsNullOrEmpty(TG.sourcelabel)) && StoredUser != null)
+			{
+				TG.sourcelabel = StoredUser.sourcelabel;
+				TG.sourcetag = TG.sourcetag ?? StoredUser.sourcetag;
+			}
+			DBSite StoredSite = AllSites.Find(x => x.siteid == TG.siteid && x.systemid == TG.systemid);
+			if ((AllLabels || string.IsNullOrEmpty(TG.sitelabel)) && StoredSite != null)
+			{
+				TG.sitelabel = StoredSite.sitelabel;
+			}
+			DBSystem StoredSystem = AllSystems.Find(x => x.systemid == TG.systemid);
+			if ((AllLabels || string.IsNullOrEmpty(TG.systemlabel)) && StoredSystem != null)
+			{
+				TG.systemlabel = StoredSystem.systemlabel;
+				TG.systemtype = TG.systemtype ?? StoredSystem.systemtype;
+			}
 		}
 
 		// A copy of the recent-calls list

@@ -124,7 +124,12 @@ function socket() {
 			}
 		}
 	};
-	ws.onclose = function () { setTimeout(socket, 5000); };
+	// A restarted program has a new websocket key: it is read again before reconnecting
+	ws.onclose = function () {
+		setTimeout(function () {
+			fetch("/api/config").then(function (r) { return r.json(); }).then(function (c) { cfg.wskey = c.wskey; socket(); }).catch(ws.onclose);
+		}, 5000);
+	};
 }
 
 function inProgress() {

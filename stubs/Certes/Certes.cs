@@ -19,13 +19,23 @@ namespace Certes
 	{
 		private readonly Uri directoryUri;
 
-		public AcmeContext(Uri directoryUri, IKey accountKey)
+		/// <summary>Without an account key, the context makes a new one.</summary>
+		public AcmeContext(Uri directoryUri, IKey accountKey = null)
 		{
 			this.directoryUri = directoryUri;
+			AccountKey = accountKey ?? KeyFactory.NewKey(KeyAlgorithm.RS256);
 		}
+
+		public IKey AccountKey { get; }
 
 		/// <summary>The account of the account key, fetched from the authority.</summary>
 		public Task<IAccountContext> Account()
+		{
+			return Unreachable<IAccountContext>();
+		}
+
+		/// <summary>A new account for the account key, created with the authority.</summary>
+		public Task<IAccountContext> NewAccount(IList<string> contact, bool termsOfServiceAgreed)
 		{
 			return Unreachable<IAccountContext>();
 		}
@@ -45,6 +55,8 @@ namespace Certes
 	/// <summary>An account or certificate key.</summary>
 	public interface IKey
 	{
+		/// <summary>The key as PEM text.</summary>
+		string ToPem();
 	}
 
 	public enum KeyAlgorithm
@@ -70,6 +82,10 @@ namespace Certes
 
 		private class StandInKey : IKey
 		{
+			public string ToPem()
+			{
+				throw new InvalidOperationException("A key of the Certes stand-in holds no key material.");
+			}
 		}
 	}
 

@@ -69,38 +69,39 @@ namespace TrunkingRecorder.Tests
 		}
 
 		[Fact]
-		public void RetriedRequestSendsTheFileAgainUntilItSucceeds()
+		public async Task RetriedRequestSendsTheFileAgainUntilItSucceeds()
 		{
 			Task<List<string>> Server = Serve(503, 503, 200);
 
 			RestResponse response = ProcessUtilities.ExecuteWithPolicy(new RestClient(URL), Upload(), CancellationToken.None, Policy503);
 
 			Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-			Assert.True(Server.Wait(10000));
-			Assert.Equal(3, Server.Result.Count);
-			Assert.All(Server.Result, Body => Assert.Contains("call audio bytes", Body));
+			Assert.Same(Server, await Task.WhenAny(Server, Task.Delay(10000)));
+			List<string> Bodies = await Server;
+			Assert.Equal(3, Bodies.Count);
+			Assert.All(Bodies, Body => Assert.Contains("call audio bytes", Body));
 		}
 
 		[Fact]
-		public void GivesTheLastReplyWhenRetriesRunOut()
+		public async Task GivesTheLastReplyWhenRetriesRunOut()
 		{
 			Task<List<string>> Server = Serve(503, 503, 503);
 
 			RestResponse response = ProcessUtilities.ExecuteWithPolicy(new RestClient(URL), Upload(), CancellationToken.None, Policy503);
 
 			Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
-			Assert.True(Server.Wait(10000));
+			Assert.Same(Server, await Task.WhenAny(Server, Task.Delay(10000)));
 		}
 
 		[Fact]
-		public void CancelledTokenSendsNothing()
+		public async Task CancelledTokenSendsNothing()
 		{
 			CancellationTokenSource tokenSource = new CancellationTokenSource();
 			tokenSource.Cancel();
 			Task<List<string>> Server = Serve(200);
 
 			Assert.ThrowsAny<OperationCanceledException>(() => ProcessUtilities.ExecuteWithPolicy(new RestClient(URL), Upload(), tokenSource.Token, Policy503));
-			Assert.False(Server.Wait(500));
+			Assert.NotSame(Server, await Task.WhenAny(Server, Task.Delay(500)));
 		}
 	}
 }

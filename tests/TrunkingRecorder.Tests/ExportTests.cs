@@ -10,6 +10,7 @@ namespace TrunkingRecorder.Tests
 	public class ExportTests : IDisposable
 	{
 		private readonly string AudioFolder = Path.Combine(Path.GetTempPath(), "tr-export-" + Guid.NewGuid().ToString("N"));
+		private readonly string OutsideFile = Path.Combine(Path.GetTempPath(), "outside.wav");
 
 		public ExportTests()
 		{
@@ -19,6 +20,7 @@ namespace TrunkingRecorder.Tests
 		public void Dispose()
 		{
 			Directory.Delete(AudioFolder, true);
+			File.Delete(OutsideFile);
 		}
 
 		private void WriteWave(string relative, int samples)
@@ -34,7 +36,7 @@ namespace TrunkingRecorder.Tests
 		{
 			WriteWave(Path.Combine("2024", "call 1.wav"), 8000);
 			WriteWave(Path.Combine("2024", "call2.wav"), 4000);
-			File.WriteAllText(Path.Combine(Path.GetTempPath(), "outside.wav"), "not audio");
+			File.WriteAllText(OutsideFile, "not audio");
 
 			WebServer.CallData calls = new WebServer.CallData
 			{

@@ -35,8 +35,9 @@ namespace TrunkingRecorder.Tests
 		[InlineData("V00003 B0000201 F000772090000 Listen MT Dispatch R005DM RR150")]
 		[InlineData("R\tx\t\tV00003 B0000201 F000772090000 Listen MT Dispatch R005DM RR150")]
 		[InlineData("R\t1\t\tV00003 B0000201 F000772090000 Talking MT Dispatch R005DM RR150")]
+		[InlineData("R\t1\t\tV00003 B0000201 F000772090000 Listen MT Dispatch R005DM RX")]
 		[InlineData("")]
-		public void ParseLine_RejectsLinesThatNameNoReceiverOrCallType(string line)
+		public void ParseLine_RejectsLinesThatNameNoReceiverCallTypeOrListenedTalkgroup(string line)
 		{
 			Assert.Null(MetaData.ParseLine(line));
 		}

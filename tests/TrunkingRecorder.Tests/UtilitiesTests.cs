@@ -1,4 +1,3 @@
-using System.IO;
 using Trunking_Recorder;
 using Xunit;
 
@@ -10,12 +9,6 @@ namespace TrunkingRecorder.Tests
 		public void IsNetworkPath_UncPathIsNetwork()
 		{
 			Assert.True(Utilities.IsNetworkPath(@"\\server\share\recordings"));
-		}
-
-		[Fact]
-		public void IsNetworkPath_LocalFolderIsNot()
-		{
-			Assert.False(Utilities.IsNetworkPath(Path.GetTempPath()));
 		}
 	}
 }

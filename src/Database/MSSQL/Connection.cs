@@ -9,6 +9,10 @@ namespace Trunking_Recorder.Database.MSSQL
 	/// </summary>
 	public class Connection
 	{
+		// The client pools connections by the credential object, so one is kept until the login changes
+		private static SqlCredential Credential;
+		private static string CredentialLogin;
+
 		public SqlConnection Connect()
 		{
 			return Connect(Settings.SQLDatabaseName);
@@ -31,7 +35,14 @@ namespace Trunking_Recorder.Database.MSSQL
 			}
 			else
 			{
-				Connection = new SqlConnection(Builder.ConnectionString, new SqlCredential(Settings.SQLUsername, Settings.SQLPassword));
+				// The stored password text is encrypted; it changes only when the password is set
+				string Login = Settings.SQLUsername + "\n" + Trunking_Recorder.Properties.Settings.Default.SQLPassword;
+				if (Credential == null || Login != CredentialLogin)
+				{
+					Credential = new SqlCredential(Settings.SQLUsername, Settings.SQLPassword);
+					CredentialLogin = Login;
+				}
+				Connection = new SqlConnection(Builder.ConnectionString, Credential);
 			}
 			Connection.Open();
 			return Connection;
