@@ -4,10 +4,10 @@ using System.Windows;
 
 namespace Trunking_Recorder
 {
-	/// <summary>
-	/// Starts the program: log4net is configured from App.config, then StartupUri opens MainWindow.
-	/// </summary>
-	public partial class App : Application
-	{
-	}
+    /// <summary>
+    /// Starts the program: log4net is configured from App.config, then StartupUri opens MainWindow.
+    /// </summary>
+    public partial class App : Application
+    {
+    }
 }

@@ -42,10 +42,9 @@ namespace Trunking_Recorder
             timer.Stop();
         }
 
-        //Start the timer, from a fresh interval since a stopped timer keeps its old one
+        //Start the timer
         public static void StartTimer()
         {
-            timer.Interval = GetSleepTime();
             timer.Start();
         }
 

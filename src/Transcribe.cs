@@ -710,7 +710,9 @@ namespace Trunking_Recorder
                                         // When Azure has already produced text and Whisper returned
                                         // text, the two results are joined as "azure text | whisper text".
                                         if (transcription.Text.Length > 0)
+                                        {
                                             CallInfo.CallText = String.Format("{0}{2}{1}", CallInfo.CallText, transcription.Text, " | ");
+                                        }
                                     }
                                     else
                                     {

@@ -3,14 +3,14 @@
 // an MP3 file).
 namespace NAudio.Lame
 {
-	public class ID3TagData
-	{
-		public string Title;
-		public string Artist;
-		public string Album;
-		public string Year;
-		public string Comment;
-		public string Genre;
-		public string Subtitle;
-	}
+    public class ID3TagData
+    {
+        public string Title;
+        public string Artist;
+        public string Album;
+        public string Year;
+        public string Comment;
+        public string Genre;
+        public string Subtitle;
+    }
 }

@@ -3,19 +3,19 @@ using Xunit;
 
 namespace TrunkingRecorder.Tests
 {
-	public class FileProcessingTests
-	{
-		[Fact]
-		public void FilterFilename_JoinsRunsOfBadCharactersAndTrimsEdges()
-		{
-			Assert.Equal("a_b", FileProcessing.FilterFilename(" a//b."));
-			Assert.Equal("", FileProcessing.FilterFilename(null));
-		}
+    public class FileProcessingTests
+    {
+        [Fact]
+        public void FilterFilename_JoinsRunsOfBadCharactersAndTrimsEdges()
+        {
+            Assert.Equal("a_b", FileProcessing.FilterFilename(" a//b."));
+            Assert.Equal("", FileProcessing.FilterFilename(null));
+        }
 
-		[Fact]
-		public void FilterFolderPath_Extended_ReplacesDriveAndWildcardCharacters()
-		{
-			Assert.Equal("Fire_Dispatch_x", FileProcessing.FilterFolderPath("Fire:Dispatch*?x", true));
-		}
-	}
+        [Fact]
+        public void FilterFolderPath_Extended_ReplacesDriveAndWildcardCharacters()
+        {
+            Assert.Equal("Fire_Dispatch_x", FileProcessing.FilterFolderPath("Fire:Dispatch*?x", true));
+        }
+    }
 }

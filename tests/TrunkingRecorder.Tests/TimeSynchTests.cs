@@ -5,30 +5,30 @@ using Xunit;
 
 namespace TrunkingRecorder.Tests
 {
-	public class TimeSynchTests
-	{
-		private static readonly Type TimeSynchType = typeof(MidnightReset).Assembly.GetType("Trunking_Recorder.TimeSynch");
+    public class TimeSynchTests
+    {
+        private static readonly Type TimeSynchType = typeof(MidnightReset).Assembly.GetType("Trunking_Recorder.TimeSynch");
 
-		private static double NextSync(int RenewalSec)
-		{
-			TimeSynchType.GetField("RenewalSec", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, RenewalSec);
-			return (double)TimeSynchType.GetMethod("GetSleepTime", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { true });
-		}
+        private static double NextSync(int RenewalSec)
+        {
+            TimeSynchType.GetField("RenewalSec", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, RenewalSec);
+            return (double)TimeSynchType.GetMethod("GetSleepTime", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { true });
+        }
 
-		[Fact]
-		public void Timer_KeepsTheSyncIntervalBetween10And360Minutes()
-		{
-			try
-			{
-				Assert.Equal(TimeSpan.FromMinutes(40).TotalMilliseconds, NextSync(2400), 0);
-				// Doubled past the cap after failed syncs
-				Assert.Equal(TimeSpan.FromMinutes(360).TotalMilliseconds, NextSync(86400), 0);
-				Assert.Equal(TimeSpan.FromMinutes(10).TotalMilliseconds, NextSync(60), 0);
-			}
-			finally
-			{
-				NextSync(600);
-			}
-		}
-	}
+        [Fact]
+        public void Timer_KeepsTheSyncIntervalBetween10And360Minutes()
+        {
+            try
+            {
+                Assert.Equal(TimeSpan.FromMinutes(40).TotalMilliseconds, NextSync(2400), 0);
+                // Doubled past the cap after failed syncs
+                Assert.Equal(TimeSpan.FromMinutes(360).TotalMilliseconds, NextSync(86400), 0);
+                Assert.Equal(TimeSpan.FromMinutes(10).TotalMilliseconds, NextSync(60), 0);
+            }
+            finally
+            {
+                NextSync(600);
+            }
+        }
+    }
 }

@@ -26,7 +26,11 @@ namespace Trunking_Recorder.Database.MSSQL.Call
 
         public bool Clear()
         {
-            return Sql.Write(new Connection().Connect(), log, "Clear PurgeCalls", T => { Calls.Clear(T.Connection, T); return true; });
+            return Sql.Write(new Connection().Connect(), log, "Clear PurgeCalls", T =>
+            {
+                Calls.Clear(T.Connection, T);
+                return true;
+            });
         }
     }
 }

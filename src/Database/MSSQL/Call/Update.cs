@@ -14,7 +14,11 @@ namespace Trunking_Recorder.Database.MSSQL.Call
 
         public bool Text(RecordingDatabase CallInfo)
         {
-            return Sql.Write(new Connection().Connect(), log, "Update CallText", T => { Calls.UpdateText(T.Connection, T, CallInfo); return true; });
+            return Sql.Write(new Connection().Connect(), log, "Update CallText", T =>
+            {
+                Calls.UpdateText(T.Connection, T, CallInfo);
+                return true;
+            });
         }
     }
 }

@@ -1,33 +1,33 @@
 using log4net;
-using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
-using System.Linq;
 using System.Reflection;
-using static Trunking_Recorder.Settings;
 
 namespace Trunking_Recorder.Database.SQLite.Call
 {
-	/// <summary>
-	/// The recording purge: stages old calls in PurgeCalls and deletes them, lists their audio files no other call uses, then clears the stage (SQL in Database.Calls). Throws on failure.
-	/// </summary>
-	class Delete
-	{
-		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+    /// <summary>
+    /// The recording purge: stages old calls in PurgeCalls and deletes them, lists their audio files no other call uses, then clears the stage (SQL in Database.Calls). Throws on failure.
+    /// </summary>
+    class Delete
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-		public int Purge(string SystemID, string TargetID, int DaysToKeep)
-		{
-			return Sql.Write(new Connection().Connect(), log, "Purge Calls", T => Calls.Stage(T.Connection, T, SystemID, TargetID, DaysToKeep));
-		}
+        public int Purge(string SystemID, string TargetID, int DaysToKeep)
+        {
+            return Sql.Write(new Connection().Connect(), log, "Purge Calls", T => Calls.Stage(T.Connection, T, SystemID, TargetID, DaysToKeep));
+        }
 
-		public List<string> PurgeFiles()
-		{
-			return Sql.Write(new Connection().Connect(), log, "Select PurgeCalls", T => Calls.Files(T.Connection, T));
-		}
+        public List<string> PurgeFiles()
+        {
+            return Sql.Write(new Connection().Connect(), log, "Select PurgeCalls", T => Calls.Files(T.Connection, T));
+        }
 
-		public bool Clear()
-		{
-			return Sql.Write(new Connection().Connect(), log, "Clear PurgeCalls", T => { Calls.Clear(T.Connection, T); return true; });
-		}
-	}
+        public bool Clear()
+        {
+            return Sql.Write(new Connection().Connect(), log, "Clear PurgeCalls", T =>
+            {
+                Calls.Clear(T.Connection, T);
+                return true;
+            });
+        }
+    }
 }

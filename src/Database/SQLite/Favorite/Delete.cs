@@ -1,24 +1,35 @@
 using log4net;
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
-using System.Linq;
 using System.Reflection;
-using static Trunking_Recorder.Settings;
 
 namespace Trunking_Recorder.Database.SQLite.Favorite
 {
-	/// <summary>
-	/// Deletes favourite groups (by ID and label) and their members (by ID). Returns false on error.
-	/// </summary>
-	class Delete
-	{
-		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+    /// <summary>
+    /// Deletes favourite groups (by ID and label) and their members (by ID). Returns false on error.
+    /// </summary>
+    class Delete
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-		public bool Groups(List<Favorites.Group> FavGroups)
-		{
-			try { return Sql.Write(new Connection().Connect(), log, "Delete FavoriteGroups", T => { foreach (Favorites.Group FGroup in FavGroups) { Sql.Execute(T.Connection, T, "DELETE FROM FavoriteGroups WHERE ID = @ID and Label = @Label", "ID", FGroup.ID, "Label", FGroup.Label); Sql.Execute(T.Connection, T, "DELETE FROM FavoriteGroupsMembers WHERE FavoriteGroupsID = @ID", "ID", FGroup.ID); }; return true; }); }
-			catch (Exception) { return false; }
-		}
-	}
+        public bool Groups(List<Favorites.Group> FavGroups)
+        {
+            try
+            {
+                return Sql.Write(new Connection().Connect(), log, "Delete FavoriteGroups", T =>
+                {
+                    foreach (Favorites.Group FGroup in FavGroups)
+                    {
+                        Sql.Execute(T.Connection, T, "DELETE FROM FavoriteGroups WHERE ID = @ID and Label = @Label", "ID", FGroup.ID, "Label", FGroup.Label);
+                        Sql.Execute(T.Connection, T, "DELETE FROM FavoriteGroupsMembers WHERE FavoriteGroupsID = @ID", "ID", FGroup.ID);
+                    }
+                    return true;
+                });
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+    }
 }

@@ -18,8 +18,18 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Purge
 
         public bool Purges(List<CallPurgeSetting> CallPurges)
         {
-            try { return Sql.Write(new Connection().Connect(), log, "Update CallPurges", T => { Rules.SavePurges(T.Connection, T, CallPurges); return true; }); }
-            catch (Exception) { return false; }
+            try
+            {
+                return Sql.Write(new Connection().Connect(), log, "Update CallPurges", T =>
+                {
+                    Rules.SavePurges(T.Connection, T, CallPurges);
+                    return true;
+                });
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
     }
 }

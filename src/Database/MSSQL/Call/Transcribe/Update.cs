@@ -18,8 +18,18 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
 
         public bool Transcribes(List<CallTranscribeSetting> CallTranscribes)
         {
-            try { return Sql.Write(new Connection().Connect(), log, "Update CallTranscribes", T => { Rules.SaveTranscribes(T.Connection, T, CallTranscribes); return true; }); }
-            catch (Exception) { return false; }
+            try
+            {
+                return Sql.Write(new Connection().Connect(), log, "Update CallTranscribes", T =>
+                {
+                    Rules.SaveTranscribes(T.Connection, T, CallTranscribes);
+                    return true;
+                });
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
     }
 }

@@ -17,8 +17,18 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Upload
 
         public bool Uploads(List<CallUploadSetting> CallUploads)
         {
-            try { return Sql.Write(new Connection().Connect(), log, "Delete CallUploads", T => { Rules.DeleteUploads(T.Connection, T, CallUploads); return true; }); }
-            catch (Exception) { return false; }
+            try
+            {
+                return Sql.Write(new Connection().Connect(), log, "Delete CallUploads", T =>
+                {
+                    Rules.DeleteUploads(T.Connection, T, CallUploads);
+                    return true;
+                });
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
     }
 }

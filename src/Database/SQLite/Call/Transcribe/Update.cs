@@ -1,24 +1,32 @@
 using log4net;
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
-using System.Linq;
 using System.Reflection;
 using static Trunking_Recorder.Settings;
 
 namespace Trunking_Recorder.Database.SQLite.Call.Transcribe
 {
-	/// <summary>
-	/// Writes transcription settings (new IDs put back) and their members in one transaction. Returns false on error.
-	/// </summary>
-	class Update
-	{
-		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+    /// <summary>
+    /// Writes transcription settings (new IDs put back) and their members in one transaction. Returns false on error.
+    /// </summary>
+    class Update
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-		public bool Transcribes(List<CallTranscribeSetting> CallTranscribes)
-		{
-			try { return Sql.Write(new Connection().Connect(), log, "Update CallTranscribes", T => { Rules.SaveTranscribes(T.Connection, T, CallTranscribes); return true; }); }
-			catch (Exception) { return false; }
-		}
-	}
+        public bool Transcribes(List<CallTranscribeSetting> CallTranscribes)
+        {
+            try
+            {
+                return Sql.Write(new Connection().Connect(), log, "Update CallTranscribes", T =>
+                {
+                    Rules.SaveTranscribes(T.Connection, T, CallTranscribes);
+                    return true;
+                });
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+    }
 }
