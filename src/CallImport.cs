@@ -1228,11 +1228,10 @@ namespace Trunking_Recorder
                 CallInfo.CallDuration = track.DurationMs / 1000;
                 CallInfo.CallDuration = Math.Round(CallInfo.CallDuration, 1, MidpointRounding.AwayFromZero);
                 log.DebugFormat("Call Duration: '{0}'", CallInfo.CallDuration);
-                // Unlike the other parsers, a zero duration is only logged here, and the call
-                // still goes on.
                 if (CallInfo.CallDuration == 0)
                 {
                     log.InfoFormat("Incomplete MetaData, skipping file since ProScan might still be using it. Call Duration was zero '{0}'", CallFilePath);
+                    return null;
                 }
 
                 string titlefield = track.Title;

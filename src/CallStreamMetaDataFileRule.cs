@@ -64,19 +64,27 @@ namespace Trunking_Recorder
                     {
                         return new ValidationResult(false, string.Format("Duplicate {0} description.", Name));
                     }
-                    // Relative paths skip the folder check. An empty path is not rooted.
-                    if (Path.IsPathRooted(cs.MetaDataFile))
+                    // Relative paths skip the folder check. An empty path is not rooted. The Path
+                    // calls throw on characters that are illegal in a path.
+                    try
                     {
-                        if (cs.MetaDataFile.Length>0)
+                        if (Path.IsPathRooted(cs.MetaDataFile))
                         {
-                            // Only the folder must exist; the file itself may be absent. For
-                            // example, C:\Calls\meta.txt passes when C:\Calls exists.
-                            if (!Directory.Exists(Path.GetDirectoryName(cs.MetaDataFile))) 
+                            if (cs.MetaDataFile.Length>0)
                             {
-                                return new ValidationResult(false, string.Format("{0} folder must exist", Name));
-                            }
+                                // Only the folder must exist; the file itself may be absent. For
+                                // example, C:\Calls\meta.txt passes when C:\Calls exists.
+                                if (!Directory.Exists(Path.GetDirectoryName(cs.MetaDataFile))) 
+                                {
+                                    return new ValidationResult(false, string.Format("{0} folder must exist", Name));
+                                }
 
+                            }
                         }
+                    }
+                    catch (Exception e)
+                    {
+                        return new ValidationResult(false, "Illegal characters or " + e.Message);
                     }
                     return new ValidationResult(true, null);
                 }

@@ -78,13 +78,13 @@ namespace Trunking_Recorder
                 // Setup for multi-station calls
                 if (talkgroupinfo.calltype == "2")
                 {
+                    List<string> tgStationIds = new List<string> { tgStationId };
                     foreach (CallTarget target in talkgroupinfo.CallTargets)
                     {
-                        // Compares against the whole accumulated id string, so only a target equal
-                        // to that entire string is skipped. Once a second id has been appended,
-                        // later repeats are no longer caught.
-                        if (tgStationId != target.targetid) //filter out any duplicate id's, sometimes missing in type 2 calls
+                        // Each id already joined is skipped, the first target's among them.
+                        if (!tgStationIds.Contains(target.targetid)) //filter out any duplicate id's, sometimes missing in type 2 calls
                         {
+                            tgStationIds.Add(target.targetid);
                             // Trim removes only leading and trailing spaces of ", id", so a blank
                             // target id leaves a trailing comma.
                             tgStationId += string.Format(", {0}", target.targetid).Trim();
@@ -194,7 +194,8 @@ namespace Trunking_Recorder
                     // removal path.
                     if (item.Value != null)
                     {
-                        strReplaceValue = item.Value;
+                        // "$" is doubled so the regex replacement writes it as it is
+                        strReplaceValue = item.Value.Replace("$", "$$");
                     }
                     //strip out the placeholder if no data
                     if (strReplaceValue.Length == 0)
@@ -221,8 +222,7 @@ namespace Trunking_Recorder
                             // Keys act as regex patterns and are applied in dictionary order with
                             // no word boundary. Because "%tgtname" comes before shorter keys and
                             // "%receivervco" before "%receiver", the longer names are consumed
-                            // first. The value goes into a replacement string, so a "$" in the
-                            // data is read as a substitution token.
+                            // first.
                             CustomMetaDataFormat = (rgxTGMetaDataPlaceholderSpecialization.Replace(CustomMetaDataFormat, @"${1}"+ strReplaceValue+ @"${2}"));
                         }
                         //simple replace of only placeholders

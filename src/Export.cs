@@ -91,8 +91,12 @@ namespace Trunking_Recorder
             }
 
 
-            // convert the generated absolute path to a relative valid for the webbrowser
-            ExportResults.exportpath = ExportResults.exportpath.Replace(AudioOutputFolder, "");
+            // convert the generated absolute path to a relative valid for the webbrowser; with an
+            // empty audio folder it is already relative
+            if (AudioOutputFolder.Length > 0)
+            {
+                ExportResults.exportpath = ExportResults.exportpath.Replace(AudioOutputFolder, "");
+            }
             ExportResults.exportpath = ExportResults.exportpath.TrimStart(new Char[] { '\\', '/' });
             ExportResults.exportpath = string.Format("/media/{0}", ExportResults.exportpath);
 
@@ -170,8 +174,9 @@ namespace Trunking_Recorder
                         continue;
                     }
 
-                    // A file that fails to read is skipped silently and does not count. Any frames
-                    // already written from it stay in the output.
+                    // A file that fails to read is skipped and does not count. Any frames already
+                    // written from it are cut from the output.
+                    long FileStart = outfile.Position;
                     try
                     {
                         if (File.Exists(filename))
@@ -196,8 +201,10 @@ namespace Trunking_Recorder
                             log.Error(string.Format("Skipping file during export since it does not exist: {0}", filename));
                         }
                     } 
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        log.Error(string.Format("Skipping file during export since it could not be read: {0} Error: {1}", filename, ex.Message));
+                        outfile.SetLength(FileStart);
                     }
 
                 }

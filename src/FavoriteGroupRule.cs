@@ -56,8 +56,8 @@ namespace Trunking_Recorder
                     foreach (Favorites.Group r in Configure.FavGroups)
                     {
                         // Lowercasing both sides makes "Fire" and "fire" collide. The edited group
-                        // matches itself, so only a count above one fails.
-                        if (r.Label.ToLower() == fg.Label.ToLower()) { NameCount++; }
+                        // matches itself, so only a count above one fails. A new row has no label yet.
+                        if (r.Label != null && r.Label.ToLower() == fg.Label.ToLower()) { NameCount++; }
                     }
                     if (NameCount > 1)
                     {

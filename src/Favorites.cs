@@ -11,6 +11,8 @@ namespace Trunking_Recorder
     /// </summary>
     public static class Favorites
     {
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
         public class Group
         {
             
@@ -28,8 +30,8 @@ namespace Trunking_Recorder
         private static List<Favorites.Group> FavGroups = new List<Favorites.Group>();
 
         /// <summary>
-        /// Any database error leaves the cache empty or part-filled with no error reported. The
-        /// cache is replaced even when the caller ignores the result.
+        /// Any database error is logged and leaves the cache empty or part-filled. The cache is
+        /// replaced even when the caller ignores the result.
         /// </summary>
         public static List<Favorites.Group> LoadFavoriteGroups()
         {
@@ -41,9 +43,9 @@ namespace Trunking_Recorder
                 {
                     favgroup.GroupMembers = Database.Manager.SelectFavGroupMembers(favgroup.ID);
                 }
-            } catch (Exception)
+            } catch (Exception ex)
             {
-
+                log.Error(string.Format("Error loading the favorite groups: {0}", ex.Message));
             }
 
             return FavGroups;

@@ -35,8 +35,11 @@ namespace Trunking_Recorder
                     .Trim(new char[] { '.', ' ' });
 
             //we need to filter out some extended characters
-            folder = string.Join("_", folder.Split(ExtendedInvalidFolderChar, System.StringSplitOptions.RemoveEmptyEntries))
-                    .Trim(new char[] { '.', ' ' });
+            if (extended)
+            {
+                folder = string.Join("_", folder.Split(ExtendedInvalidFolderChar, System.StringSplitOptions.RemoveEmptyEntries))
+                        .Trim(new char[] { '.', ' ' });
+            }
 
             return folder;
         }

@@ -773,6 +773,8 @@ namespace Trunking_Recorder
 						log.InfoFormat("Webserver Certificate has changed and needs to be reloaded, Old Cert Subject:'{0}', Expire Date:'{1}', Hash:'{2}' New Cert Subject:'{3}', Expire Date:'{4}', Hash:'{5}'", CurrentCert.Subject, CurrentCert.NotAfter.ToString("MM/dd/yyyy hh:mm tt"), CurrentCert.GetCertHashString(), NewCert.Subject, NewCert.NotAfter.ToString("MM/dd/yyyy hh:mm tt"), NewCert.GetCertHashString());
 						WebServer.Restart();
 					}
+					// The web server loads its own copy, so this one is only for the comparison
+					NewCert.Dispose();
 				}
 			}
 			else

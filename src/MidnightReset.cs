@@ -50,13 +50,13 @@ namespace Trunking_Recorder
 
         private static double GetSleepTime()
         {
-            // Local midnight at the start of tomorrow, taken from the system clock, while "now"
-            // comes from TimeSynch.Now.
-            var now = DateTime.Today.AddDays(1);
+            // Local midnight at the start of tomorrow, taken from the same clock as "now",
+            // TimeSynch.Now.
+            var now = TimeSynch.Now.Date.AddDays(1);
 
             TimeSpan timeSpan = now - TimeSynch.Now;
             double num = timeSpan.TotalMilliseconds;
-            // The extra second puts the tick just after midnight, so DateTime.Today already reads
+            // The extra second puts the tick just after midnight, so TimeSynch.Now already reads
             // the new day when it fires.
             num += 1000;
             return num;
@@ -73,10 +73,10 @@ namespace Trunking_Recorder
         //System time changed, recalculate the interval
         private static void OnSystemTimeChanged(object sender, EventArgs e)
         {
+			// Cached culture data is cleared first so that time zone or format changes take effect.
 			// Casting to int drops the fraction; it only fails if the gap exceeds about 24 days.
-			// Cached culture data is cleared so that time zone or format changes take effect.
-			timer.Interval = ((int)GetSleepTime());     //change the interval
 			System.Globalization.CultureInfo.CurrentCulture.ClearCachedData();
+			timer.Interval = ((int)GetSleepTime());     //change the interval
 		}
     }
 }

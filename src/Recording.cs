@@ -182,15 +182,18 @@ namespace Trunking_Recorder
             log.Debug(string.Format("Recording format = {0},{1},{2}", AudioSampleRate, AudioBitRate, AudioChannels));
 
             RecordingStreams[DeviceNumber].AudioWaveIn.DataAvailable += RecordingAudioStream_DataAvailable;
+            // The name of a removed or invalid device cannot be read, so it stays empty
+            string ProductName = "";
             try {
+                ProductName = WaveIn.GetCapabilities(DeviceNumber).ProductName;
                 RecordingStreams[DeviceNumber].AudioWaveIn.StartRecording();
             }
             catch (Exception ex) {
-                log.Error(string.Format("Error starting recording using device '{0}' ({1}) for Voice Receiver '{2}', Error received: '{3}'", WaveIn.GetCapabilities(DeviceNumber).ProductName, DeviceNumber, AudioReceiverName, ex.Message));
+                log.Error(string.Format("Error starting recording using device '{0}' ({1}) for Voice Receiver '{2}', Error received: '{3}'", ProductName, DeviceNumber, AudioReceiverName, ex.Message));
                 // The dialog runs on its own thread so the caller is not blocked waiting for the
                 // user.
                 new Thread(() => { 
-                    MessageBoxResult result = System.Windows.MessageBox.Show(string.Format("An error was encountered when trying to start audio recording using device '{0}' ({1}) for Voice Receiver '{2}'.\n\nError received: '{3}'\n\nThis issue may be caused by Windows 10 privacy settings preventing access to the virtual audio cables or microphone.\nWould you like to open the Microphone privacy options screen?", WaveIn.GetCapabilities(DeviceNumber).ProductName, DeviceNumber, AudioReceiverName, ex.Message), "Error starting audio recording", MessageBoxButton.YesNo, MessageBoxImage.Error);
+                    MessageBoxResult result = System.Windows.MessageBox.Show(string.Format("An error was encountered when trying to start audio recording using device '{0}' ({1}) for Voice Receiver '{2}'.\n\nError received: '{3}'\n\nThis issue may be caused by Windows 10 privacy settings preventing access to the virtual audio cables or microphone.\nWould you like to open the Microphone privacy options screen?", ProductName, DeviceNumber, AudioReceiverName, ex.Message), "Error starting audio recording", MessageBoxButton.YesNo, MessageBoxImage.Error);
                     if (result == MessageBoxResult.Yes) {
                         System.Diagnostics.Process.Start(string.Format("ms-settings:privacy-microphone"));
                     }
@@ -199,7 +202,7 @@ namespace Trunking_Recorder
                 
             }
 
-            log.Debug(string.Format("Recording using device '{0}' ({1}) for Voice Receiver '{2}'", WaveIn.GetCapabilities(DeviceNumber).ProductName, DeviceNumber, AudioReceiverName));
+            log.Debug(string.Format("Recording using device '{0}' ({1}) for Voice Receiver '{2}'", ProductName, DeviceNumber, AudioReceiverName));
             
             return true;
         }

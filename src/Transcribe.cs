@@ -84,9 +84,8 @@ namespace Trunking_Recorder
                     (result, timeSpan, retryCount, context) =>
                     {
                         var log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-                        // This handler runs only for retried results, so result.Result is a
-                        // response here, not an exception.
-                        log.Info($"Call transcribe request failed with status code '{result.Result.StatusCode}', status '{result.Result.ResponseStatus}'. Waiting {timeSpan.TotalSeconds} seconds before next retry, retry attempt {retryCount}");
+                        // A retried WebException leaves result.Result null and gives result.Exception.
+                        log.Info($"Call transcribe request failed with status code '{result.Result?.StatusCode}', status '{result.Result?.ResponseStatus.ToString() ?? result.Exception?.Message}'. Waiting {timeSpan.TotalSeconds} seconds before next retry, retry attempt {retryCount}");
                     }
             );
 

@@ -57,5 +57,29 @@ namespace TrunkingRecorder.Tests
                 Assert.Equal(12000, reader.SampleCount);
             }
         }
+
+        [Fact]
+        public void Calls_WithAnEmptyAudioFolderExportsUnderTheCurrentFolder()
+        {
+            WriteWave("call.wav", 800);
+            string Current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(AudioFolder);
+            try
+            {
+                WebServer.CallData calls = new WebServer.CallData
+                {
+                    data = new List<WebServer.CallItem> { new WebServer.CallItem { AudioFilename = "/media/call.wav" } }
+                };
+
+                Export.Results result = new Export().Calls(calls, "picked", "");
+
+                Assert.Equal(Export.exportsuccess.True, result.success);
+                Assert.Equal("/media/audio_export/picked.wav", result.exportpath.Replace('\\', '/'));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(Current);
+            }
+        }
     }
 }

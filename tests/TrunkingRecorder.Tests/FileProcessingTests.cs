@@ -13,9 +13,10 @@ namespace TrunkingRecorder.Tests
         }
 
         [Fact]
-        public void FilterFolderPath_Extended_ReplacesDriveAndWildcardCharacters()
+        public void FilterFolderPath_OnlyExtended_ReplacesDriveAndWildcardCharacters()
         {
             Assert.Equal("Fire_Dispatch_x", FileProcessing.FilterFolderPath("Fire:Dispatch*?x", true));
+            Assert.Equal("C:/Calls/Fire", FileProcessing.FilterFolderPath("C:/Calls/Fire", false));
         }
     }
 }

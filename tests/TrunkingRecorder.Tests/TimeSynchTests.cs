@@ -30,5 +30,22 @@ namespace TrunkingRecorder.Tests
                 NextSync(600);
             }
         }
+
+        [Fact]
+        public void MidnightTimer_CountsToMidnightOnTheSyncedClock()
+        {
+            FieldInfo Offset = TimeSynchType.GetField("NTPOffset", BindingFlags.NonPublic | BindingFlags.Static);
+            try
+            {
+                // The synced clock has passed midnight while the system clock has not
+                Offset.SetValue(null, DateTime.Today.AddDays(1).AddSeconds(30) - DateTime.Now);
+                double Sleep = (double)typeof(MidnightReset).GetMethod("GetSleepTime", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                Assert.InRange(Sleep, TimeSpan.FromHours(23).TotalMilliseconds, TimeSpan.FromHours(24).TotalMilliseconds + 1000);
+            }
+            finally
+            {
+                Offset.SetValue(null, TimeSpan.Zero);
+            }
+        }
     }
 }
