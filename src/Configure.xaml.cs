@@ -177,10 +177,15 @@ namespace Trunking_Recorder
         private void Save_Click(object sender, RoutedEventArgs e)
         {
             SaveSettings();
-            Settings.SaveCallStreamingSettings();
-            Settings.SaveCallUploadingSettings();
-            Settings.SaveCallTranscribeSettings();
-            Settings.SaveCallPurgeSettings();
+            // Each list is saved even when one before it fails; the log names the one that failed
+            bool ListsSaved = Settings.SaveCallStreamingSettings();
+            ListsSaved &= Settings.SaveCallUploadingSettings();
+            ListsSaved &= Settings.SaveCallTranscribeSettings();
+            ListsSaved &= Settings.SaveCallPurgeSettings();
+            if (!ListsSaved)
+            {
+                MessageBox.Show(this, "Unable to save the call streaming, upload, transcribe or purge settings.", "Settings", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             // The purge and certificate timers follow their settings at once, as Startup sets them
             if (Settings.RecordingPurgeEnabled)
             {

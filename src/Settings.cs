@@ -2103,8 +2103,8 @@ namespace Trunking_Recorder
                 {
                     _CallStreamsSettingsSearchValue = value;
                     // Refresh runs the filter delegate for each stream, which updates the rows'
-                    // Visibility. The view must already exist, because a null view throws here.
-                    _CallStreamsSettingsView.Refresh();
+                    // Visibility. A failed first load leaves no view; the next load applies the search.
+                    _CallStreamsSettingsView?.Refresh();
                     NotifyStaticPropertyChanged("CallStreamingSettingsSearch");
                 }
             }
@@ -2115,7 +2115,7 @@ namespace Trunking_Recorder
         {
             try
             {
-                // A database failure is swallowed, and the previous list and view stay in place.
+                // A database failure is logged, and the previous list and view stay in place.
                 _CallStreamsSettings = new ObservableCollection<CallStreamSetting>(Manager.SelectCallStreams());
                 
                 // The view is created again for the new collection, so an earlier search applies
@@ -2133,6 +2133,7 @@ namespace Trunking_Recorder
             }
             catch (Exception ex)
             {
+                log.Error(String.Format("Database error loading the call streaming settings '{0}'", ex.Message));
             }
         }
 
@@ -2164,7 +2165,7 @@ namespace Trunking_Recorder
             NotifyStaticPropertyChanged("CallStreamsSettings");
         }
 
-        public static void SaveCallStreamingSettings()
+        public static bool SaveCallStreamingSettings()
         {
             try
             {
@@ -2172,7 +2173,10 @@ namespace Trunking_Recorder
             }
             catch (Exception ex)
             {
+                log.Error(String.Format("Database error saving the call streaming settings '{0}'", ex.Message));
+                return false;
             }
+            return true;
         }
 
         /// <summary>
@@ -2255,7 +2259,7 @@ namespace Trunking_Recorder
                 if (value != _CallTranscribeMembersSearchValue)
                 {
                     _CallTranscribeMembersSearchValue = value;
-                    _CallTranscribeMembersView.Refresh();
+                    _CallTranscribeMembersView?.Refresh();
                     NotifyStaticPropertyChanged("CallTranscribeMembersSearch");
                 }
             }
@@ -2277,7 +2281,7 @@ namespace Trunking_Recorder
             );
         }
 
-        public static void SaveCallTranscribeSettings()
+        public static bool SaveCallTranscribeSettings()
         {
             try
             {
@@ -2285,7 +2289,10 @@ namespace Trunking_Recorder
             }
             catch (Exception ex)
             {
+                log.Error(String.Format("Database error saving the call transcribe settings '{0}'", ex.Message));
+                return false;
             }
+            return true;
         }
 
         public static void GetCallPurgeSettings()
@@ -2440,7 +2447,7 @@ namespace Trunking_Recorder
                 if (value != _CallPurgeMembersSearchValue)
                 {
                     _CallPurgeMembersSearchValue = value;
-                    _CallPurgeMembersView.Refresh();
+                    _CallPurgeMembersView?.Refresh();
                     NotifyStaticPropertyChanged("CallPurgeMembersSearch");
                 }
             }
@@ -2462,7 +2469,7 @@ namespace Trunking_Recorder
             );
         }
 
-        public static void SaveCallPurgeSettings()
+        public static bool SaveCallPurgeSettings()
         {
             try
             {
@@ -2470,7 +2477,10 @@ namespace Trunking_Recorder
             }
             catch (Exception ex)
             {
+                log.Error(String.Format("Database error saving the call purge settings '{0}'", ex.Message));
+                return false;
             }
+            return true;
         }
         #endregion
 
@@ -2554,7 +2564,7 @@ namespace Trunking_Recorder
                 if (value != _CallUploadsSettingsSearchValue)
                 {
                     _CallUploadsSettingsSearchValue = value;
-                    _CallUploadsSettingsView.Refresh();
+                    _CallUploadsSettingsView?.Refresh();
                     NotifyStaticPropertyChanged("CallUploadsSettingsSearch");
                 }
             }
@@ -2583,6 +2593,7 @@ namespace Trunking_Recorder
             }
             catch (Exception ex)
             {
+                log.Error(String.Format("Database error loading the call upload settings '{0}'", ex.Message));
             }
         }
 
@@ -2629,7 +2640,7 @@ namespace Trunking_Recorder
             NotifyStaticPropertyChanged("CallUploadsEnabled");
         }
 
-        public static void SaveCallUploadingSettings()
+        public static bool SaveCallUploadingSettings()
         {
             try
             {
@@ -2637,7 +2648,10 @@ namespace Trunking_Recorder
             }
             catch (Exception ex)
             {
+                log.Error(String.Format("Database error saving the call upload settings '{0}'", ex.Message));
+                return false;
             }
+            return true;
         }
 
         public static void SaveCallUploadingSettings(List<CallUploadSetting> CallUploadSet)
@@ -4118,9 +4132,7 @@ namespace Trunking_Recorder
             set
             {
                 Trunking_Recorder.Properties.Settings.Default.APICallUploadIgnoreLabelUpdates = value;
-                // The notification name differs from the property name, so bindings to
-                // APICallUploadIgnoreLabelUpdates are not told of the change.
-                NotifyStaticPropertyChanged("APICallUploadIgnoreLabels");
+                NotifyStaticPropertyChanged("APICallUploadIgnoreLabelUpdates");
             }
         }
         public static string APICallUploadAuthKey
@@ -4261,7 +4273,7 @@ namespace Trunking_Recorder
                                     if (Trunking_Recorder.Properties.Settings.Default.Properties[setting.Key] == null) { continue; }
 
                                     // if the setting actually exists in the new configuration, create it
-                                    if (Trunking_Recorder.Properties.Settings.Default[setting.Key].GetType() == typeof(int))
+                                    if (Trunking_Recorder.Properties.Settings.Default.Properties[setting.Key].PropertyType == typeof(int))
                                     {
                                         int value = 0;
                                         // Text that does not parse as an int is skipped, so the
@@ -4271,7 +4283,7 @@ namespace Trunking_Recorder
                                             Trunking_Recorder.Properties.Settings.Default[setting.Key] = Convert.ToInt32(setting.Value);
                                         }
                                     }
-                                    else if (Trunking_Recorder.Properties.Settings.Default[setting.Key].GetType() == typeof(bool))
+                                    else if (Trunking_Recorder.Properties.Settings.Default.Properties[setting.Key].PropertyType == typeof(bool))
                                     {
                                         // Only the exact text "True" becomes true. Anything else,
                                         // including "true" or an empty value, becomes false.
@@ -4284,7 +4296,7 @@ namespace Trunking_Recorder
                                             Trunking_Recorder.Properties.Settings.Default[setting.Key] = false;
                                         }
                                     }
-                                    else if (Trunking_Recorder.Properties.Settings.Default[setting.Key].GetType() == typeof(double))
+                                    else if (Trunking_Recorder.Properties.Settings.Default.Properties[setting.Key].PropertyType == typeof(double))
                                     {
                                         double value = 0;
                                         // double.TryParse uses the current culture. A value saved
@@ -4295,7 +4307,7 @@ namespace Trunking_Recorder
                                             Trunking_Recorder.Properties.Settings.Default[setting.Key] = Convert.ToDouble(setting.Value);
                                         }
                                     }
-                                    else if (Trunking_Recorder.Properties.Settings.Default[setting.Key].GetType() == typeof(int[]))
+                                    else if (Trunking_Recorder.Properties.Settings.Default.Properties[setting.Key].PropertyType == typeof(int[]))
                                     {
                                         // The int[] value is read one character at a time, one
                                         // digit per element. For example "0300" becomes [0,3,0,0],
@@ -4311,13 +4323,13 @@ namespace Trunking_Recorder
                                         }
                                         Trunking_Recorder.Properties.Settings.Default[setting.Key] = tempint;
                                     }
-                                    else if (Trunking_Recorder.Properties.Settings.Default[setting.Key].GetType() == typeof(string))
+                                    else if (Trunking_Recorder.Properties.Settings.Default.Properties[setting.Key].PropertyType == typeof(string))
                                     {
                                         Trunking_Recorder.Properties.Settings.Default[setting.Key] = setting.Value.ToString();
                                     }
                                     else
                                     {
-                                        log.ErrorFormat("Unknown setting type, Setting: '{0}' Value: '{1}', Type: '{2}'", setting.Key, setting.Value, Trunking_Recorder.Properties.Settings.Default[setting.Key].GetType().FullName);
+                                        log.ErrorFormat("Unknown setting type, Setting: '{0}' Value: '{1}', Type: '{2}'", setting.Key, setting.Value, Trunking_Recorder.Properties.Settings.Default.Properties[setting.Key].PropertyType.FullName);
                                     }
                                 }
 
