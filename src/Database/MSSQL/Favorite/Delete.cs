@@ -35,7 +35,7 @@ namespace Trunking_Recorder.Database.MSSQL.Favorite
         string sql = "DELETE FROM [FavoriteGroups] WHERE ID = @ID and Label = @Label";
         Command = new SqlCommand(sql, Connection);
 
-        sql = "DELETE FROM [FavoriteGroupsMembers] WHERE FavoriteGroupsID = @ID";
+        sql = "DELETE FROM [FavoriteGroupsMembers] WHERE FavoriteGroupsID = @ID AND NOT EXISTS (SELECT 1 FROM [FavoriteGroups] WHERE ID = @ID)";
         CommandMembers = new SqlCommand(sql, Connection);
       }
       catch (Exception err)
@@ -50,6 +50,12 @@ namespace Trunking_Recorder.Database.MSSQL.Favorite
     {
       lock (DBLock)
       {
+        // The connection is closed at the end of every call, so a later call on this instance
+        // opens it again.
+        if (Connection.State == System.Data.ConnectionState.Closed)
+        {
+          Connection.Open();
+        }
         SqlTransaction Transaction = Connection.BeginTransaction();
 
         try
@@ -63,8 +69,8 @@ namespace Trunking_Recorder.Database.MSSQL.Favorite
             Command.Parameters.AddWithValue("Label", FGroup.Label ?? (object)DBNull.Value);
             Command.ExecuteNonQuery();
 
-            // Member rows are keyed only by the favorite group id and are removed even when the
-            // group row did not match.
+            // Member rows are keyed only by the favorite group id and are removed only when the
+            // group row is gone.
             CommandMembers.Parameters.Clear();
             CommandMembers.Parameters.AddWithValue("ID", FGroup.ID);
             // This is set inside the loop, but it must be in place before the first

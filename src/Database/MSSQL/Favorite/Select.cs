@@ -9,8 +9,8 @@ using static Trunking_Recorder.Settings;
 namespace Trunking_Recorder.Database.MSSQL.Favorite
 {
   /// <summary>
-  /// Reads favorite groups and their members. The connection is left open here, unlike the Delete
-  /// and Update classes.
+  /// Reads favorite groups and their members. The connection is closed at the end of every call, as
+  /// in the Delete and Update classes, and opened again by the next call.
   /// </summary>
   class Select
   {
@@ -54,6 +54,10 @@ namespace Trunking_Recorder.Database.MSSQL.Favorite
       {
         List<Favorites.Group> FavGroups = new List<Favorites.Group>();
 
+        if (Connection.State == System.Data.ConnectionState.Closed)
+        {
+          Connection.Open();
+        }
         SqlTransaction Transaction = Connection.BeginTransaction();
         try
         {
@@ -82,10 +86,12 @@ namespace Trunking_Recorder.Database.MSSQL.Favorite
           log.Error(string.Format("Database error in Select FavoriteGroups. '{0}'", err.Message));
           try { Transaction.Rollback(); } catch (Exception e) { log.Error(string.Format("Database rollback error in Select FavoriteGroups. '{0}'", e.Message)); }
           Transaction.Dispose();
+          Connection.Close();
           return FavGroups;
         }
 
         Transaction.Dispose();
+        Connection.Close();
         return FavGroups;
       }
     }
@@ -96,11 +102,16 @@ namespace Trunking_Recorder.Database.MSSQL.Favorite
       {
         List<DBTalkgroup> DBTalkgroupList = new List<DBTalkgroup>();
 
+        if (Connection.State == System.Data.ConnectionState.Closed)
+        {
+          Connection.Open();
+        }
         SqlTransaction Transaction = Connection.BeginTransaction();
         try
         {
-          // Parameters are never cleared, so a second call on the same instance adds a second
-          // FavoriteGroupID parameter; Update creates a new Select for each group for this reason.
+          // Cleared first, so a second call on the same instance does not add a second
+          // FavoriteGroupID parameter.
+          CommandMembers.Parameters.Clear();
           CommandMembers.Parameters.AddWithValue("FavoriteGroupID", (object)FavGroupID);
           CommandMembers.Transaction = Transaction;
           SqlDataReader DataReader = CommandMembers.ExecuteReader();
@@ -133,10 +144,12 @@ namespace Trunking_Recorder.Database.MSSQL.Favorite
           log.Error(string.Format("Database error in  Select FavoriteGroupsMembers. '{0}'", err.Message));
           try { Transaction.Rollback(); } catch (Exception e) { log.Error(string.Format("Database rollback error in Select FavoriteGroupsMembers. '{0}'", e.Message)); }
           Transaction.Dispose();
+          Connection.Close();
           return DBTalkgroupList;
         }
 
         Transaction.Dispose();
+        Connection.Close();
 
         return DBTalkgroupList ;
       }

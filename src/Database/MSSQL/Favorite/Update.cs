@@ -83,14 +83,24 @@ IF @@ROWCOUNT = 0
     {
       lock (DBLock)
       {
+        // The connections are closed at the end of every call, so a later call on this instance
+        // opens them again.
+        if (Connection.State == System.Data.ConnectionState.Closed)
+        {
+          Connection.Open();
+        }
+        if (ConnectionMembers.State == System.Data.ConnectionState.Closed)
+        {
+          ConnectionMembers.Open();
+        }
         SqlTransaction Transaction = Connection.BeginTransaction();
+        SqlTransaction MTransaction = null;
 
         try
         {
           // The current groups are read first so a group whose label did not change causes no
           // write.
           List<Favorites.Group> groups = new Select().Groups();
-          SqlTransaction MTransaction;
 
           Command.Transaction = Transaction;
 
@@ -117,8 +127,7 @@ IF @@ROWCOUNT = 0
             {
               var newid = Command.ExecuteScalar();
               if (newid != null)
-                if (FGroup.ID == 0)
-                  FGroup.ID = (int)newid;
+                FGroup.ID = (int)newid;
             }
 
             List<DBTalkgroup> DBTGrpMembers = new Select().GroupMembers(FGroup.ID);
@@ -170,6 +179,11 @@ IF @@ROWCOUNT = 0
           log.Error(string.Format("Database error in Update FavoriteGroups. '{0}'", err.Message));
           try { Transaction.Rollback(); } catch (Exception e) { log.Error(string.Format("Database rollback error in Update FavoriteGroups. '{0}'", e.Message)); }
           Transaction.Dispose();
+          // Disposing a member transaction that was not committed rolls it back.
+          if (MTransaction != null)
+          {
+            MTransaction.Dispose();
+          }
           Connection.Close();
           ConnectionMembers.Close();
           return false;

@@ -59,6 +59,12 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
         {
             lock (DBLock)
             {
+                // The connection is closed at the end of every call, so a later call on this
+                // instance opens it again.
+                if (Connection.State == System.Data.ConnectionState.Closed)
+                {
+                    Connection.Open();
+                }
                 SqlTransaction trans = Connection.BeginTransaction();
 
                 try

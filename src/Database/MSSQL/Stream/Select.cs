@@ -26,6 +26,9 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
         public Select()
         {
             Connection = new MSSQL.Connection().Connect();
+            // Only Streams uses this connection and opens it again, so a StreamMembers call alone
+            // leaves no connection open.
+            Connection.Close();
             // Member queries run on their own connection while the settings reader is still open
             // on the first one.
             ConnectionMembers = new MSSQL.Connection().Connect();
@@ -60,6 +63,12 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
             lock (DBLock)
             {
                 List<CallStreamSetting> CallStreams = new List<CallStreamSetting>();
+                // The connections are closed at the end of every call, so Streams opens this one
+                // (StreamMembers opens its own).
+                if (Connection.State == System.Data.ConnectionState.Closed)
+                {
+                    Connection.Open();
+                }
                 SqlTransaction trans = Connection.BeginTransaction();
 
                 try
@@ -122,9 +131,13 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
                     {
                         trans.Dispose();
                     }
+                    Connection.Close();
+                    ConnectionMembers.Close();
                     return CallStreams;
                 }
                 trans.Dispose();
+                Connection.Close();
+                ConnectionMembers.Close();
 
                 return CallStreams;
             }
@@ -139,6 +152,11 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
             lock (DBLock)
             {
                 List<DBTalkgroup> talkgroups = new List<DBTalkgroup>();
+                // Closed at the end of every call, so Streams can call this once per stream.
+                if (ConnectionMembers.State == System.Data.ConnectionState.Closed)
+                {
+                    ConnectionMembers.Open();
+                }
                 SqlTransaction trans = ConnectionMembers.BeginTransaction();
 
                 try
@@ -190,6 +208,7 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
                     {
                         trans.Dispose();
                     }
+                    ConnectionMembers.Close();
                     return talkgroups;
                 }
 
@@ -209,6 +228,7 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
                 }
 
                 trans.Dispose();
+                ConnectionMembers.Close();
                 return talkgroups;
             }
         }

@@ -134,7 +134,18 @@ IF @@ROWCOUNT = 0
         {
             lock (DBLock)
             {
+                // The connections are closed at the end of every call, so a later call on this
+                // instance opens them again.
+                if (Connection.State == System.Data.ConnectionState.Closed)
+                {
+                    Connection.Open();
+                }
+                if (ConnectionMembers.State == System.Data.ConnectionState.Closed)
+                {
+                    ConnectionMembers.Open();
+                }
                 var DBTransaction = Connection.BeginTransaction();
+                SqlTransaction DBTransactionMembers = null;
 
                 try
                 {
@@ -210,7 +221,7 @@ IF @@ROWCOUNT = 0
                             // Opened per stream on the members connection and committed before the
                             // next stream. If a later stream fails, this stream's member changes
                             // stay committed even though the settings transaction rolls back.
-                            var DBTransactionMembers = ConnectionMembers.BeginTransaction();
+                            DBTransactionMembers = ConnectionMembers.BeginTransaction();
 
                             CommandMembers.Transaction = DBTransactionMembers;
                             CommandMembersDelete.Transaction = DBTransactionMembers;
@@ -232,11 +243,12 @@ IF @@ROWCOUNT = 0
                                     ))
                                 {
                                     // A disabled member is removed rather than stored as disabled.
-                                    // The delete uses the id carried on the incoming member.
+                                    // The delete uses the id of the stored row, as a member enabled
+                                    // and saved in this session still carries id 0.
                                     if (member.enabled == false)
                                     {
                                         CommandMembersDelete.Parameters.Clear();
-                                        CommandMembersDelete.Parameters.AddWithValue("ID", member.id);
+                                        CommandMembersDelete.Parameters.AddWithValue("ID", CurrentgGroup.id);
                                         CommandMembersDelete.Parameters.AddWithValue("StreamID", CallStream.ID);
 
                                         CommandMembersDelete.ExecuteNonQuery();
@@ -276,6 +288,11 @@ IF @@ROWCOUNT = 0
                     }
 
                     DBTransaction.Dispose();
+                    // Disposing a member transaction that was not committed rolls it back.
+                    if (DBTransactionMembers != null)
+                    {
+                        DBTransactionMembers.Dispose();
+                    }
 
                     Connection.Close();
                     ConnectionMembers.Close();

@@ -60,6 +60,12 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
 
             lock (DBLock)
             {
+                // The connection is closed at the end of every call, so a later call on this
+                // instance opens it again.
+                if (this.Connection.State == System.Data.ConnectionState.Closed)
+                {
+                    this.Connection.Open();
+                }
                 // A failure on any entry rolls back every delete in the list. An empty list
                 // commits nothing.
                 Microsoft.Data.SqlClient.SqlTransaction tran = this.Connection.BeginTransaction();
@@ -105,8 +111,8 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
                 }
 
                 tran.Dispose();
-                // The connection is closed after each call. The next call depends on Connection
-                // reopening it before BeginTransaction.
+                // The connection is closed after each call. The next call opens it again before
+                // BeginTransaction.
                 this.Connection.Close();
                 return true;
             }

@@ -23,6 +23,9 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
         public Select()
         {
             this.Connection = new Connection().Connect();
+            // Only Transcribes uses this connection and opens it again, so a TranscribeMembers call
+            // alone leaves no connection open.
+            this.Connection.Close();
             // A second connection is opened so member rows can be read while the settings reader
             // on the first connection is still open.
             this.ConnectionMembers = new Connection().Connect();
@@ -62,6 +65,12 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
                 List<CallTranscribeSetting> ReturnResults = new List<CallTranscribeSetting>();
                 SqlTransaction transaction;
 
+                // The connections are closed at the end of every call, so Transcribes opens this
+                // one (TranscribeMembers opens its own).
+                if (this.Connection.State == System.Data.ConnectionState.Closed)
+                {
+                    this.Connection.Open();
+                }
                 // The transaction covers only the settings read; member reads run in separate
                 // transactions on the other connection.
                 transaction = this.Connection.BeginTransaction();
@@ -126,6 +135,8 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
                     }
 
                     transaction.Dispose();
+                    this.Connection.Close();
+                    this.ConnectionMembers.Close();
 
                     // On failure the settings read so far are returned instead of throwing, so
                     // callers can get a shorter list.
@@ -133,6 +144,8 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
                 }
 
                 transaction.Dispose();
+                this.Connection.Close();
+                this.ConnectionMembers.Close();
 
                 return ReturnResults;
             }
@@ -147,6 +160,11 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
                 List<DBTalkgroup> ReturnResults = new List<DBTalkgroup>();
                 SqlTransaction transaction;
 
+                // Closed at the end of every call, so Transcribes can call this once per setting.
+                if (this.ConnectionMembers.State == System.Data.ConnectionState.Closed)
+                {
+                    this.ConnectionMembers.Open();
+                }
                 transaction = this.ConnectionMembers.BeginTransaction();
                 
                 try
@@ -196,6 +214,7 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
                     }
 
                     transaction.Dispose();
+                    this.ConnectionMembers.Close();
 
                     // On a database error an empty or partial member list is returned and
                     // talkgroups are not added.
@@ -225,6 +244,7 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
                 }
 
                 transaction.Dispose();
+                this.ConnectionMembers.Close();
                 return ReturnResults;
             }
         }

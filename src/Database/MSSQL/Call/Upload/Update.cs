@@ -140,7 +140,18 @@ IF @@ROWCOUNT = 0
             // concurrent calls on one instance must not interleave.
             lock (DBLock)
             {
+                // The connections are closed at the end of every call, so a later call on this
+                // instance opens them again.
+                if (this.Connection.State == System.Data.ConnectionState.Closed)
+                {
+                    this.Connection.Open();
+                }
+                if (this.ConnectionMembers.State == System.Data.ConnectionState.Closed)
+                {
+                    this.ConnectionMembers.Open();
+                }
                 Microsoft.Data.SqlClient.SqlTransaction tran = this.Connection.BeginTransaction();
+                Microsoft.Data.SqlClient.SqlTransaction tranmembers = null;
 
                 try
                 {
@@ -229,7 +240,7 @@ IF @@ROWCOUNT = 0
                         {
                             // Each entry's members commit on their own. If a later entry fails,
                             // the settings roll back but these members stay committed.
-                            Microsoft.Data.SqlClient.SqlTransaction tranmembers = this.ConnectionMembers.BeginTransaction();
+                            tranmembers = this.ConnectionMembers.BeginTransaction();
                             CommandMembers.Transaction = tranmembers;
                             CommandMembersDelete.Transaction = tranmembers;
 
@@ -253,12 +264,13 @@ IF @@ROWCOUNT = 0
                                         DBCallUploadMember.queueskip != CallUploadMember.queueskip ||
                                         DBCallUploadMember.streamid != CallUploadMember.streamid)
                                     {
-                                        // Unchecking a member deletes it by its own id. The row is
-                                        // not kept as a disabled row.
+                                        // Unchecking a member deletes it by the id of its stored row, as
+                                        // a member checked and saved in this session still carries id 0.
+                                        // The row is not kept as a disabled row.
                                         if (CallUploadMember.enabled == false)  // the user unchecked the box so we are deleting this member
                                         {
                                             CommandMembersDelete.Parameters.Clear();
-                                            CommandMembersDelete.Parameters.AddWithValue("ID", CallUploadMember.id);
+                                            CommandMembersDelete.Parameters.AddWithValue("ID", DBCallUploadMember.id);
                                             CommandMembersDelete.Parameters.AddWithValue("CallUploadID", CallUpload.ID);
                                             CommandMembersDelete.ExecuteNonQuery();
                                         }
@@ -295,8 +307,13 @@ IF @@ROWCOUNT = 0
                         log.Error(String.Format("Database rollback error in Update CallUploadGroups. '{0}'", exRollback.Message)); ;
                     }
                     // The connections are closed after every call, whether it succeeds or fails.
-                    // The next call depends on Connection reopening them before BeginTransaction.
+                    // The next call opens them again before BeginTransaction.
                     tran.Dispose();
+                    // Disposing a member transaction that was not committed rolls it back.
+                    if (tranmembers != null)
+                    {
+                        tranmembers.Dispose();
+                    }
                     this.Connection.Close();
                     this.ConnectionMembers.Close();
                     return false;
