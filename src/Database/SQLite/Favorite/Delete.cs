@@ -6,7 +6,7 @@ using System.Reflection;
 namespace Trunking_Recorder.Database.SQLite.Favorite
 {
     /// <summary>
-    /// Deletes favourite groups (by ID and label) and their members (by ID). Returns false on error.
+    /// Deletes favourite groups (by ID and label) and the members of those deleted. Returns false on error.
     /// </summary>
     class Delete
     {
@@ -21,7 +21,7 @@ namespace Trunking_Recorder.Database.SQLite.Favorite
                     foreach (Favorites.Group FGroup in FavGroups)
                     {
                         Sql.Execute(T.Connection, T, "DELETE FROM FavoriteGroups WHERE ID = @ID and Label = @Label", "ID", FGroup.ID, "Label", FGroup.Label);
-                        Sql.Execute(T.Connection, T, "DELETE FROM FavoriteGroupsMembers WHERE FavoriteGroupsID = @ID", "ID", FGroup.ID);
+                        Sql.Execute(T.Connection, T, "DELETE FROM FavoriteGroupsMembers WHERE FavoriteGroupsID = @ID AND NOT EXISTS (SELECT 1 FROM FavoriteGroups WHERE ID = @ID)", "ID", FGroup.ID);
                     }
                     return true;
                 });
