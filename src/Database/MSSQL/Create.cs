@@ -58,13 +58,17 @@ namespace Trunking_Recorder.Database.MSSQL
             string name = QuoteName(inputFile);
             string folder = QuoteLiteral(inputFolder);
             string file = QuoteLiteral(inputFile);
-            // When the folder is empty, no attach statement is built.
+            // When the folder is empty, no attach statement is built and nothing is run.
             if (inputFolder.Length > 0)
             {
                 // FOR ATTACH needs the file names to match what Database wrote, including the
                 // "_log" suffix on the log file.
                 sSQL =
                     $@"CREATE DATABASE [{name}] ON PRIMARY (NAME = [{name}_Data], FILENAME = '{folder}\{file}.mdf', SIZE = 1MB, FILEGROWTH = 10%) LOG ON (NAME = [{name}_Log], FILENAME = '{folder}\{file}_log.ldf', SIZE = 1MB, FILEGROWTH = 10%) FOR ATTACH;";
+            }
+            else
+            {
+                return;
             }
 
             using (SqlCommand DBComm = new SqlCommand(sSQL, DBCreateConnection))

@@ -111,7 +111,7 @@ namespace Trunking_Recorder.Database.MSSQL
         }
         /// <summary>
         /// Returns true when sys.databases has a row with the given name; ExecuteScalar yields null
-        /// when no row matches.
+        /// when no row matches. A database error reaches the caller.
         /// </summary>
         public static bool DatabaseExists(string DBName, SqlConnection Connection)
         {
@@ -149,7 +149,7 @@ namespace Trunking_Recorder.Database.MSSQL
                 }
                 DBCheckTransaction.Dispose();
                 
-                return DBTableCreated;
+                throw;
             }
             DBCheckTransaction.Dispose();
             return DBTableCreated;

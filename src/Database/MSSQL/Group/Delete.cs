@@ -48,6 +48,11 @@ namespace Trunking_Recorder.Database.MSSQL.Group
             lock (DBLock)
             {
                 int deleteResult;
+                // The connection is closed at the end of each purge, so a later purge opens it again.
+                if (Connection.State == ConnectionState.Closed)
+                {
+                    Connection.Open();
+                }
                 // Start a local transaction.
                 SqlTransaction sqlTran = Connection.BeginTransaction();
                 try
@@ -59,13 +64,32 @@ namespace Trunking_Recorder.Database.MSSQL.Group
                     if (deleteResult > 0)
                     {
                         // The reload only happens after commit and only when rows were deleted.
-                        Manager.AllTalkgroups = new Group.Select().Talkgroups();
+                        // Insert changes the list under its lock, so an insert made meanwhile is not
+                        // left in the replaced list.
+                        lock (Insert.DBLock)
+                        {
+                            Manager.AllTalkgroups = new Group.Select().Talkgroups();
+                        }
                     }
                 }
                 catch (Exception ex)
                 {
-                    sqlTran.Rollback();
+                    // When the reload fails after the commit, the rollback throws too; the original
+                    // error is the one passed on.
+                    try
+                    {
+                        sqlTran.Rollback();
+                    }
+                    catch (Exception rollback)
+                    {
+                        log.Error(String.Format("Database rollback error in PurgeGroups. '{0}'", rollback.Message));
+                    }
                     throw new Exception(ex.Message);
+                }
+                finally
+                {
+                    sqlTran.Dispose();
+                    Connection.Close();
                 }
                 return deleteResult;
             }

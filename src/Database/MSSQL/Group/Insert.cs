@@ -1,6 +1,7 @@
 using log4net;
 using Microsoft.Data.SqlClient;
 using System;
+using System.Data;
 using System.Reflection;
 using System.Xml.Serialization;
 using static Trunking_Recorder.Settings;
@@ -18,7 +19,7 @@ namespace Trunking_Recorder.Database.MSSQL.Group
     static SqlCommand Command;
     const bool DBTracing = false;
     const bool DBTracingTime = false;
-    static Object DBLock = new Object();
+    internal static Object DBLock = new Object();
 
     static Insert()
     {
@@ -31,8 +32,11 @@ namespace Trunking_Recorder.Database.MSSQL.Group
       try
       {
         // The updlock and serializable hints hold a range lock from the UPDATE to the INSERT, so
-        // two writers cannot both see zero rows and insert the same ID and SystemID twice.
+        // two writers cannot both see zero rows and insert the same ID and SystemID twice. The
+        // transaction keeps the lock until the INSERT; XACT_ABORT rolls it back on any error.
         string sql = @"
+SET XACT_ABORT ON;
+BEGIN TRANSACTION;
 UPDATE [Groups] WITH (updlock, serializable)
 SET    [Label] = @Label,
        [Tag] = @Tag
@@ -50,7 +54,8 @@ IF @@ROWCOUNT = 0
                   @Label,
                   @Tag,
                   @SystemID);
-  END";
+  END
+COMMIT TRANSACTION;";
 
         Command = new SqlCommand(sql, Connection);
       }
@@ -75,6 +80,11 @@ IF @@ROWCOUNT = 0
           {
             try
             {
+              // A server restart closes the shared connection; it is opened again here.
+              if (Connection.State == ConnectionState.Closed)
+              {
+                Connection.Open();
+              }
               Command.Parameters.Clear();
               Command.Parameters.AddWithValue("ID", GroupInfo.targetid ?? (object)DBNull.Value);
               Command.Parameters.AddWithValue("Label", GroupInfo.targetlabel ?? (object)DBNull.Value);

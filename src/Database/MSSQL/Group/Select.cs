@@ -2,6 +2,7 @@ using log4net;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Reflection;
 using static Trunking_Recorder.Settings;
@@ -48,8 +49,12 @@ namespace Trunking_Recorder.Database.MSSQL.Group
       {
         List<DBTalkgroup> DBTalkgroupList = new List<DBTalkgroup>();
 
-        // The connection is closed after each call, success or failure, so Connection must reopen
-        // it before the next BeginTransaction.
+        // The connection is closed after each call, success or failure, so it is opened again here
+        // before the next BeginTransaction.
+        if (Connection.State == ConnectionState.Closed)
+        {
+          Connection.Open();
+        }
         SqlTransaction Transaction = Connection.BeginTransaction();
         try
         {

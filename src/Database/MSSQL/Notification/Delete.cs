@@ -2,6 +2,7 @@ using log4net;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Reflection;
 
 namespace Trunking_Recorder.Database.MSSQL.Notification
@@ -50,6 +51,11 @@ namespace Trunking_Recorder.Database.MSSQL.Notification
     {
       lock (DBLock)
       {
+        // The connection is closed at the end of each call, so a later call opens it again.
+        if (Connection.State == ConnectionState.Closed)
+        {
+          Connection.Open();
+        }
         SqlTransaction Transaction = Connection.BeginTransaction();
 
         try

@@ -2,6 +2,7 @@ using log4net;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Reflection;
 using static Trunking_Recorder.Notifications;
@@ -10,8 +11,8 @@ using static Trunking_Recorder.Settings;
 namespace Trunking_Recorder.Database.MSSQL.Notification
 {
   /// <summary>
-  /// Reads notification rules and the talkgroups attached to each one. The connection stays open
-  /// between calls.
+  /// Reads notification rules and the talkgroups attached to each one. The connection is closed at
+  /// the end of each call and opened again by the next.
   /// </summary>
   class Select
   {
@@ -55,11 +56,16 @@ namespace Trunking_Recorder.Database.MSSQL.Notification
       {
         List<CallNotification> CallNotifications = new List<CallNotification>();
 
+        if (Connection.State == ConnectionState.Closed)
+        {
+          Connection.Open();
+        }
         SqlTransaction Transaction = Connection.BeginTransaction();
+        SqlDataReader DataReader = null;
         try
         {
           Command.Transaction = Transaction;
-          SqlDataReader DataReader = Command.ExecuteReader();
+          DataReader = Command.ExecuteReader();
 
           while (DataReader.Read())
           {
@@ -89,12 +95,15 @@ namespace Trunking_Recorder.Database.MSSQL.Notification
         catch (Exception err)
         {
           log.Error(string.Format("Database error in Select CallNotificaitonGroups. '{0}'", err.Message));
+          DataReader?.Dispose();
           try { Transaction.Rollback(); } catch (Exception e) { log.Error(string.Format("Database rollback error in Select CallNotificaitonGroups. '{0}'", e.Message)); }
           Transaction.Dispose();
+          Connection.Close();
           return CallNotifications;
         }
 
         Transaction.Dispose();
+        Connection.Close();
         return CallNotifications;
       }
     }
@@ -105,14 +114,18 @@ namespace Trunking_Recorder.Database.MSSQL.Notification
       {
         List<DBTalkgroup> DBTalkgroupList = new List<DBTalkgroup>();
 
+        if (Connection.State == ConnectionState.Closed)
+        {
+          Connection.Open();
+        }
         SqlTransaction Transaction = Connection.BeginTransaction();
+        SqlDataReader DataReader = null;
         try
         {
-          // Parameters are not cleared, so calling this twice on one instance adds a duplicate
-          // CallNotificationID parameter and the query fails.
+          CommandMembers.Parameters.Clear();
           CommandMembers.Parameters.AddWithValue("CallNotificationID", (object)CallNotificationID);
           CommandMembers.Transaction = Transaction;
-          SqlDataReader DataReader = CommandMembers.ExecuteReader();
+          DataReader = CommandMembers.ExecuteReader();
 
           while (DataReader.Read())
           {
@@ -142,12 +155,15 @@ namespace Trunking_Recorder.Database.MSSQL.Notification
         {
           // Errors are logged and the rows read so far are returned, never an exception.
           log.Error(string.Format("Database error in  Select CallNotificaitonGroupsMembers. '{0}'", err.Message));
+          DataReader?.Dispose();
           try { Transaction.Rollback(); } catch (Exception e) { log.Error(string.Format("Database rollback error in Select CallNotificaitonGroupsMembers. '{0}'", e.Message)); }
           Transaction.Dispose();
+          Connection.Close();
           return DBTalkgroupList;
         }
 
         Transaction.Dispose();
+        Connection.Close();
 
         return DBTalkgroupList;
       }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using Microsoft.Data.SqlClient;
 using static Trunking_Recorder.Notifications;
@@ -136,6 +137,15 @@ IF @@ROWCOUNT = 0
         {
             lock (DBLock)
             {
+                // Both connections are closed at the end of each call, so a later call opens them again.
+                if (Connection.State == ConnectionState.Closed)
+                {
+                    Connection.Open();
+                }
+                if (ConnectionMembers.State == ConnectionState.Closed)
+                {
+                    ConnectionMembers.Open();
+                }
                 SqlTransaction trans = Connection.BeginTransaction();
 
                 try
@@ -193,7 +203,7 @@ IF @@ROWCOUNT = 0
                             object nID = Command.ExecuteScalar();
                             if (nID != null)
                             {
-                                if (CallNotification.ID == 0)
+                                if (CallNotification.ID <= 0)
                                 {
                                     // The new ID must be assigned before the member writes below,
                                     // which key on CallNotification.ID.

@@ -2,6 +2,7 @@ using log4net;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using static Trunking_Recorder.Settings;
 
@@ -49,6 +50,10 @@ namespace Trunking_Recorder.Database.MSSQL.Receiver
             lock (SelectReceiversLock)
             {
                 var result = new List<DBReceiver>();
+                if (Connection.State == ConnectionState.Closed)
+                {
+                    Connection.Open();
+                }
                 // Read-only query wrapped in a transaction. On failure it is rolled back, and any
                 // rows read before the error are still returned.
                 var DBTransaction = Connection.BeginTransaction();
@@ -101,8 +106,7 @@ namespace Trunking_Recorder.Database.MSSQL.Receiver
                 }
 
                 DBTransaction.Dispose();
-                // Closed after every call. Later calls depend on the connection accepting
-                // BeginTransaction again.
+                // Closed after every call; the next call opens it again.
                 Connection.Close();
 
                 return result;

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Reflection;
 using Microsoft.Data.SqlClient;
 using log4net;
@@ -16,7 +17,7 @@ namespace Trunking_Recorder.Database.MSSQL.Site
         private static SqlCommand Command;
         const Boolean DBTracing = false;
         const Boolean DBTracingTime = false;
-        static object DBLock = new object();
+        internal static object DBLock = new object();
 
         static Insert()
         {
@@ -31,8 +32,11 @@ namespace Trunking_Recorder.Database.MSSQL.Site
             try
             {
                 // The updlock/serializable hints keep the existence check and insert atomic, so
-                // two writers cannot both insert the same ID and SystemID pair.
+                // two writers cannot both insert the same ID and SystemID pair. The transaction
+                // keeps the lock until the INSERT; XACT_ABORT rolls it back on any error.
                 string sql = @"
+SET XACT_ABORT ON;
+BEGIN TRANSACTION;
 UPDATE [Sites] WITH (updlock, serializable)
 SET    [Label] = @Label
 WHERE  [ID] = @ID
@@ -47,7 +51,8 @@ IF @@ROWCOUNT = 0
       VALUES     (@ID,
                   @Label,
                   @SystemID);
-  END";
+  END
+COMMIT TRANSACTION;";
                 Command = new SqlCommand(sql, Connection);
                 return true;
             }
@@ -85,6 +90,11 @@ IF @@ROWCOUNT = 0
 
                         try
                         {
+                            // A server restart closes the shared connection; it is opened again here.
+                            if (Connection.State == ConnectionState.Closed)
+                            {
+                                Connection.Open();
+                            }
                             Command.Parameters.Clear();
                             Command.Parameters.AddWithValue("ID", CallInfo.TalkGroupInfo.siteid);
                             Command.Parameters.AddWithValue("Label", CallInfo.TalkGroupInfo.sitelabel is null ? (object)DBNull.Value : CallInfo.TalkGroupInfo.sitelabel);

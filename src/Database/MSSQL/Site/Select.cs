@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Data.SqlClient;
@@ -40,7 +41,8 @@ namespace Trunking_Recorder.Database.MSSQL.Site
         }
 
         /// <summary>
-        /// Closes the connection before returning, so each instance is used for one read.
+        /// Closes the connection before returning; the next call opens it again. A database error
+        /// reaches the caller.
         /// </summary>
         public List<Settings.DBSite> Sites() 
         {
@@ -48,6 +50,10 @@ namespace Trunking_Recorder.Database.MSSQL.Site
             {
                 List<Settings.DBSite> output = new List<Settings.DBSite>();
 
+                if (Connection.State == ConnectionState.Closed)
+                {
+                    Connection.Open();
+                }
                 // Start a local transaction.
                 SqlTransaction sqlTran = Connection.BeginTransaction();
                 try
@@ -86,7 +92,7 @@ namespace Trunking_Recorder.Database.MSSQL.Site
                     sqlTran.Dispose();
                     Connection.Close();
 
-                    return output;
+                    throw;
                 }
                 sqlTran.Dispose();
                 Connection.Close();

@@ -48,6 +48,11 @@ namespace Trunking_Recorder.Database.MSSQL.TrunkSystem
             lock (DBLock)
             {
                 int deleteResult;
+                // The connection is closed at the end of each purge, so a later purge opens it again.
+                if (Connection.State == ConnectionState.Closed)
+                {
+                    Connection.Open();
+                }
                 // Start a local transaction.
                 SqlTransaction sqlTran = Connection.BeginTransaction();
                 try
@@ -60,13 +65,32 @@ namespace Trunking_Recorder.Database.MSSQL.TrunkSystem
                     // each read.
                     if (deleteResult>0) 
                     {
-                        Manager.AllSystems = new MSSQL.TrunkSystem.Select().Systems();
+                        // Insert changes the list under its lock, so an insert made meanwhile is not
+                        // left in the replaced list.
+                        lock (Insert.DBLock)
+                        {
+                            Manager.AllSystems = new MSSQL.TrunkSystem.Select().Systems();
+                        }
                     }
                 }
                 catch (Exception ex)
                 {
-                    sqlTran.Rollback();
+                    // When the reload fails after the commit, the rollback throws too; the original
+                    // error is the one passed on.
+                    try
+                    {
+                        sqlTran.Rollback();
+                    }
+                    catch (Exception rollback)
+                    {
+                        log.Error(String.Format("Database rollback error in PurgeSystems. '{0}'", rollback.Message));
+                    }
                     throw new Exception(ex.Message);
+                }
+                finally
+                {
+                    sqlTran.Dispose();
+                    Connection.Close();
                 }
                 return deleteResult;
             }

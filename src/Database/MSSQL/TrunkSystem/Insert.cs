@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Reflection;
 using Microsoft.Data.SqlClient;
 using log4net;
@@ -16,7 +17,7 @@ namespace Trunking_Recorder.Database.MSSQL.TrunkSystem
         private static SqlCommand Command;
         const Boolean DBTracing = false;
         const Boolean DBTracingTime = false;
-        static object DBLock = new object();
+        internal static object DBLock = new object();
 
         static Insert()
         {
@@ -31,8 +32,11 @@ namespace Trunking_Recorder.Database.MSSQL.TrunkSystem
             try
             {
                 // Systems are keyed by ID alone, unlike users and sites which also key on
-                // SystemID.
+                // SystemID. The transaction keeps the updlock/serializable lock until the INSERT;
+                // XACT_ABORT rolls it back on any error.
                 string sql = @"
+SET XACT_ABORT ON;
+BEGIN TRANSACTION;
 UPDATE [Systems] WITH (updlock, serializable)
 SET    [Label] = @Label,
        [Type] = @Type
@@ -47,7 +51,8 @@ IF @@ROWCOUNT = 0
       VALUES     (@ID,
                   @Label,
                   @Type);
-  END";
+  END
+COMMIT TRANSACTION;";
                 Command = new SqlCommand(sql, Connection);
                 return true;
             }
@@ -85,6 +90,11 @@ IF @@ROWCOUNT = 0
 
                         try
                         {
+                            // A server restart closes the shared connection; it is opened again here.
+                            if (Connection.State == ConnectionState.Closed)
+                            {
+                                Connection.Open();
+                            }
                             Command.Parameters.Clear();
                             Command.Parameters.AddWithValue("ID", CallInfo.TalkGroupInfo.systemid);
                             Command.Parameters.AddWithValue("Label", CallInfo.TalkGroupInfo.systemlabel is null ? (object)DBNull.Value : CallInfo.TalkGroupInfo.systemlabel);

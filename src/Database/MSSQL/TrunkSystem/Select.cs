@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Data.SqlClient;
@@ -40,7 +41,8 @@ namespace Trunking_Recorder.Database.MSSQL.TrunkSystem
         }
 
         /// <summary>
-        /// Closes the connection when done, so each instance is good for a single read.
+        /// Closes the connection when done; the next call opens it again. A database error reaches
+        /// the caller.
         /// </summary>
         public List<Settings.DBSystem> Systems() 
         {
@@ -48,6 +50,10 @@ namespace Trunking_Recorder.Database.MSSQL.TrunkSystem
             {
                 List<Settings.DBSystem> output = new List<Settings.DBSystem>();
 
+                if (Connection.State == ConnectionState.Closed)
+                {
+                    Connection.Open();
+                }
                 // Start a local transaction.
                 SqlTransaction sqlTran = Connection.BeginTransaction();
                 try
@@ -87,7 +93,7 @@ namespace Trunking_Recorder.Database.MSSQL.TrunkSystem
                     sqlTran.Dispose();
                     Connection.Close();
 
-                    return output;
+                    throw;
                 }
                 sqlTran.Dispose();
                 Connection.Close();

@@ -47,6 +47,11 @@ namespace Trunking_Recorder.Database.MSSQL.User
             // transaction at the same time.
             lock (DBLock) {
                 int deleteResult;
+                // The connection is closed at the end of each purge, so a later purge opens it again.
+                if (Connection.State == ConnectionState.Closed)
+                {
+                    Connection.Open();
+                }
                 // Start a local transaction.
                 SqlTransaction sqlTran = Connection.BeginTransaction();
                 try
@@ -59,13 +64,32 @@ namespace Trunking_Recorder.Database.MSSQL.User
                     {
                         // The list is only reloaded when rows were actually deleted, so a purge
                         // that removes nothing keeps the current cache.
-                        Manager.AllRadioUsers = new User.Select().Users();
+                        // Insert changes the list under its lock, so an insert made meanwhile is not
+                        // left in the replaced list.
+                        lock (Insert.DBLock)
+                        {
+                            Manager.AllRadioUsers = new User.Select().Users();
+                        }
                     }
                 }
                 catch (Exception ex)
                 {
-                    sqlTran.Rollback();
+                    // When the reload fails after the commit, the rollback throws too; the original
+                    // error is the one passed on.
+                    try
+                    {
+                        sqlTran.Rollback();
+                    }
+                    catch (Exception rollback)
+                    {
+                        log.Error(String.Format("Database rollback error in PurgeUsers. '{0}'", rollback.Message));
+                    }
                     throw new Exception(ex.Message);
+                }
+                finally
+                {
+                    sqlTran.Dispose();
+                    Connection.Close();
                 }
                 return deleteResult;
             }

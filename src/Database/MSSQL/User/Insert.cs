@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Reflection;
 using Microsoft.Data.SqlClient;
 using log4net;
@@ -16,7 +17,7 @@ namespace Trunking_Recorder.Database.MSSQL.User
         private static SqlCommand Command;
         const Boolean DBTracing = false;
         const Boolean DBTracingTime = false;
-        static object DBLock = new object();
+        internal static object DBLock = new object();
 
         static Insert()
         {
@@ -32,8 +33,11 @@ namespace Trunking_Recorder.Database.MSSQL.User
             {
                 // The updlock/serializable hints hold a range lock on the key between the UPDATE
                 // and the INSERT, so two writers cannot both see zero rows and insert the same ID
-                // and SystemID.
+                // and SystemID. The transaction keeps the lock until the INSERT; XACT_ABORT rolls
+                // it back on any error.
                 string sql = @"
+SET XACT_ABORT ON;
+BEGIN TRANSACTION;
 UPDATE [Users] WITH (updlock, serializable)
 SET    [Label] = @Label,
        [Tag] = @Tag
@@ -52,6 +56,7 @@ IF @@ROWCOUNT = 0
                   @Tag,
                   @SystemID);
   END 
+COMMIT TRANSACTION;
 ";
                 Command = new SqlCommand(sql, Connection);
                 return true;
@@ -78,6 +83,11 @@ IF @@ROWCOUNT = 0
                     {
                         try
                         {
+                            // A server restart closes the shared connection; it is opened again here.
+                            if (Connection.State == ConnectionState.Closed)
+                            {
+                                Connection.Open();
+                            }
                             // The command is shared, so the previous call's parameters must be
                             // cleared before rebinding.
                             Command.Parameters.Clear();

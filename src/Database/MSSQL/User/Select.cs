@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Data.SqlClient;
@@ -40,8 +41,8 @@ namespace Trunking_Recorder.Database.MSSQL.User
         }
 
         /// <summary>
-        /// Always closes the connection before returning, so this instance serves one call; a new
-        /// Select is created for each reload.
+        /// Always closes the connection before returning; the next call opens it again. A database
+        /// error reaches the caller.
         /// </summary>
         public List<Settings.DBUser> Users() 
         {
@@ -49,6 +50,10 @@ namespace Trunking_Recorder.Database.MSSQL.User
             {
                 List<Settings.DBUser> output = new List<Settings.DBUser>();
 
+                if (Connection.State == ConnectionState.Closed)
+                {
+                    Connection.Open();
+                }
                 // Start a local transaction.
                 SqlTransaction sqlTran = Connection.BeginTransaction();
                 try
@@ -89,7 +94,7 @@ namespace Trunking_Recorder.Database.MSSQL.User
                     sqlTran.Dispose();
                     Connection.Close();
 
-                    return output;
+                    throw;
                 }
                 sqlTran.Dispose();
                 Connection.Close();
