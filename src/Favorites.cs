@@ -30,22 +30,24 @@ namespace Trunking_Recorder
         private static List<Favorites.Group> FavGroups = new List<Favorites.Group>();
 
         /// <summary>
-        /// Any database error is logged and leaves the cache empty or part-filled. The cache is
-        /// replaced even when the caller ignores the result.
+        /// Any database error is logged, leaves the cache empty, so the next read loads it again, and
+        /// returns null. The cache is replaced even when the caller ignores the result.
         /// </summary>
         public static List<Favorites.Group> LoadFavoriteGroups()
         {
             FavGroups = new List<Favorites.Group>();
             try
             {
-                FavGroups = Database.Manager.SelectFavGroups();
-                foreach (var favgroup in FavGroups)
+                List<Favorites.Group> Groups = Database.Manager.SelectFavGroups();
+                foreach (var favgroup in Groups)
                 {
                     favgroup.GroupMembers = Database.Manager.SelectFavGroupMembers(favgroup.ID);
                 }
+                FavGroups = Groups;
             } catch (Exception ex)
             {
                 log.Error(string.Format("Error loading the favorite groups: {0}", ex.Message));
+                return null;
             }
 
             return FavGroups;
@@ -57,7 +59,7 @@ namespace Trunking_Recorder
             // the database again.
             if (FavGroups.Count == 0)
             {
-                FavGroups = LoadFavoriteGroups();
+                LoadFavoriteGroups();
             }
 
             return FavGroups;
@@ -68,8 +70,11 @@ namespace Trunking_Recorder
             try
             {
                 Database.Manager.UpdateFavGroups(FavGroups);
-                // The reload refreshes the static cache; its return value is not needed.
-                LoadFavoriteGroups();
+                // The reload refreshes the static cache; null means it failed.
+                if (LoadFavoriteGroups() == null)
+                {
+                    return false;
+                }
             } catch (Exception)
             {
                 return false;
@@ -79,14 +84,13 @@ namespace Trunking_Recorder
         }
 
         /// <summary>
-        /// A database error here is not caught and reaches the caller; true is returned only when
-        /// no exception occurs.
+        /// A database error in the delete is not caught and reaches the caller; false is returned
+        /// when the reload that follows fails.
         /// </summary>
         public static bool DeleteFavoriteGroups(List<Favorites.Group> FavGroups)
         {
             Database.Manager.DeleteFavGroups(FavGroups);
-            LoadFavoriteGroups();
-            return true;
+            return LoadFavoriteGroups() != null;
         }
 
         /// <summary>
