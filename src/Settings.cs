@@ -673,10 +673,10 @@ namespace Trunking_Recorder
             // Rate is the value stored in the AudioFormat setting: 0 is WaveFormat and 1 is
             // MP3Format.
             _AudioFormat.Add(
-                new ConfigureRate { Rate = 0, Text = "Wav" }
+                new ConfigureRate { Rate = WaveFormat, Text = "Wav" }
             );
             _AudioFormat.Add(
-                new ConfigureRate { Rate = 1, Text = "Mp3" }
+                new ConfigureRate { Rate = MP3Format, Text = "Mp3" }
             );
         }
 
@@ -956,13 +956,13 @@ namespace Trunking_Recorder
                 _RecordingFormat.Clear();
             }
             _RecordingFormat.Add(
-                new ConfigureRate { Rate = 0, Text = "New file each day" }
+                new ConfigureRate { Rate = Recording.ContinuousFormat, Text = "New file each day" }
             );
             _RecordingFormat.Add(
-                new ConfigureRate { Rate = 1, Text = "New file each conversation" }
+                new ConfigureRate { Rate = Recording.ConversationFormat, Text = "New file each conversation" }
             );
             _RecordingFormat.Add(
-                new ConfigureRate { Rate = 2, Text = "New file each transmission" }
+                new ConfigureRate { Rate = Recording.IndividualFormat, Text = "New file each transmission" }
             );
         }
 
