@@ -2548,7 +2548,6 @@ namespace Trunking_Recorder
             { 
                 // The assigned collection is ignored, so the list can only change through Add and
                 // Delete.
-                ObservableCollection<ConfigureRate> _value = value; 
             }
         
         }
@@ -2836,11 +2835,7 @@ namespace Trunking_Recorder
         {
             get
             {
-                String _TitleText;
-                _TitleText = "";
-
-                _TitleText = Trunking_Recorder.Properties.Resources.CustomStreamText + "\n\n" + Trunking_Recorder.Properties.Resources.CustomMetadataText;
-                return _TitleText;
+                return Trunking_Recorder.Properties.Resources.CustomStreamText + "\n\n" + Trunking_Recorder.Properties.Resources.CustomMetadataText;
             }
         }
 
@@ -2848,11 +2843,7 @@ namespace Trunking_Recorder
         {
             get
             {
-                String _TitleText;
-                _TitleText = "";
-
-                _TitleText = Trunking_Recorder.Properties.Resources.CustomFilenameText + "\n\n" + Trunking_Recorder.Properties.Resources.CustomMetadataText;
-                return _TitleText;
+                return Trunking_Recorder.Properties.Resources.CustomFilenameText + "\n\n" + Trunking_Recorder.Properties.Resources.CustomMetadataText;
             }
         }
 
@@ -2880,8 +2871,6 @@ namespace Trunking_Recorder
         {
             get
             {
-                String _TitleText;
-                _TitleText = "";
                 string domain = "";
                 if (WebServerPublicURL.Length > 0)
                 {
@@ -2899,8 +2888,7 @@ namespace Trunking_Recorder
                     domain = "www.example.com";
                 }
 
-                _TitleText = string.Format(Trunking_Recorder.Properties.Resources.CertificateText, domain);
-                return _TitleText;
+                return string.Format(Trunking_Recorder.Properties.Resources.CertificateText, domain);
             }
         }
 
