@@ -4473,16 +4473,16 @@ namespace Trunking_Recorder
             // steps run in order, so 16 becomes 17, then 20, then 21.
             if (Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns.Length == 16)
             {
-                int[] arrays = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
+                int[] columns = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
                 // Array.Resize gives a new array, so the result has to be assigned back to the
                 // setting and saved. Changing the old array in place would not grow the stored
                 // value.
-                Array.Resize(ref arrays, arrays.Length + 1);
+                Array.Resize(ref columns, columns.Length + 1);
                 // 6 is the "Do not display" / "never" mode, so new columns stay hidden until the
                 // user turns them on.
-                arrays[arrays.Length - 1] = 6;  // Never Show for 'Filename' 
+                columns[columns.Length - 1] = 6;  // Never Show for 'Filename' 
 
-                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = arrays;
+                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = columns;
                 Trunking_Recorder.Properties.Settings.Default.Save();
             }
 
@@ -4491,12 +4491,12 @@ namespace Trunking_Recorder
             // whatever the starting length, so a 18- or 19-entry array ends up longer than 20.
             if (Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns.Length < 20)
             {
-                int[] arrays = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
-                Array.Resize(ref arrays, arrays.Length + 3);
-                arrays[arrays.Length - 3] = 6;  // Never Show for 'Site Desc' 
-                arrays[arrays.Length - 2] = 6;  // Never Show for 'Frequency'
-                arrays[arrays.Length - 1] = 6;  // Never Show for 'Target Tag'
-                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = arrays;
+                int[] columns = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
+                Array.Resize(ref columns, columns.Length + 3);
+                columns[columns.Length - 3] = 6;  // Never Show for 'Site Desc' 
+                columns[columns.Length - 2] = 6;  // Never Show for 'Frequency'
+                columns[columns.Length - 1] = 6;  // Never Show for 'Target Tag'
+                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = columns;
                 Trunking_Recorder.Properties.Settings.Default.Save();
             }
 
@@ -4505,11 +4505,11 @@ namespace Trunking_Recorder
             // that was already grown to 22 is left as it is.
             if (Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns.Length < HTTPColumns)
             {
-                int[] arrays = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
-                Array.Resize(ref arrays, arrays.Length + 1);
-                arrays[arrays.Length - 1] = 6;  // Never Show for 'Source Tag'
+                int[] columns = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
+                Array.Resize(ref columns, columns.Length + 1);
+                columns[columns.Length - 1] = 6;  // Never Show for 'Source Tag'
 
-                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = arrays;
+                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = columns;
                 Trunking_Recorder.Properties.Settings.Default.Save();
             }
         }
