@@ -673,10 +673,10 @@ namespace Trunking_Recorder
             // Rate is the value stored in the AudioFormat setting: 0 is WaveFormat and 1 is
             // MP3Format.
             _AudioFormat.Add(
-                new ConfigureRate { Rate = 0, Text = "Wav" }
+                new ConfigureRate { Rate = WaveFormat, Text = "Wav" }
             );
             _AudioFormat.Add(
-                new ConfigureRate { Rate = 1, Text = "Mp3" }
+                new ConfigureRate { Rate = MP3Format, Text = "Mp3" }
             );
         }
 
@@ -956,13 +956,13 @@ namespace Trunking_Recorder
                 _RecordingFormat.Clear();
             }
             _RecordingFormat.Add(
-                new ConfigureRate { Rate = 0, Text = "New file each day" }
+                new ConfigureRate { Rate = Recording.ContinuousFormat, Text = "New file each day" }
             );
             _RecordingFormat.Add(
-                new ConfigureRate { Rate = 1, Text = "New file each conversation" }
+                new ConfigureRate { Rate = Recording.ConversationFormat, Text = "New file each conversation" }
             );
             _RecordingFormat.Add(
-                new ConfigureRate { Rate = 2, Text = "New file each transmission" }
+                new ConfigureRate { Rate = Recording.IndividualFormat, Text = "New file each transmission" }
             );
         }
 
@@ -2548,7 +2548,6 @@ namespace Trunking_Recorder
             { 
                 // The assigned collection is ignored, so the list can only change through Add and
                 // Delete.
-                ObservableCollection<ConfigureRate> _value = value; 
             }
         
         }
@@ -2836,11 +2835,7 @@ namespace Trunking_Recorder
         {
             get
             {
-                String _TitleText;
-                _TitleText = "";
-
-                _TitleText = Trunking_Recorder.Properties.Resources.CustomStreamText + "\n\n" + Trunking_Recorder.Properties.Resources.CustomMetadataText;
-                return _TitleText;
+                return Trunking_Recorder.Properties.Resources.CustomStreamText + "\n\n" + Trunking_Recorder.Properties.Resources.CustomMetadataText;
             }
         }
 
@@ -2848,11 +2843,7 @@ namespace Trunking_Recorder
         {
             get
             {
-                String _TitleText;
-                _TitleText = "";
-
-                _TitleText = Trunking_Recorder.Properties.Resources.CustomFilenameText + "\n\n" + Trunking_Recorder.Properties.Resources.CustomMetadataText;
-                return _TitleText;
+                return Trunking_Recorder.Properties.Resources.CustomFilenameText + "\n\n" + Trunking_Recorder.Properties.Resources.CustomMetadataText;
             }
         }
 
@@ -2880,8 +2871,6 @@ namespace Trunking_Recorder
         {
             get
             {
-                String _TitleText;
-                _TitleText = "";
                 string domain = "";
                 if (WebServerPublicURL.Length > 0)
                 {
@@ -2899,8 +2888,7 @@ namespace Trunking_Recorder
                     domain = "www.example.com";
                 }
 
-                _TitleText = string.Format(Trunking_Recorder.Properties.Resources.CertificateText, domain);
-                return _TitleText;
+                return string.Format(Trunking_Recorder.Properties.Resources.CertificateText, domain);
             }
         }
 
@@ -4485,16 +4473,16 @@ namespace Trunking_Recorder
             // steps run in order, so 16 becomes 17, then 20, then 21.
             if (Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns.Length == 16)
             {
-                int[] arrays = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
+                int[] columns = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
                 // Array.Resize gives a new array, so the result has to be assigned back to the
                 // setting and saved. Changing the old array in place would not grow the stored
                 // value.
-                Array.Resize(ref arrays, arrays.Length + 1);
+                Array.Resize(ref columns, columns.Length + 1);
                 // 6 is the "Do not display" / "never" mode, so new columns stay hidden until the
                 // user turns them on.
-                arrays[arrays.Length - 1] = 6;  // Never Show for 'Filename' 
+                columns[columns.Length - 1] = 6;  // Never Show for 'Filename' 
 
-                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = arrays;
+                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = columns;
                 Trunking_Recorder.Properties.Settings.Default.Save();
             }
 
@@ -4503,12 +4491,12 @@ namespace Trunking_Recorder
             // whatever the starting length, so a 18- or 19-entry array ends up longer than 20.
             if (Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns.Length < 20)
             {
-                int[] arrays = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
-                Array.Resize(ref arrays, arrays.Length + 3);
-                arrays[arrays.Length - 3] = 6;  // Never Show for 'Site Desc' 
-                arrays[arrays.Length - 2] = 6;  // Never Show for 'Frequency'
-                arrays[arrays.Length - 1] = 6;  // Never Show for 'Target Tag'
-                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = arrays;
+                int[] columns = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
+                Array.Resize(ref columns, columns.Length + 3);
+                columns[columns.Length - 3] = 6;  // Never Show for 'Site Desc' 
+                columns[columns.Length - 2] = 6;  // Never Show for 'Frequency'
+                columns[columns.Length - 1] = 6;  // Never Show for 'Target Tag'
+                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = columns;
                 Trunking_Recorder.Properties.Settings.Default.Save();
             }
 
@@ -4517,11 +4505,11 @@ namespace Trunking_Recorder
             // that was already grown to 22 is left as it is.
             if (Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns.Length < HTTPColumns)
             {
-                int[] arrays = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
-                Array.Resize(ref arrays, arrays.Length + 1);
-                arrays[arrays.Length - 1] = 6;  // Never Show for 'Source Tag'
+                int[] columns = Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns;
+                Array.Resize(ref columns, columns.Length + 1);
+                columns[columns.Length - 1] = 6;  // Never Show for 'Source Tag'
 
-                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = arrays;
+                Trunking_Recorder.Properties.Settings.Default.HTTPDefaultColumns = columns;
                 Trunking_Recorder.Properties.Settings.Default.Save();
             }
         }
