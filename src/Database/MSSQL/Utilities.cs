@@ -115,7 +115,7 @@ namespace Trunking_Recorder.Database.MSSQL
         /// </summary>
         public static bool DatabaseExists(string DBName, SqlConnection Connection)
         {
-            bool DBTableCreated = false;
+            bool DBExists = false;
             string DBCheckQuery = "SELECT database_id FROM sys.databases WHERE Name = @DBName";
 
             SqlCommand DBCheckCommand = new SqlCommand(DBCheckQuery, Connection);
@@ -131,7 +131,7 @@ namespace Trunking_Recorder.Database.MSSQL
 
                 if (DBCheckOutput != null)
                 {
-                    DBTableCreated = true;
+                    DBExists = true;
                 }
                 DBCheckTransaction.Commit();
                 
@@ -152,7 +152,7 @@ namespace Trunking_Recorder.Database.MSSQL
                 throw;
             }
             DBCheckTransaction.Dispose();
-            return DBTableCreated;
+            return DBExists;
         }
         /// <summary>
         /// Returns SERVERPROPERTY('EngineEdition') as an int; the meaning of each number is defined
