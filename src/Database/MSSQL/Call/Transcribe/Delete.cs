@@ -41,9 +41,9 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
                 this.Command = new Microsoft.Data.SqlClient.SqlCommand(SQLDeleteCmd, this.Connection);
 
                 // Removes every member row whose CallTranscribeID is the deleted setting's ID.
-                string SQLUpdateCmdMember = "DELETE FROM [CallTranscribeMembers] WHERE CallTranscribeID = @ID";
+                string SQLDeleteCmdMember = "DELETE FROM [CallTranscribeMembers] WHERE CallTranscribeID = @ID";
 
-                CommandMembers = new Microsoft.Data.SqlClient.SqlCommand(SQLUpdateCmdMember, this.Connection);
+                CommandMembers = new Microsoft.Data.SqlClient.SqlCommand(SQLDeleteCmdMember, this.Connection);
 
                 return true;
             }
