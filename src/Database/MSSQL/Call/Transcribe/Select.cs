@@ -82,15 +82,15 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
 
                     while (rdr.Read())
                     {
-                        CallTranscribeSetting cg = new CallTranscribeSetting();
+                        CallTranscribeSetting CallTranscribe = new CallTranscribeSetting();
 
-                        cg.ID = Convert.ToInt32(rdr["ID"]);
-                        cg.Enabled = Convert.ToBoolean(rdr["Enabled"]);
-                        cg.Type = Convert.ToInt32(rdr["Type"]);
+                        CallTranscribe.ID = Convert.ToInt32(rdr["ID"]);
+                        CallTranscribe.Enabled = Convert.ToBoolean(rdr["Enabled"]);
+                        CallTranscribe.Type = Convert.ToInt32(rdr["Type"]);
 
                         // The settings reader stays open during this call, which is why the
                         // members query uses its own connection and transaction.
-                        List<DBTalkgroup> Groups = TranscribeMembers(cg.ID);
+                        List<DBTalkgroup> Groups = TranscribeMembers(CallTranscribe.ID);
 
                         List<DBTalkgroup> GroupsFinal = new List<DBTalkgroup>();
 
@@ -111,9 +111,9 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
                             });
                         }
                         
-                        cg.GroupMembers = GroupsFinal;
+                        CallTranscribe.GroupMembers = GroupsFinal;
 
-                        ReturnResults.Add(cg);
+                        ReturnResults.Add(CallTranscribe);
                     }
 
                     // The reader has to be closed before Commit, because the connection cannot
