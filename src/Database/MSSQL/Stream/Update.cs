@@ -183,7 +183,7 @@ IF @@ROWCOUNT = 0
 
                         // New streams with ID 0 find no match here and go down the insert path.
                         var CurrentStream = CurrentCallStreams.FirstOrDefault(x => x.ID == CallStream.ID);
-                        Object inserstreamid;
+                        Object InsertedStreamID;
 
                         // changed?
                         if (CurrentStream != null && !(
@@ -199,17 +199,17 @@ IF @@ROWCOUNT = 0
                         {
                             // Called only when a stored stream differs. Unchanged streams skip the
                             // database entirely.
-                            inserstreamid = Command.ExecuteScalar();
+                            InsertedStreamID = Command.ExecuteScalar();
                         }
                         else if (CurrentStream == null)
                         {
-                            inserstreamid = Command.ExecuteScalar();
+                            InsertedStreamID = Command.ExecuteScalar();
 
                             // Takes the new identity so that the member rows below are written
                             // under the real stream ID, not 0.
-                            if (inserstreamid != null && CallStream.ID == 0)
+                            if (InsertedStreamID != null && CallStream.ID == 0)
                             {
-                                CallStream.ID = (int)inserstreamid;
+                                CallStream.ID = (int)InsertedStreamID;
                             }
                         }
 
@@ -231,15 +231,15 @@ IF @@ROWCOUNT = 0
                                 // Members are matched by talkgroup and system only. Members
                                 // without a stored match fail the next check and are never
                                 // written.
-                                var CurrentgGroup = CurrentStreamMembers.FirstOrDefault(x => x.targetid == member.targetid && x.systemid == member.systemid);
+                                var CurrentGroup = CurrentStreamMembers.FirstOrDefault(x => x.targetid == member.targetid && x.systemid == member.systemid);
 
-                                if (CurrentgGroup != null && !(
-                                    CurrentgGroup.enabled == member.enabled
-                                    && CurrentgGroup.targetid == member.targetid
-                                    && CurrentgGroup.targetlabel == member.targetlabel
-                                    && CurrentgGroup.systemid == member.systemid
-                                    && CurrentgGroup.queueskip == member.queueskip
-                                    && CurrentgGroup.streamid == member.streamid
+                                if (CurrentGroup != null && !(
+                                    CurrentGroup.enabled == member.enabled
+                                    && CurrentGroup.targetid == member.targetid
+                                    && CurrentGroup.targetlabel == member.targetlabel
+                                    && CurrentGroup.systemid == member.systemid
+                                    && CurrentGroup.queueskip == member.queueskip
+                                    && CurrentGroup.streamid == member.streamid
                                     ))
                                 {
                                     // A disabled member is removed rather than stored as disabled.
@@ -248,7 +248,7 @@ IF @@ROWCOUNT = 0
                                     if (member.enabled == false)
                                     {
                                         CommandMembersDelete.Parameters.Clear();
-                                        CommandMembersDelete.Parameters.AddWithValue("ID", CurrentgGroup.id);
+                                        CommandMembersDelete.Parameters.AddWithValue("ID", CurrentGroup.id);
                                         CommandMembersDelete.Parameters.AddWithValue("StreamID", CallStream.ID);
 
                                         CommandMembersDelete.ExecuteNonQuery();
