@@ -178,9 +178,9 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
                         int id = Convert.ToInt32(R["ID"]);
 
                         DBTalkgroup talkgroup = new DBTalkgroup();
-                        talkgroup.targetid = targetID.ToString();
-                        talkgroup.targetlabel = targetLabel.ToString();
-                        talkgroup.targettag = targetTag.ToString();
+                        talkgroup.targetid = targetID;
+                        talkgroup.targetlabel = targetLabel;
+                        talkgroup.targettag = targetTag;
                         talkgroup.systemid = systemID;
                         talkgroup.enabled = enabled;
                         talkgroup.queueskip = queueSkip;

@@ -187,8 +187,8 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
 
                         DBTalkgroup DBEntryGroup = new DBTalkgroup();
 
-                        DBEntryGroup.targetid = id.ToString();
-                        DBEntryGroup.targetlabel = label.ToString();
+                        DBEntryGroup.targetid = id;
+                        DBEntryGroup.targetlabel = label;
                         DBEntryGroup.systemid = systemid;
                         DBEntryGroup.enabled = enabled;
                         DBEntryGroup.queueskip = queueskip;
