@@ -94,24 +94,24 @@ COMMIT TRANSACTION;";
 
               // The match uses both target id and system id, because the same id can exist under
               // different systems.
-              int DBTalkgroup = Manager.AllTalkgroups.FindIndex(x => x.targetid.Equals(GroupInfo.targetid) && x.systemid.Equals(SystemID));
+              int TalkgroupRowID = Manager.AllTalkgroups.FindIndex(x => x.targetid.Equals(GroupInfo.targetid) && x.systemid.Equals(SystemID));
 
               // The list is updated only after the database write succeeds, so a failed write
               // leaves memory unchanged.
-              if (DBTalkgroup != -1)
+              if (TalkgroupRowID != -1)
               {
-                Manager.AllTalkgroups[DBTalkgroup].targetlabel = GroupInfo.targetlabel;
-                Manager.AllTalkgroups[DBTalkgroup].targettag = GroupInfo.targettag;
+                Manager.AllTalkgroups[TalkgroupRowID].targetlabel = GroupInfo.targetlabel;
+                Manager.AllTalkgroups[TalkgroupRowID].targettag = GroupInfo.targettag;
               }
               else
               {
-                DBTalkgroup DBTalkgroup2 = new DBTalkgroup();
-                DBTalkgroup2.targetid = GroupInfo.targetid;
-                DBTalkgroup2.targetlabel = GroupInfo.targetlabel;
-                DBTalkgroup2.targettag = GroupInfo.targettag;
-                DBTalkgroup2.systemid = SystemID;
-                DBTalkgroup2.systemtype = SystemType;
-                Manager.AllTalkgroups.Add(DBTalkgroup2);
+                DBTalkgroup NewTalkgroup = new DBTalkgroup();
+                NewTalkgroup.targetid = GroupInfo.targetid;
+                NewTalkgroup.targetlabel = GroupInfo.targetlabel;
+                NewTalkgroup.targettag = GroupInfo.targettag;
+                NewTalkgroup.systemid = SystemID;
+                NewTalkgroup.systemtype = SystemType;
+                Manager.AllTalkgroups.Add(NewTalkgroup);
               }
             }
             catch (Exception err)
