@@ -132,17 +132,16 @@ namespace Trunking_Recorder.Database.MSSQL.Notification
             string label = DataReader["Label"].ToString();
             string groupid = DataReader["GroupID"].ToString();
             string systemid = DataReader["SystemID"].ToString();
+
             // Each member carries its parent notification id in id, so a caller can tell which
             // rule it came from.
-            int cnid = CallNotificationID; 
-
             DBTalkgroup DBTalkgroup = new DBTalkgroup
             {
               targetid = groupid,
               targetlabel = label,
               systemid = systemid,
               enabled = true,
-              id = cnid
+              id = CallNotificationID
             };
 
             DBTalkgroupList.Add(DBTalkgroup);
