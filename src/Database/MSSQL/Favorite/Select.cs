@@ -112,7 +112,7 @@ namespace Trunking_Recorder.Database.MSSQL.Favorite
           // Cleared first, so a second call on the same instance does not add a second
           // FavoriteGroupID parameter.
           CommandMembers.Parameters.Clear();
-          CommandMembers.Parameters.AddWithValue("FavoriteGroupID", (object)FavGroupID);
+          CommandMembers.Parameters.AddWithValue("FavoriteGroupID", FavGroupID);
           CommandMembers.Transaction = Transaction;
           SqlDataReader DataReader = CommandMembers.ExecuteReader();
 

@@ -151,7 +151,7 @@ IF @@ROWCOUNT = 0
                   if (!FGroupMember.enabled)
                   {
                     CommandMembersDelete.Parameters.Clear();
-                    CommandMembersDelete.Parameters.AddWithValue("FavoriteGroupsID", (object)FGroup.ID);
+                    CommandMembersDelete.Parameters.AddWithValue("FavoriteGroupsID", FGroup.ID);
                     CommandMembersDelete.Parameters.AddWithValue("GroupID", FGroupMember.targetid ?? (object)DBNull.Value);
                     CommandMembersDelete.Parameters.AddWithValue("SystemID", FGroupMember.systemid ?? (object)DBNull.Value);
                     CommandMembersDelete.ExecuteNonQuery();
@@ -161,7 +161,7 @@ IF @@ROWCOUNT = 0
                   if (FGroupMember.enabled)
                   {
                     CommandMembers.Parameters.Clear();
-                    CommandMembers.Parameters.AddWithValue("FavoriteGroupsID", (object)FGroup.ID);
+                    CommandMembers.Parameters.AddWithValue("FavoriteGroupsID", FGroup.ID);
                     CommandMembers.Parameters.AddWithValue("GroupID", FGroupMember.targetid);
                     CommandMembers.Parameters.AddWithValue("SystemID", FGroupMember.systemid);
                     CommandMembers.ExecuteNonQuery();

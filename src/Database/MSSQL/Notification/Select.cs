@@ -123,7 +123,7 @@ namespace Trunking_Recorder.Database.MSSQL.Notification
         try
         {
           CommandMembers.Parameters.Clear();
-          CommandMembers.Parameters.AddWithValue("CallNotificationID", (object)CallNotificationID);
+          CommandMembers.Parameters.AddWithValue("CallNotificationID", CallNotificationID);
           CommandMembers.Transaction = Transaction;
           DataReader = CommandMembers.ExecuteReader();
 
