@@ -50,7 +50,7 @@ namespace Trunking_Recorder
         {
             try
             {
-                ImportCalls(null, null, CallFile, 1);
+                ImportCalls(null, null, CallFile, SDRTrunk);
             }
             catch (Exception ex)
             {
@@ -62,7 +62,7 @@ namespace Trunking_Recorder
         {
             try
             {
-                ImportCalls(null, null, CallFile, 2);
+                ImportCalls(null, null, CallFile, ProScan);
             }
             catch (Exception ex)
             {
@@ -74,7 +74,7 @@ namespace Trunking_Recorder
         {
             try
             {
-                ImportCalls(null, null, CallFile, 3);
+                ImportCalls(null, null, CallFile, DSDPlus);
             }
             catch (Exception ex)
             {
@@ -86,7 +86,7 @@ namespace Trunking_Recorder
         {
             try
             {
-                ImportCalls(null, null, CallFile, 3);
+                ImportCalls(null, null, CallFile, DSDPlus);
             }
             catch (Exception ex)
             {
@@ -122,7 +122,7 @@ namespace Trunking_Recorder
                             try
                             {
                                 log.Info(string.Format("Starting SDRTrunk Call Importer watcher '{0}'", SDRTrunkRecordingFolder));
-                                ImportCalls(o, args, null, 1);
+                                ImportCalls(o, args, null, SDRTrunk);
                                 if (CallImportSDRTrunkBW.CancellationPending) { args.Cancel = true; return; }
 
                                 CallImportSDRTrunkWatcher.Path = SDRTrunkRecordingFolder;
@@ -199,7 +199,7 @@ namespace Trunking_Recorder
                             try
                             {
                                 log.Info(string.Format("Starting ProScan Call Importer watcher '{0}'", ProScanRecordingFolder));
-                                ImportCalls(o, args, null, 2);
+                                ImportCalls(o, args, null, ProScan);
                                 if (CallImportProScanBW.CancellationPending) { args.Cancel = true; return; }
 
                                 CallImportProScanWatcher.Path = ProScanRecordingFolder;
@@ -266,7 +266,7 @@ namespace Trunking_Recorder
                             try
                             {
                                 log.Info(string.Format("Starting DSDPlus Call Importer watcher '{0}'", DSDPlusRecordingFolder));
-                                ImportCalls(o, args, null, 3);
+                                ImportCalls(o, args, null, DSDPlus);
                                 if (CallImportDSDPlusBW.CancellationPending) { args.Cancel = true; return; }
 
                                 CallImportDSDPlusWatcher.Path = DSDPlusRecordingFolder;
