@@ -586,11 +586,11 @@ namespace Trunking_Recorder
                         // The first attempt uses the special audio naming config. If that returns
                         // null, the default naming is tried. If both fail, the file is left where
                         // it is and is not counted.
-                        string fileName = CallAudioOutput.CreateFile(CallInfo, false, 2);
+                        string fileName = CallAudioOutput.CreateFile(CallInfo, false, Recording.IndividualFormat);
                         if (fileName == null)
                         {
                             //if file with special audio naming config was not found load default file
-                            fileName = CallAudioOutput.CreateFile(CallInfo, true, 2);
+                            fileName = CallAudioOutput.CreateFile(CallInfo, true, Recording.IndividualFormat);
                             if (fileName == null)
                             {
                                 continue;
@@ -651,7 +651,7 @@ namespace Trunking_Recorder
                                 // and the default naming is used. No default name or a third
                                 // failure skips the call and leaves the file to be retried by a
                                 // later scan.
-                                fileName = CallAudioOutput.CreateFile(CallInfo, true, 2);
+                                fileName = CallAudioOutput.CreateFile(CallInfo, true, Recording.IndividualFormat);
                                 if (fileName == null)
                                 {
                                     log.ErrorFormat("Error creating default call filename for '{0}'", FullPath);
