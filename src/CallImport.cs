@@ -691,7 +691,7 @@ namespace Trunking_Recorder
                                     // A queued call is only notified and transcribed after it has
                                     // been given a database ID. It is never broadcast to the web
                                     // server.
-                                    long CallID = Trunking_Recorder.Database.Manager.InsertCall((RecordingDatabase)QueueCall);
+                                    long CallID = Trunking_Recorder.Database.Manager.InsertCall(QueueCall);
                                     QueueCall.CallID = CallID;
                                     Notifications.AddCall(QueueCall);
                                     Transcribe.AddCall(QueueCall);
@@ -871,7 +871,7 @@ namespace Trunking_Recorder
                 if (titlefield.StartsWith("P:"))
                 {
                     //Patch
-                    log.DebugFormat("Call Type: 'PATCH'", System.Array.Empty<object>());
+                    log.DebugFormat("Call Type: 'PATCH'");
                     List<CallTarget> CallTargets = new List<CallTarget>();
                     string[] PatchTargetLabels = null;
 
