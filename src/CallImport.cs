@@ -169,8 +169,8 @@ namespace Trunking_Recorder
                     try
                     {
                         //Create the file first in order to prevent folder deletion.
-                        string myString = "DO NOT DELETE THIS FILE!\n\nThis file is needed to ensure ProScan does not delete this folder. If the folder is deleted Trunking Recorder will stop importing the recorded calls.";
-                        File.WriteAllText(Path.Combine(ProScanRecordingFolder, "TrunkingRecorder.txt"), myString);
+                        string KeepFolderNotice = "DO NOT DELETE THIS FILE!\n\nThis file is needed to ensure ProScan does not delete this folder. If the folder is deleted Trunking Recorder will stop importing the recorded calls.";
+                        File.WriteAllText(Path.Combine(ProScanRecordingFolder, "TrunkingRecorder.txt"), KeepFolderNotice);
                     }
                     catch (Exception ex)
                     {
