@@ -1800,11 +1800,11 @@ namespace Trunking_Recorder
                 log.Error(string.Format("Background thread error: {0}", e.Error.Message));
             }
 
-            foreach (CallUpload CallStream in CallStreams.CallUploads.Values)
+            foreach (CallUpload CallUpload in CallStreams.CallUploads.Values)
             {
-                if (CallStream.Starting == true)
+                if (CallUpload.Starting == true)
                 {
-                    CallStream.Starting = false;
+                    CallUpload.Starting = false;
                     CallStreams.Start();
                 }
             }
