@@ -50,7 +50,7 @@ namespace Trunking_Recorder
         {
             try
             {
-                ImportCalls(null, null, CallFile, 1);
+                ImportCalls(null, null, CallFile, SDRTrunk);
             }
             catch (Exception ex)
             {
@@ -62,7 +62,7 @@ namespace Trunking_Recorder
         {
             try
             {
-                ImportCalls(null, null, CallFile, 2);
+                ImportCalls(null, null, CallFile, ProScan);
             }
             catch (Exception ex)
             {
@@ -74,7 +74,7 @@ namespace Trunking_Recorder
         {
             try
             {
-                ImportCalls(null, null, CallFile, 3);
+                ImportCalls(null, null, CallFile, DSDPlus);
             }
             catch (Exception ex)
             {
@@ -86,7 +86,7 @@ namespace Trunking_Recorder
         {
             try
             {
-                ImportCalls(null, null, CallFile, 3);
+                ImportCalls(null, null, CallFile, DSDPlus);
             }
             catch (Exception ex)
             {
@@ -122,7 +122,7 @@ namespace Trunking_Recorder
                             try
                             {
                                 log.Info(string.Format("Starting SDRTrunk Call Importer watcher '{0}'", SDRTrunkRecordingFolder));
-                                ImportCalls(o, args, null, 1);
+                                ImportCalls(o, args, null, SDRTrunk);
                                 if (CallImportSDRTrunkBW.CancellationPending) { args.Cancel = true; return; }
 
                                 CallImportSDRTrunkWatcher.Path = SDRTrunkRecordingFolder;
@@ -169,8 +169,8 @@ namespace Trunking_Recorder
                     try
                     {
                         //Create the file first in order to prevent folder deletion.
-                        string myString = "DO NOT DELETE THIS FILE!\n\nThis file is needed to ensure ProScan does not delete this folder. If the folder is deleted Trunking Recorder will stop importing the recorded calls.";
-                        File.WriteAllText(Path.Combine(ProScanRecordingFolder, "TrunkingRecorder.txt"), myString);
+                        string KeepFolderNotice = "DO NOT DELETE THIS FILE!\n\nThis file is needed to ensure ProScan does not delete this folder. If the folder is deleted Trunking Recorder will stop importing the recorded calls.";
+                        File.WriteAllText(Path.Combine(ProScanRecordingFolder, "TrunkingRecorder.txt"), KeepFolderNotice);
                     }
                     catch (Exception ex)
                     {
@@ -199,7 +199,7 @@ namespace Trunking_Recorder
                             try
                             {
                                 log.Info(string.Format("Starting ProScan Call Importer watcher '{0}'", ProScanRecordingFolder));
-                                ImportCalls(o, args, null, 2);
+                                ImportCalls(o, args, null, ProScan);
                                 if (CallImportProScanBW.CancellationPending) { args.Cancel = true; return; }
 
                                 CallImportProScanWatcher.Path = ProScanRecordingFolder;
@@ -266,7 +266,7 @@ namespace Trunking_Recorder
                             try
                             {
                                 log.Info(string.Format("Starting DSDPlus Call Importer watcher '{0}'", DSDPlusRecordingFolder));
-                                ImportCalls(o, args, null, 3);
+                                ImportCalls(o, args, null, DSDPlus);
                                 if (CallImportDSDPlusBW.CancellationPending) { args.Cancel = true; return; }
 
                                 CallImportDSDPlusWatcher.Path = DSDPlusRecordingFolder;
@@ -586,11 +586,11 @@ namespace Trunking_Recorder
                         // The first attempt uses the special audio naming config. If that returns
                         // null, the default naming is tried. If both fail, the file is left where
                         // it is and is not counted.
-                        string fileName = CallAudioOutput.CreateFile(CallInfo, false, 2);
+                        string fileName = CallAudioOutput.CreateFile(CallInfo, false, Recording.IndividualFormat);
                         if (fileName == null)
                         {
                             //if file with special audio naming config was not found load default file
-                            fileName = CallAudioOutput.CreateFile(CallInfo, true, 2);
+                            fileName = CallAudioOutput.CreateFile(CallInfo, true, Recording.IndividualFormat);
                             if (fileName == null)
                             {
                                 continue;
@@ -651,7 +651,7 @@ namespace Trunking_Recorder
                                 // and the default naming is used. No default name or a third
                                 // failure skips the call and leaves the file to be retried by a
                                 // later scan.
-                                fileName = CallAudioOutput.CreateFile(CallInfo, true, 2);
+                                fileName = CallAudioOutput.CreateFile(CallInfo, true, Recording.IndividualFormat);
                                 if (fileName == null)
                                 {
                                     log.ErrorFormat("Error creating default call filename for '{0}'", FullPath);
@@ -691,7 +691,7 @@ namespace Trunking_Recorder
                                     // A queued call is only notified and transcribed after it has
                                     // been given a database ID. It is never broadcast to the web
                                     // server.
-                                    long CallID = Trunking_Recorder.Database.Manager.InsertCall((RecordingDatabase)QueueCall);
+                                    long CallID = Trunking_Recorder.Database.Manager.InsertCall(QueueCall);
                                     QueueCall.CallID = CallID;
                                     Notifications.AddCall(QueueCall);
                                     Transcribe.AddCall(QueueCall);
@@ -871,7 +871,7 @@ namespace Trunking_Recorder
                 if (titlefield.StartsWith("P:"))
                 {
                     //Patch
-                    log.DebugFormat("Call Type: 'PATCH'", System.Array.Empty<object>());
+                    log.DebugFormat("Call Type: 'PATCH'");
                     List<CallTarget> CallTargets = new List<CallTarget>();
                     string[] PatchTargetLabels = null;
 
@@ -1800,11 +1800,11 @@ namespace Trunking_Recorder
                 log.Error(string.Format("Background thread error: {0}", e.Error.Message));
             }
 
-            foreach (CallUpload CallStream in CallStreams.CallUploads.Values)
+            foreach (CallUpload CallUpload in CallStreams.CallUploads.Values)
             {
-                if (CallStream.Starting == true)
+                if (CallUpload.Starting == true)
                 {
-                    CallStream.Starting = false;
+                    CallUpload.Starting = false;
                     CallStreams.Start();
                 }
             }
