@@ -52,14 +52,14 @@ namespace Trunking_Recorder
         {
             // Local midnight at the start of tomorrow, taken from the same clock as "now",
             // TimeSynch.Now.
-            var now = TimeSynch.Now.Date.AddDays(1);
+            var midnight = TimeSynch.Now.Date.AddDays(1);
 
-            TimeSpan timeSpan = now - TimeSynch.Now;
-            double num = timeSpan.TotalMilliseconds;
+            TimeSpan timeSpan = midnight - TimeSynch.Now;
+            double sleepTime = timeSpan.TotalMilliseconds;
             // The extra second puts the tick just after midnight, so TimeSynch.Now already reads
             // the new day when it fires.
-            num += 1000;
-            return num;
+            sleepTime += 1000;
+            return sleepTime;
         }
 
         //We got the event call, pass the event on if needed
