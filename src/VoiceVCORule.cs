@@ -30,7 +30,7 @@ namespace Trunking_Recorder
         {
 
 
-            int charCount = 0;
+            int vco = 0;
             BindingExpression be = (BindingExpression)value;
             RecordingDevice rd = (RecordingDevice)be.DataItem;
             // Negative VCO numbers fail before the range check.
@@ -38,7 +38,7 @@ namespace Trunking_Recorder
             {
                 try
                 {
-                    charCount = rd.VCO;
+                    vco = rd.VCO;
                 }
                 catch (Exception e)
                 {
@@ -47,7 +47,7 @@ namespace Trunking_Recorder
 
                 // Min and Max bound the number itself, not a length. With Min 1 and Max 8, a VCO
                 // of 9 fails.
-                if ((charCount < Min) || (charCount > Max))
+                if ((vco < Min) || (vco > Max))
                 {
                     return new ValidationResult(false, string.Format("Please enter a valid {0} name.", Name));
                 }
