@@ -749,13 +749,13 @@ namespace Trunking_Recorder
             string CurrentDate = TimeSynch.Now.ToString("yyyy-MM-dd");
 
             // Generate the filename and path for the audio save file output
-            RecordingDatabase TalkGroupInfo = new RecordingDatabase();
-            TalkGroupInfo.TalkGroupInfo = talkgroupinfo;
+            RecordingDatabase CallInfo = new RecordingDatabase();
+            CallInfo.TalkGroupInfo = talkgroupinfo;
 
             // The name comes from CallAudioOutput.CreateFile and has no extension. The extension
             // is added separately for each format below.
             // When the custom name can't be made, the default name is used (as CallImport does)
-            AbsolutePath = CallAudioOutput.CreateFile(TalkGroupInfo, false, RecordingFormat) ?? CallAudioOutput.CreateFile(TalkGroupInfo, true, RecordingFormat);
+            AbsolutePath = CallAudioOutput.CreateFile(CallInfo, false, RecordingFormat) ?? CallAudioOutput.CreateFile(CallInfo, true, RecordingFormat);
             // if the file exists already, append a timestamp
             if (AudioFileFormat == MP3Format) {
 
