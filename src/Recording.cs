@@ -954,10 +954,10 @@ namespace Trunking_Recorder
                 lock (talkgroupinfoLock) {
                     // The key is built before the stream is replaced at the end, while
                     // VoiceReceiver is still set.
-                    string VoiceReceiverName = RecordingStreams[DeviceNumber].VoiceReceiver.ToLower() + RecordingStreams[DeviceNumber].VoiceReceiverVCO.ToLower();
-                    if (MetaData.ReceiversMetaData.ContainsKey(VoiceReceiverName)) {
-                        MetaData.ReceiversMetaData[VoiceReceiverName].isrecording = false;
-                        MetaData.ReceiversMetaData[VoiceReceiverName].recordinglength = "";
+                    string VoiceReceiverKey = RecordingStreams[DeviceNumber].VoiceReceiver.ToLower() + RecordingStreams[DeviceNumber].VoiceReceiverVCO.ToLower();
+                    if (MetaData.ReceiversMetaData.ContainsKey(VoiceReceiverKey)) {
+                        MetaData.ReceiversMetaData[VoiceReceiverKey].isrecording = false;
+                        MetaData.ReceiversMetaData[VoiceReceiverKey].recordinglength = "";
                     }
 
                     AppWindow.CurrentTalkgroup = new ObservableSortedDictionary<string, talkgroup>(new ReceiverComparer(), MetaData.ReceiversMetaData);
