@@ -561,7 +561,7 @@ namespace Trunking_Recorder
 
             // Both offsets are frames, so duration = (stop - start) / AudioSampleRate. For
             // example, start 8000 and stop 28000 at 8000 Hz gives 2.5 s.
-            TimeSpan AudioStartPosition = TimeSpan.FromSeconds((double)CallInfo.StartPosition / AudioSampleRate);
+            TimeSpan AudioStartPosition = TimeSpan.FromSeconds(CallInfo.StartPosition / AudioSampleRate);
             TimeSpan AudioStopPosition = TimeSpan.FromSeconds((double)StopPosition / (double)AudioSampleRate);
             double Duration = AudioStopPosition.Subtract(AudioStartPosition).TotalSeconds;
             CallInfo.CallDuration = Duration;
