@@ -742,7 +742,7 @@ namespace Trunking_Recorder
         // DeviceNumber - Capture device
         // AudioFileFormat - Mp3Format , Waveformat
         private string CreateAudioOutputFile(talkgroup talkgroupinfo, int DeviceNumber, int AudioFileFormat) {
-            string AbsolutePath = "";
+            string RelativePath = "";
 
             log.Debug(string.Format("Creating new audio file for targetid '{0}-{1}' Voice Receiver '{2}' Audio format '{3}'", talkgroupinfo.targetid, talkgroupinfo.systemid, DeviceNumber, (AudioFileFormat == MP3Format ? "MP3" : "WAV")));
 
@@ -755,7 +755,7 @@ namespace Trunking_Recorder
             // The name comes from CallAudioOutput.CreateFile and has no extension. The extension
             // is added separately for each format below.
             // When the custom name can't be made, the default name is used (as CallImport does)
-            AbsolutePath = CallAudioOutput.CreateFile(CallInfo, false, RecordingFormat) ?? CallAudioOutput.CreateFile(CallInfo, true, RecordingFormat);
+            RelativePath = CallAudioOutput.CreateFile(CallInfo, false, RecordingFormat) ?? CallAudioOutput.CreateFile(CallInfo, true, RecordingFormat);
             // if the file exists already, append a timestamp
             if (AudioFileFormat == MP3Format) {
 
@@ -770,25 +770,25 @@ namespace Trunking_Recorder
                     Subtitle = ""
                 };
 
-                if (File.Exists(Path.Combine(AudioOutputFolder, AbsolutePath + ".mp3"))) {
+                if (File.Exists(Path.Combine(AudioOutputFolder, RelativePath + ".mp3"))) {
                     if (CustomAudioFilename && CustomAudioFilenameFormat.Length > 0) {
-                        log.Info(string.Format("Audio file already exists, current date and time will be added '{0}'", Path.Combine(AudioOutputFolder, AbsolutePath + ".mp3")));
+                        log.Info(string.Format("Audio file already exists, current date and time will be added '{0}'", Path.Combine(AudioOutputFolder, RelativePath + ".mp3")));
                     }
                     // If the file already exists, a 17-digit local timestamp down to milliseconds
                     // (yyyyMMddHHmmssfff) is appended to the name. An existing recording is
                     // therefore never overwritten.
-                    AbsolutePath = string.Format("{0}_{1}", AbsolutePath, TimeSynch.Now.ToString("yyyyMMddHHmmssfff"));
+                    RelativePath = string.Format("{0}_{1}", RelativePath, TimeSynch.Now.ToString("yyyyMMddHHmmssfff"));
                 }
 
                 // Create the file we're going to record audio to
                 try {
                     var MP3FileWriter = new LameMP3FileWriter
-                        (Path.Combine(AudioOutputFolder, AbsolutePath + ".mp3"), RecordingStreams[DeviceNumber].AudioWaveIn.WaveFormat, MP3BitRate, tagData);
+                        (Path.Combine(AudioOutputFolder, RelativePath + ".mp3"), RecordingStreams[DeviceNumber].AudioWaveIn.WaveFormat, MP3BitRate, tagData);
 
                     // Add a new recording stream to our list we're recording to
                     TalkgroupMP3Writers.Add(talkgroupinfo.calltargetid, new MP3Writer() {
                         MP3FileWriter = MP3FileWriter,
-                        Filename = Path.Combine(AudioOutputFolder, AbsolutePath + ".mp3")
+                        Filename = Path.Combine(AudioOutputFolder, RelativePath + ".mp3")
                     });
                 }
                 catch (Exception ex) {
@@ -797,11 +797,11 @@ namespace Trunking_Recorder
 
             } else if (AudioFileFormat == WaveFormat) {
                 // Append the filename of the call if it already exists
-                if (File.Exists(Path.Combine(AudioOutputFolder, AbsolutePath + ".wav"))) {
+                if (File.Exists(Path.Combine(AudioOutputFolder, RelativePath + ".wav"))) {
                     if (CustomAudioFilename && CustomAudioFilenameFormat.Length > 0) {
-                        log.Info(string.Format("Audio file already exists, current date and time will be added '{0}'", Path.Combine(AudioOutputFolder, AbsolutePath + ".wav")));
+                        log.Info(string.Format("Audio file already exists, current date and time will be added '{0}'", Path.Combine(AudioOutputFolder, RelativePath + ".wav")));
                     }
-                    AbsolutePath = string.Format("{0}_{1}", AbsolutePath, TimeSynch.Now.ToString("yyyyMMddHHmmssfff"));
+                    RelativePath = string.Format("{0}_{1}", RelativePath, TimeSynch.Now.ToString("yyyyMMddHHmmssfff"));
                 }
 
                 // Create the file we're going to record audio to
@@ -809,7 +809,7 @@ namespace Trunking_Recorder
                     // If the writer cannot be created, no entry is added. SaveAduioPacket then
                     // logs a missing writer on every packet for this target, and the call is still
                     // tracked in TalkgroupDatabase below.
-                    TalkgroupWaveWriters.Add(talkgroupinfo.calltargetid, new CueWaveFileWriter(Path.Combine(AudioOutputFolder, AbsolutePath + ".wav"), RecordingStreams[DeviceNumber].AudioWaveIn.WaveFormat));
+                    TalkgroupWaveWriters.Add(talkgroupinfo.calltargetid, new CueWaveFileWriter(Path.Combine(AudioOutputFolder, RelativePath + ".wav"), RecordingStreams[DeviceNumber].AudioWaveIn.WaveFormat));
                 }
                 catch (Exception ex) {
                     log.Error(string.Format("Error adding Wave writer: {0}", ex.Message));
@@ -824,11 +824,11 @@ namespace Trunking_Recorder
                 // Only the file name is set here. ReceiverNewCall fills in start time, position,
                 // talkgroup info and device afterwards.
                 TalkgroupDatabase.Add(talkgroupinfo.calltargetid, new RecordingDatabase());
-                TalkgroupDatabase[talkgroupinfo.calltargetid].Filename = AbsolutePath;
+                TalkgroupDatabase[talkgroupinfo.calltargetid].Filename = RelativePath;
             } else {
                 log.Error(string.Format("TalkgroupDatabase already exists'{0}-{1}'", talkgroupinfo.targetid, talkgroupinfo.systemid));
             }
-            return AbsolutePath;
+            return RelativePath;
         }
 
 
