@@ -23,10 +23,10 @@ namespace Trunking_Recorder
         /// Skips only entries equal to the running string, so after two ids are joined a repeat of
         /// the first is appended again; empty targets give null.
         /// </summary>
-        public string targetidlist { get { string TargetList = targetid; foreach (CallTarget StrTar in CallTargets) { if (TargetList != StrTar.targetid) TargetList += string.Format(", {0}", StrTar.targetid); } return TargetList; } }
+        public string targetidlist { get { string TargetList = targetid; foreach (CallTarget calltarget in CallTargets) { if (TargetList != calltarget.targetid) TargetList += string.Format(", {0}", calltarget.targetid); } return TargetList; } }
         public string targetlabel { get { if (CallTargets.Count > 0) { return CallTargets[0].targetlabel; } else { return null; } } set { if (CallTargets.Count > 0) { CallTargets[0].targetlabel = value; return; } else { CallTarget calltarget = new CallTarget(); calltarget.targetlabel = value; CallTargets.Add(calltarget); } } }
         public string targettag { get { if (CallTargets.Count > 0) { return CallTargets[0].targettag; } else { return null; } } set { if (CallTargets.Count > 0) { CallTargets[0].targettag = value; return; } else { CallTarget calltarget = new CallTarget(); calltarget.targettag = value; CallTargets.Add(calltarget); } } }
-        public string targetlabellist { get { string TargetList = targetlabel; foreach (CallTarget StrTar in CallTargets) { if (TargetList != StrTar.targetlabel) TargetList += string.Format(", {0}", StrTar.targetlabel); } return TargetList; } }
+        public string targetlabellist { get { string TargetList = targetlabel; foreach (CallTarget calltarget in CallTargets) { if (TargetList != calltarget.targetlabel) TargetList += string.Format(", {0}", calltarget.targetlabel); } return TargetList; } }
         public string sourceid { get; set; }
         public string sourcelabel { get; set; }
         public string sourcetag { get; set; }
