@@ -900,8 +900,7 @@ namespace Trunking_Recorder
             }
             // When the result is empty, deserialization yields null, which ProcessCall replaces
             // with empty text.
-            var transcriptionResponse = JsonConvert.DeserializeObject<Transcribe.Response>(myResponse);
-            return transcriptionResponse;
+            return JsonConvert.DeserializeObject<Transcribe.Response>(myResponse);
         }
 
         /// <summary>
