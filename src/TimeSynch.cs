@@ -108,9 +108,9 @@ namespace Trunking_Recorder
 
                 // The delay is never shorter than 10 minutes, even when RenewalTime is already
                 // past. This also covers a clock step that moves Now beyond the target.
-                if (RetValue < TimeSpan.FromMinutes(10).TotalMilliseconds)
+                if (RetValue < TimeSpan.FromMinutes(MinMinute).TotalMilliseconds)
                 {
-                    RetValue = TimeSpan.FromMinutes(10).TotalMilliseconds;
+                    RetValue = TimeSpan.FromMinutes(MinMinute).TotalMilliseconds;
                 }
 
                 return RetValue;
