@@ -266,7 +266,7 @@ namespace Trunking_Recorder
 
 			SystemEvents.PowerModeChanged += OnPowerModeChanged;
 
-			if ((Settings.HTTPServerEnabled || Settings.HTTPSecureServerEnabled) && Settings.SelectedRecordingFormat.Rate != 0)
+			if ((Settings.HTTPServerEnabled || Settings.HTTPSecureServerEnabled) && Settings.SelectedRecordingFormat.Rate != Recording.ContinuousFormat)
 			{
 				_AppWindowUpdate.IsHTTPServerEnabled = true;
 
@@ -497,7 +497,7 @@ namespace Trunking_Recorder
 				_Recording.CustomAudioFilenameFormat = this.Configure_CustomAudioFilename.CustomAudioFilenameFormat;
 				_Recording.RecordingCallTimeout = Settings.RecordingCallTimeoutTime;
 
-				if (_Recording.AudioFormat == 1)
+				if (_Recording.AudioFormat == Recording.MP3Format)
 				{
 					_Recording.AudioBitRate = 16;
 				}
@@ -509,10 +509,10 @@ namespace Trunking_Recorder
 				//Broadcastify uploads need a fixed audio format
 				if (Settings.CallUploadsBroadcastifyEnabled)
 				{
-					_Recording.RecordingFormat = 2;
+					_Recording.RecordingFormat = Recording.IndividualFormat;
 					_Recording.AudioSampleRate = 22050;
 					_Recording.AudioChannels = 1;
-					_Recording.AudioFormat = 1;
+					_Recording.AudioFormat = Recording.MP3Format;
 					_Recording.MP3BitRate = 32;
 					_Recording.AudioBitRate = 16;
 				}
@@ -729,7 +729,7 @@ namespace Trunking_Recorder
 
 		private void AutomaticTasks(object sender, EventArgs e)
 		{
-			if (Settings.SelectedRecordingFormat.Rate == 0 && _AppWindowUpdate.IsRecording)
+			if (Settings.SelectedRecordingFormat.Rate == Recording.ContinuousFormat && _AppWindowUpdate.IsRecording)
 			{
 				ResetRecording(this, e);
 			}
