@@ -826,7 +826,7 @@ namespace Trunking_Recorder
 
                 // Named as an import names a call: custom naming first, then the default.
                 string Extension = Path.GetExtension(Fields["audio"].Key).ToLower();
-                string fileName = CallAudioOutput.CreateFile(CallInfo, false, 2) ?? CallAudioOutput.CreateFile(CallInfo, true, 2);
+                string fileName = CallAudioOutput.CreateFile(CallInfo, false, Recording.IndividualFormat) ?? CallAudioOutput.CreateFile(CallInfo, true, Recording.IndividualFormat);
                 if (fileName == null)
                 {
                     Reply(Response, 500, "text/plain", "Unable to name the call audio");
