@@ -172,12 +172,12 @@ namespace Trunking_Recorder
         public override ValidationResult Validate(object value, System.Globalization.CultureInfo cultureInfo)
         {
 
-            System.Windows.Data.BindingGroup stream = (System.Windows.Data.BindingGroup)value;
+            System.Windows.Data.BindingGroup group = (System.Windows.Data.BindingGroup)value;
 
-            if (stream != null)
+            if (group != null)
             {
                 // Items[0] assumes the group has at least one item, or this indexer throws.
-                Configure c = stream.Items[0] as Configure;
+                Configure c = group.Items[0] as Configure;
 
                 return new ValidationResult(true, null);
             }
