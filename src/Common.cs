@@ -90,9 +90,9 @@ namespace Trunking_Recorder
 
             System.Windows.Data.BindingExpression be = (System.Windows.Data.BindingExpression)value;
 
-            Settings.CallUploadSetting stream = (Settings.CallUploadSetting)be.DataItem;
+            Settings.CallUploadSetting upload = (Settings.CallUploadSetting)be.DataItem;
 
-            lockoutValue = stream.LockoutMin;
+            lockoutValue = upload.LockoutMin;
 
             if ((lockoutValue < Min) || (lockoutValue > Max))
             {
@@ -149,9 +149,9 @@ namespace Trunking_Recorder
 
             System.Windows.Data.BindingExpression be = (System.Windows.Data.BindingExpression)value;
 
-            Settings.CallUploadSetting stream = (Settings.CallUploadSetting)be.DataItem;
+            Settings.CallUploadSetting upload = (Settings.CallUploadSetting)be.DataItem;
 
-            result = stream.CallDelayMin;
+            result = upload.CallDelayMin;
 
             if ((result < Min) || (result > Max))
             {
@@ -283,13 +283,13 @@ namespace Trunking_Recorder
 
             System.Windows.Data.BindingExpression be = (System.Windows.Data.BindingExpression)value;
 
-            Settings.CallUploadSetting stream = (Settings.CallUploadSetting)be.DataItem;
+            Settings.CallUploadSetting upload = (Settings.CallUploadSetting)be.DataItem;
 
-            if (stream.Description != null)
+            if (upload.Description != null)
             {
                 try
                 {
-                    result = stream.Description.Length;
+                    result = upload.Description.Length;
                 }
                 catch (Exception ex)
                 {
@@ -307,9 +307,9 @@ namespace Trunking_Recorder
                 // same text does not count.
                 foreach (Settings.CallUploadSetting csettings in Settings.CallUploadsSettings)
                 {
-                    if ((csettings.Description != null) && (stream.Description != null))
+                    if ((csettings.Description != null) && (upload.Description != null))
                     {
-                        if (csettings.Description.ToLower() == stream.Description.ToLower())
+                        if (csettings.Description.ToLower() == upload.Description.ToLower())
                         {
                             matched++;
                         }
@@ -346,16 +346,16 @@ namespace Trunking_Recorder
 
             System.Windows.Data.BindingExpression be = (System.Windows.Data.BindingExpression)value;
 
-            Settings.CallUploadSetting stream = (Settings.CallUploadSetting)be.DataItem;
+            Settings.CallUploadSetting upload = (Settings.CallUploadSetting)be.DataItem;
 
             // A missing data item and a missing site ID both give the same "select" message.
-            if (stream != null)
+            if (upload != null)
             {
-                if (stream.SiteID != null)
+                if (upload.SiteID != null)
                 {
                     try
                     {
-                        result = stream.SiteID.Length;
+                        result = upload.SiteID.Length;
                     }
                     catch (Exception ex)
                     {
@@ -401,15 +401,15 @@ namespace Trunking_Recorder
 
             System.Windows.Data.BindingExpression be = (System.Windows.Data.BindingExpression)value;
 
-            Settings.CallUploadSetting stream = (Settings.CallUploadSetting)be.DataItem;
+            Settings.CallUploadSetting upload = (Settings.CallUploadSetting)be.DataItem;
 
             // A null auth key fails. Any non-null key within the length range passes, and
             // duplicates across uploads are allowed.
-            if (stream.AuthKey != null)
+            if (upload.AuthKey != null)
             {
                 try
                 {
-                    result = stream.AuthKey.Length;
+                    result = upload.AuthKey.Length;
                 }
                 catch (Exception ex)
                 {
@@ -450,17 +450,17 @@ namespace Trunking_Recorder
 
             System.Windows.Data.BindingExpression be = (System.Windows.Data.BindingExpression)value;
 
-            Settings.CallUploadSetting stream = (Settings.CallUploadSetting)be.DataItem;
+            Settings.CallUploadSetting upload = (Settings.CallUploadSetting)be.DataItem;
 
             // Type 1 skips every URL check and passes, so the server URL may be null or empty for
             // that upload type.
-            if (stream.Type != 1)
+            if (upload.Type != 1)
             {
-                if (stream.ServerURL != null)
+                if (upload.ServerURL != null)
                 {
                     try
                     {
-                        result = stream.ServerURL.Length;
+                        result = upload.ServerURL.Length;
                     }
                     catch (Exception ex)
                     {
@@ -477,7 +477,7 @@ namespace Trunking_Recorder
 
                     // StartsWith is case-sensitive and also admits "https". An empty URL skips
                     // this prefix test, so it passes whenever Min is 0.
-                    if ((stream.ServerURL.Length > 0) && (stream.ServerURL.StartsWith("http") == false))
+                    if ((upload.ServerURL.Length > 0) && (upload.ServerURL.StartsWith("http") == false))
                     {
                         return new ValidationResult(false, $"Please enter a valid Server URL.");
                     }
@@ -510,13 +510,13 @@ namespace Trunking_Recorder
 
             System.Windows.Data.BindingExpression be = (System.Windows.Data.BindingExpression)value;
 
-            Settings.CallUploadSetting stream = (Settings.CallUploadSetting)be.DataItem;
+            Settings.CallUploadSetting upload = (Settings.CallUploadSetting)be.DataItem;
 
-            if (stream.AuthID != null)
+            if (upload.AuthID != null)
             {
                 try
                 {
-                    result = stream.AuthID.Length;
+                    result = upload.AuthID.Length;
                 }
                 catch (Exception ex)
                 {
@@ -534,9 +534,9 @@ namespace Trunking_Recorder
                 // as descriptions. The entry being edited counts once toward matched.
                 foreach (Settings.CallUploadSetting csettings in Settings.CallUploadsSettings)
                 {
-                    if ((csettings.AuthID != null) && (stream.AuthID != null))
+                    if ((csettings.AuthID != null) && (upload.AuthID != null))
                     {
-                        if (csettings.AuthID.ToLower() == stream.AuthID.ToLower())
+                        if (csettings.AuthID.ToLower() == upload.AuthID.ToLower())
                         {
                             matched++;
                         }
