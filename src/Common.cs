@@ -393,7 +393,7 @@ namespace Trunking_Recorder
         { }
         public int Min { get => _min; set => _min = value; }
         public int Max { get => _max; set => _max = value; }
-        public string AuthKey { get => _name; set => _name = value; }
+        public string Description { get => _name; set => _name = value; }
 
         public override ValidationResult Validate(object value, System.Globalization.CultureInfo cultureInfo)
         {
@@ -418,13 +418,13 @@ namespace Trunking_Recorder
 
                 if ((result < Min) || (result > Max))
                 {
-                    return new ValidationResult(false, $"Please enter a valid {AuthKey} AuthKey.");
+                    return new ValidationResult(false, $"Please enter a valid {Description} AuthKey.");
                 }
 
                 return new ValidationResult(true, null);
             }
 
-            return new ValidationResult(false, $"Please enter a valid {AuthKey} name.");
+            return new ValidationResult(false, $"Please enter a valid {Description} name.");
         }
     }
 
@@ -442,7 +442,7 @@ namespace Trunking_Recorder
         { }
         public int Min { get => _min; set => _min = value; }
         public int Max { get => _max; set => _max = value; }
-        public string ServerURL { get => _name; set => _name = value; }
+        public string Description { get => _name; set => _name = value; }
 
         public override ValidationResult Validate(object value, System.Globalization.CultureInfo cultureInfo)
         {
@@ -472,7 +472,7 @@ namespace Trunking_Recorder
                     // message.
                     if ((result < Min) || (result > Max))
                     {
-                        return new ValidationResult(false, $"Please enter a valid {ServerURL} Server URL.");
+                        return new ValidationResult(false, $"Please enter a valid {Description} Server URL.");
                     }
 
                     // StartsWith is case-sensitive and also admits "https". An empty URL skips
@@ -485,7 +485,7 @@ namespace Trunking_Recorder
                     return new ValidationResult(true, null);
                 }
 
-                return new ValidationResult(false, $"Please enter a valid {ServerURL} name.");
+                return new ValidationResult(false, $"Please enter a valid {Description} name.");
             }
 
             return new ValidationResult(true, null);
@@ -502,7 +502,7 @@ namespace Trunking_Recorder
         { }
         public int Min { get => _min; set => _min = value; }
         public int Max { get => _max; set => _max = value; }
-        public string AuthID { get => _name; set => _name = value; }
+        public string Description { get => _name; set => _name = value; }
 
         public override ValidationResult Validate(object value, System.Globalization.CultureInfo cultureInfo)
         {
@@ -525,7 +525,7 @@ namespace Trunking_Recorder
 
                 if ((result < Min) || (result > Max))
                 {
-                    return new ValidationResult(false, $"Please enter a valid {AuthID} AuthID.");
+                    return new ValidationResult(false, $"Please enter a valid {Description} AuthID.");
                 }
 
                 int matched = 0;
@@ -547,13 +547,13 @@ namespace Trunking_Recorder
                 // the duplicate.
                 if (matched > 1)
                 {
-                    return new ValidationResult(false, $"Duplicate {AuthID} AuthID.");
+                    return new ValidationResult(false, $"Duplicate {Description} AuthID.");
                 }
 
                 return new ValidationResult(true, null);
             }
 
-            return new ValidationResult(false, $"Please enter a valid {AuthID} name.");
+            return new ValidationResult(false, $"Please enter a valid {Description} name.");
         }
     }
 
