@@ -23,10 +23,10 @@ namespace Trunking_Recorder.Database.MSSQL.Favorite
     public Delete()
     {
       Connection = new Connection().Connect();
-      SetupSelect();
+      SetupDelete();
     }
 
-    public bool SetupSelect()
+    public bool SetupDelete()
     {
       try
       {

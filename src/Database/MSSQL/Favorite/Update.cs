@@ -26,10 +26,10 @@ namespace Trunking_Recorder.Database.MSSQL.Favorite
     {
       Connection = new Connection().Connect();
       ConnectionMembers = new Connection().Connect();
-      SetupSelect();
+      SetupUpdate();
     }
 
-    public bool SetupSelect()
+    public bool SetupUpdate()
     {
       try
       {

@@ -24,10 +24,10 @@ namespace Trunking_Recorder.Database.MSSQL.Notification
     public Delete()
     {
       Connection = new Connection().Connect();
-      SetupSelect();
+      SetupDelete();
     }
 
-    public bool SetupSelect()
+    public bool SetupDelete()
     {
       try
       {

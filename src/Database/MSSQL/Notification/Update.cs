@@ -43,14 +43,14 @@ namespace Trunking_Recorder.Database.MSSQL.Notification
         {
             Connection = new MSSQL.Connection().Connect();
             ConnectionMembers = new MSSQL.Connection().Connect();
-            SetupSelect();
+            SetupUpdate();
         }
 
         /// <summary>
         /// Prepares the upsert and member commands once; Notifications only rebinds their
         /// parameters.
         /// </summary>
-        public bool SetupSelect()
+        public bool SetupUpdate()
         {
             try
             {

@@ -29,10 +29,10 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
         public Delete()
         {
             Connection = new MSSQL.Connection().Connect();
-            SetupSelect();
+            SetupDelete();
         }
 
-        public bool SetupSelect()
+        public bool SetupDelete()
         {
             try
             {

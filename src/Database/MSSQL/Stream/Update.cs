@@ -29,14 +29,14 @@ namespace Trunking_Recorder.Database.MSSQL.Stream
         {
             Connection = new Connection().Connect();
             ConnectionMembers = new Connection().Connect();
-            SetupSelect();
+            SetupUpdate();
         }
 
         /// <summary>
         /// Builds the three commands once, against the connections opened in the constructor.
         /// Parameters are added for each row before it runs.
         /// </summary>
-        public Boolean SetupSelect()
+        public Boolean SetupUpdate()
         {
             try
             {

@@ -28,10 +28,10 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Transcribe
             // same transaction.
             this.Connection = new Connection().Connect();
 
-            SetupSelect();
+            SetupDelete();
         }
 
-        public bool SetupSelect()
+        public bool SetupDelete()
         {
             try
             {

@@ -34,10 +34,10 @@ namespace Trunking_Recorder.Database.MSSQL.Call.Upload
         {
             this.Connection = new Connection().Connect();
             ConnectionMembers = new Connection().Connect();
-            SetupSelect();
+            SetupUpdate();
         }
 
-        public bool SetupSelect()
+        public bool SetupUpdate()
         {
             try
             {
